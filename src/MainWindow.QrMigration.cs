@@ -1,0 +1,244 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Ink;
+using System.Windows.Media;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using QRCoder;
+using QRCoder.Exceptions;
+using Microsoft.Web.WebView2.Wpf;
+
+namespace Cylenor;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Builds the page for importing browser data, creating encrypted backups and turning links
+    /// into QR codes.
+    /// </summary>
+    private void ShowMigrationPage(PageMetrics? metrics)
+    {
+        var page = FeaturePage.Create(AddressField(), metrics,
+            FeaturePage.Section("Browserdaten übernehmen", true, out var migration),
+            Note("Diamond, Vivaldi, Opera oder Brave können ihre Lesezeichen als HTML-Datei exportieren. Öffne danach die exportierte Datei hier."),
+            FeaturePage.Section("Andere Gerätetypen", null, out _),
+            Note("Diesen Code kannst du mit dem Kamera-App deines Smartphones scannen. Das Smartphone muss genug Abstand zum Monitor haben."));
+
+        // The scaled width is kept between 560 and 900. For example, a scale of 0.5 gives 450,
+        // which becomes 560.
+        var link = new TextBox
+        {
+            Width = Math.Clamp(900 * FeaturePage.Scale(metrics), 560, 900),
+            Height = 48,
+            MinWidth = 480, MinHeight = 48, Padding = new(16),
+            VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
+            Background = Brush("MenuBackgroundBrush"), Foreground = Brush("PrimaryTextBrush"),
+            BorderBrush = Brush("SeparatorBrush"), CaretBrush = Brush("AccentBrush"),
+            SelectionBrush = Brush("SelectionBrush")
+        };
+        var status = Note("Gib eine vollständige HTTP- oder HTTPS-Adresse ein.");
+        var message = Note("");
+        var profiles = new WrapPanel();
+        var qr = new Image
+        {
+            Width = 256, Height = 256, Visibility = Visibility.Collapsed,
+            Stretch = Stretch.Uniform, Margin = new(0, 24, 0, 0)
+        };
+        // Holds the PNG bytes of the code on screen. null means there is nothing to save.
+        byte[]? png = null;
+        var save = FeaturePage.ActionButton("QR-Code als PNG speichern",
+            Save, accent: true);
+        save.IsEnabled = false;
+
+        void Save()
+        {
+            if (png is null) return;
+            var dialog = new SaveFileDialog
+            {
+                Filter = "PNG-Bild|*.png", FileName = "Cylenor-Link.png",
+                AddToRecent = false
+            };
+            if (dialog.ShowDialog(this) == true)
+                _ = Run(() => File.WriteAllBytes(dialog.FileName, png), status);
+        }
+
+        void Generate()
+        {
+            var value = link.Text.Trim();
+            if (!BrowserAddress.IsWebUrl(value))
+            {
+                status.Text = "Gib eine vollständige HTTP- oder HTTPS-Adresse ein.";
+                return;
+            }
+
+            try
+            {
+                // Error correction level M, 8 pixels per module, with the quiet zone drawn.
+                png = PngByteQRCodeHelper.GetQRCode(value, QRCodeGenerator.ECCLevel.M, 8, true);
+                using var stream = new MemoryStream(png);
+                // OnLoad decodes the whole image at once, so the stream can be disposed when the
+                // block ends. Freezing the image makes it immutable.
+                var image = System.Windows.Media.Imaging.BitmapFrame.Create(stream,
+                    System.Windows.Media.Imaging.BitmapCreateOptions.None,
+                    System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                image.Freeze();
+                qr.Source = image;
+                qr.Visibility = Visibility.Visible;
+                save.IsEnabled = true;
+                status.Text = "";
+            }
+            catch (DataTooLongException)
+            {
+                status.Text = "Dieser Link ist für einen einzelnen QR-Code zu lang.";
+            }
+        }
+
+        // Disabling the section makes it a reentrancy guard: a second call while one is running
+        // returns at once. Only the listed exception types are shown as a message; any other
+        // exception propagates to the async void caller.
+        async Task MigrateAsync(Func<Task> operation)
+        {
+            if (!migration.IsEnabled) return;
+
+            migration.IsEnabled = false;
+            try { await operation(); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+                or JsonException or InvalidOperationException or InvalidDataException
+                or CryptographicException)
+            {
+                message.Text = exception.Message;
+            }
+            finally { migration.IsEnabled = true; }
+        }
+
+        async void LoadFile(string path)
+        {
+            await MigrateAsync(async () =>
+            {
+                // The password is kept as a char array so the finally block can wipe it.
+                char[]? password = null;
+                try
+                {
+                    if (BrowserMigration.NeedsPassword(path))
+                    {
+                        password = BackupPasswordDialog.Ask(this, false);
+                        // Cancelling the password dialog ends the import without a message.
+                        if (password is null) return;
+                    }
+                    // The file is read on the thread pool so the UI stays responsive.
+                    var data = await Task.Run(() => BrowserMigration.Read(path, password));
+                    // If the window started closing during the read, no state is touched.
+                    if (closing) return;
+
+                    var bookmarks = MergeBookmarks(store.Bookmarks, data.Bookmarks);
+                    var shortcuts = MergeBookmarks(store.Shortcuts, data.Shortcuts);
+                    // The set uses ordinal comparison. Add returns false for URLs that are already
+                    // open and for repeats within the import, so each URL is opened only once.
+                    var openUrls = tabs.Select(t => t.Url).ToHashSet(StringComparer.Ordinal);
+                    var tabsAdded = 0;
+                    foreach (var restored in data.Tabs)
+                    {
+                        if (!openUrls.Add(restored.Url)) continue;
+                        AddTab(restored.Url, restored.Title);
+                        tabsAdded++;
+                    }
+                    // Quick access is refreshed only when shortcuts were added.
+                    if (shortcuts != 0) quickAccess.SetShortcuts(store.Shortcuts.ToArray());
+                    if (tabsAdded != 0) RefreshTabIndex();
+                    store.SaveSoon();
+                    message.Text = $"Übernommen: {bookmarks} Lesezeichen, {shortcuts} Schnellzugriffe, {tabsAdded} Tabs.";
+                }
+                finally
+                {
+                    if (password is not null) Array.Clear(password);
+                }
+            });
+        }
+
+        void AddButton(string title, string file)
+        {
+            profiles.Children.Add(FeaturePage.ActionButton(title + " importieren", () => LoadFile(file)));
+        }
+
+        void UseProfiles()
+        {
+            profiles.Children.Clear();
+            // Profiles are looked up under the local application data folder.
+            foreach (var profile in BrowserMigration.Profiles(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)))
+                AddButton(profile.name, profile.file);
+            if (profiles.Children.Count == 0)
+                message.Text = "Keine lokalen Chromium-Lesezeichendateien gefunden. Du kannst eine Exportdatei öffnen.";
+        }
+
+        void Choose()
+        {
+            var dialog = new OpenFileDialog
+            {
+                Filter = "Browserdaten|*.cylenor;*.json;*.html;*.htm;Bookmarks|Alle Dateien|*.*",
+                AddToRecent = false
+            };
+            if (dialog.ShowDialog(this) == true) LoadFile(dialog.FileName);
+        }
+
+        async void CreateBackup()
+        {
+            await MigrateAsync(async () =>
+            {
+                // The password is asked for before the file dialog. The finally block wipes it
+                // even if saving is cancelled.
+                var password = BackupPasswordDialog.Ask(this, true);
+                if (password is null) return;
+
+                try
+                {
+                    var save = new SaveFileDialog
+                    {
+                        Filter = "Verschlüsselte Cylenor-Sicherung|*.cylenor",
+                        DefaultExt = ".cylenor", AddExtension = true,
+                        AddToRecent = false, FileName = "Cylenor-Browserdaten.cylenor"
+                    };
+                    if (save.ShowDialog(this) != true) return;
+                    // The backup gets new Bookmark instances. Home tabs and tabs without a URL are
+                    // left out.
+                    var data = new MigrationData
+                    {
+                        Bookmarks = store.Bookmarks.Select(b => new Bookmark(b.Title, b.Url)).ToList(),
+                        Shortcuts = store.Shortcuts.Select(b => new Bookmark(b.Title, b.Url)).ToList(),
+                        Tabs = tabs.Where(t => !t.AtHome && t.Url is not null)
+                            .Select(t => new SessionTab(t.Url!, t.Title)).ToList()
+                    };
+                    var path = save.FileName;
+                    // Encryption and writing run off the UI thread.
+                    await Task.Run(() => PortableBackup.Save(path, data, password));
+                    message.Text = "Verschlüsselte Sicherung gespeichert.";
+                }
+                finally
+                {
+                    Array.Clear(password);
+                }
+            });
+        }
+
+        link.TextChanged += (_, _) =>
+        {
+            // Any edit hides the shown code and drops its bytes, so Save cannot write a code that
+            // no longer matches the text.
+            png = null; save.IsEnabled = false; qr.Visibility = Visibility.Collapsed;
+        };
+
+        migration.Children.Add(FeaturePage.Actions(
+            FeaturePage.ActionButton("Lesezeichenexport öffnen", Choose),
+            FeaturePage.ActionButton("Browser erkennen", UseProfiles),
+            FeaturePage.ActionButton("Cylenor-Sicherung erstellen", CreateBackup)));
+        migration.Children.Add(message);
+        migration.Children.Add(profiles);
+        migration.Children.Add(FeaturePage.Actions(FeaturePage.ActionButton("QR-Code erzeugen", Generate),
+            save));
+        migration.Children.Add(link); migration.Children.Add(status); migration.Children.Add(qr);
+
+        NavigatePage(PageId.Migration, page);
+    }
+}
