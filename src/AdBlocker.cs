@@ -104,6 +104,18 @@ public sealed partial class AdBlocker
         hosts.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
+    /// The lower-case ASCII host without a trailing dot, the form requests are compared in, e.g.
+    /// " Example.ORG. " gives "example.org". Anything but a host name or IPv4 address is refused.
+    /// </summary>
+    internal static bool TryNormalizeDomain(string? value, out string domain)
+    {
+        var text = value?.Trim().TrimEnd('.') ?? "";
+        domain = Uri.CheckHostName(text) is UriHostNameType.Dns or UriHostNameType.IPv4
+            && Uri.TryCreate("http://" + text, UriKind.Absolute, out var uri) ? uri.IdnHost.ToLowerInvariant() : "";
+        return domain.Length > 0;
+    }
+
+    /// <summary>
     /// Entries that fail normalization are dropped.
     /// </summary>
     private static HashSet<string> NormalizeDomains(IEnumerable<string> domains)

@@ -1,4 +1,5 @@
 using Microsoft.Web.WebView2.Core;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace Cylenor;
@@ -21,6 +22,7 @@ public sealed class BrowserSession : IDisposable
     private bool cookieCleanupInProgress;
     private bool disposed;
     internal PrivacyActivity Activity { get; } = new();
+    private readonly Queue<DateTime> gestures = new();
     static BrowserSession()
         => AppDomain.CurrentDomain.ProcessExit += delegate
         {
@@ -119,6 +121,15 @@ public sealed class BrowserSession : IDisposable
         return environment;
     }
 
+    /// <summary>Begrenzt erteilte Berechtigungen je Profil auf window/spacing Freigaben innerhalb von <paramref name="window"/>, z. B. 3 in 30 s.</summary>
+    internal bool Gesture(TimeSpan spacing, TimeSpan window)
+    {
+        var now = DateTime.UtcNow;
+        while (gestures.TryPeek(out var at) && now - at >= window) gestures.Dequeue();
+        if (gestures.Count >= window / spacing) return false;
+        gestures.Enqueue(now);
+        return true;
+    }
     /// <summary>Zeigt an, ob eine frühere Cookie-Löschung noch aussteht.</summary>
     internal bool HasPendingCookieCleanup => File.Exists(cookieCleanupMarker);
     /// <summary>Prüft die Tor-Verbindung dieses Profils erneut.</summary>
@@ -152,7 +163,7 @@ public sealed class BrowserSession : IDisposable
         ObjectDisposedException.ThrowIf(disposed, this);
         if (IsPrivate) throw new InvalidOperationException("Private Sitzungen haben ein eigenes temporäres Profil.");
         // Nothing was ever created, so there are no cookies to clear.
-        if (environmentTask == null && !Directory.Exists(sessionFolder)) { closeWebViews(); return; }
+        if (this.environmentTask == null && !Directory.Exists(sessionFolder)) { closeWebViews(); return; }
         // Der Marker überlebt harte Prozessende, die kein verwaltetes Dispose ausführen.
         using (var marker = new FileStream(cookieCleanupMarker, FileMode.Create, FileAccess.Write, FileShare.Read))
         {

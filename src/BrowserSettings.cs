@@ -11,6 +11,85 @@ internal interface ITextClipboard
 
 internal enum ChatProtocol { OpenAi, Anthropic, Gemini, Ollama }
 
+public sealed class BrowserSettings
+{
+    public bool AdBlockEnabled { get; set; } = true;
+    public BlockMode Mode { get; set; }
+    public List<string> BlockedDomains { get; set; } = [];
+    public List<string> AllowedDomains { get; set; } = [];
+    public List<string> AllowedSites { get; set; } = [];
+    public bool RejectCookieBanners { get; set; }
+    public bool RemoveTrackingCookies { get; set; }
+    public bool ClearCookiesOnExit { get; set; }
+    public bool StartPageMotion { get; set; } = true;
+    public bool RestoreSession { get; set; }
+    public PrivacyOptions Privacy { get; set; } = new();
+    public DesignOptions Design { get; set; } = new();
+    public PerformanceOptions Performance { get; set; } = new();
+    public AiOptions Ai { get; set; } = new();
+
+    /// <summary>
+    /// Lists, design, performance and AI connections are copied, so edits of the copy never reach
+    /// this object.
+    /// </summary>
+    public BrowserSettings Clone()
+    {
+        var copy = (BrowserSettings)MemberwiseClone();
+        copy.BlockedDomains = [.. BlockedDomains];
+        copy.AllowedDomains = [.. AllowedDomains];
+        copy.AllowedSites = [.. AllowedSites];
+        copy.Privacy = Privacy.Clone();
+        copy.Design = Design.Clone();
+        copy.Performance = Performance.Clone();
+        copy.Ai = Ai.Clone();
+        return copy;
+    }
+}
+
+public sealed class PerformanceOptions
+{
+    public bool SmartTabSleep { get; set; }
+    public int SleepAfterMinutes { get; set; }
+    public bool RamSaver { get; set; }
+    public bool BackgroundLimiter { get; set; }
+    public bool AdaptivePerformance { get; set; }
+    public bool SmartPreloading { get; set; }
+    public bool PreloadWebContent { get; set; }
+    public bool StartupBoost { get; set; }
+    public bool LowBandwidth { get; set; }
+    public bool DuplicateDetection { get; set; }
+    public PerformanceOptions Clone() => (PerformanceOptions)MemberwiseClone();
+}
+
+public sealed class AiOptions
+{
+    public string? Provider { get; set; }
+    /// <summary>Provider name to endpoint.</summary>
+    public Dictionary<string, string> Bases { get; set; } = new(StringComparer.Ordinal);
+    /// <summary>Provider name and endpoint to API key.</summary>
+    public Dictionary<string, string> Keys { get; set; } = new(StringComparer.Ordinal);
+    /// <summary>Provider name and endpoint to model.</summary>
+    public Dictionary<string, string> Models { get; set; } = new(StringComparer.Ordinal);
+    public AiOptions Clone() => new()
+    {
+        Provider = Provider,
+        Bases = new(Bases, StringComparer.Ordinal),
+        Keys = new(Keys, StringComparer.Ordinal),
+        Models = new(Models, StringComparer.Ordinal),
+    };
+}
+
+internal sealed record AiProvider(string Name, string Base, ChatProtocol Protocol)
+{
+    internal static readonly IReadOnlyList<AiProvider> All =
+    [
+        new("OpenAI", "https://api.openai.com/v1", ChatProtocol.OpenAi),
+        new("Anthropic", "https://api.anthropic.com/v1", ChatProtocol.Anthropic),
+        new("Google Gemini", "https://generativelanguage.googleapis.com/v1beta", ChatProtocol.Gemini),
+        new("Ollama", "http://localhost:11434", ChatProtocol.Ollama),
+    ];
+}
+
 public enum BlockMode { Standard, Strict }
 
 internal static class PerformanceProbe

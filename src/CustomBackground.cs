@@ -378,6 +378,31 @@ internal static partial class CustomBackground
         _ = DecodeNormalized(stream);
     }
 
+    private static ReadOnlySpan<byte> PngMagic => [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+
+    /// <summary>
+    /// Decodes the whole image while the stream is open, with the longer edge scaled down to at
+    /// most LongEdge, as a frozen Pbgra32 bitmap. Images over MaxPixels are refused from their
+    /// header, before any pixels are decoded.
+    /// </summary>
+    private static BitmapSource DecodeNormalized(Stream source)
+    {
+        var frame = BitmapDecoder.Create(source, BitmapCreateOptions.None, BitmapCacheOption.None).Frames[0];
+        if ((long)frame.PixelWidth * frame.PixelHeight > MaxPixels)
+            throw new InvalidDataException("Das Bild hat zu viele Pixel.");
+        source.Position = 0;
+        var image = new BitmapImage();
+        image.BeginInit();
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        if (frame.PixelWidth >= frame.PixelHeight) image.DecodePixelWidth = Math.Min(frame.PixelWidth, LongEdge);
+        else image.DecodePixelHeight = Math.Min(frame.PixelHeight, LongEdge);
+        image.StreamSource = source;
+        image.EndInit();
+        var normalized = new FormatConvertedBitmap(image, System.Windows.Media.PixelFormats.Pbgra32, null, 0);
+        normalized.Freeze();
+        return normalized;
+    }
+
     private static void QuarantinePlaintext(string source, string name)
     {
         var target = Path.Combine(Path.GetDirectoryName(source)!, name);

@@ -101,6 +101,28 @@ internal static partial class EncryptedWebStorage
             action(sessions);
         });
     }
+    /// <summary>
+    /// Holds a handle on the profile folder while the action runs, and refuses a folder whose final
+    /// path differs from the given one, i.e. one reached through a link. Without create, a missing
+    /// folder runs nothing. Windows errors count as unverifiable storage.
+    /// </summary>
+    private static void WithFolder(string root, bool create, Action<string> action)
+    {
+        try
+        {
+            var storage = Path.GetFullPath(root);
+            if (create) Directory.CreateDirectory(storage);
+            else if (!Exists(storage)) return;
+            using var folder = Open(storage, true, out _);
+            if (!Path.TrimEndingDirectorySeparator(FinalPath(folder)).Equals(Path.TrimEndingDirectorySeparator(storage), StringComparison.OrdinalIgnoreCase))
+                throw new EncryptedWebStorageException(Linked, null);
+            action(storage);
+        }
+        catch (Exception exception) when (exception is Win32Exception or IOException or UnauthorizedAccessException)
+        {
+            throw new EncryptedWebStorageException(Unavailable, exception);
+        }
+    }
     private static bool Exists(string path)
     {
         // Only not-found errors count as absent; access or sharing errors still propagate.

@@ -55,8 +55,9 @@ internal static class FaviconDiscovery
                     candidates.AddRange(Declared(page, document.Item2));
                 }
             }
-            catch (Exception ex) when (Recoverable(ex) || ex is ApplicationException)
+            catch (Exception ex) when (Recoverable(ex) || ex.GetType() == typeof(Exception))
             {
+                // HtmlAgilityPack throws a plain Exception for nesting deeper than the limit.
             }
 
             // A matching anchor is preferred; these are unlabeled fallbacks.

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
             AtHome = url is null,
             StartedAtHome = url is null,
             Title = url is null ? "Startseite" : string.IsNullOrWhiteSpace(title) ? new Uri(url).IdnHost : title,
-            Row = new Grid { Margin = new Thickness(0, 0, 4, 0), Height = 34, Width = rk - 4, AllowDrop = true },
+            Row = new Grid { Margin = new Thickness(0, 0, 4, 0), Height = 34, Width = _tabWidth - 4, AllowDrop = true },
             Select = new Button { Style = (Style)FindResource("TabButton") },
         };
         AutomationProperties.SetAutomationId(tab.Select, "BrowserTab");
@@ -30,23 +30,23 @@ public partial class MainWindow : Window
         content.Children.Add(tab.Label);
         tab.Select.Content = content;
         tab.Select.Click += (_, _) => ActivateTab(tab);
-        tab.Row.MouseEnter += (_, _) => PreloadTab(tab);
-        tab.Select.PreviewMouseLeftButtonDown += (_, e) => rm = e.GetPosition(TabRows);
+        tab.Row.MouseEnter += (_, _) => PreloadHoveredTab(tab);
+        tab.Select.PreviewMouseLeftButtonDown += (_, e) => _tabDrag = e.GetPosition(TabRows);
         tab.Select.PreviewMouseMove += (_, e) => BeginTabDrag(tab, e);
         // Marked handled so a middle click closes the tab without reaching the tab button.
         tab.Row.PreviewMouseDown += (_, e) => { if (e.ChangedButton == MouseButton.Middle) { e.Handled = true; CloseTab(tab); } };
 
         tab.Row.DragOver += (_, e) =>
         {
-            // Only a drag started by BeginTabDrag sets rl, so any other dragged data gets no drop
+            // Only a drag started by BeginTabDrag sets _dragging, so any other dragged data gets no drop
             // effect.
-            e.Effects = rl is null ? DragDropEffects.None : DragDropEffects.Move;
+            e.Effects = _dragging is null ? DragDropEffects.None : DragDropEffects.Move;
             e.Handled = true;
         };
         tab.Row.Drop += (_, e) =>
         {
             // A drop with no drag in progress, or a drop of a tab onto itself, changes nothing.
-            if (rl is not { } moved || ReferenceEquals(moved, tab))
+            if (_dragging is not { } moved || ReferenceEquals(moved, tab))
             {
                 return;
             }
@@ -54,10 +54,10 @@ public partial class MainWindow : Window
             // The index is read before the moved tab is removed, so the tab lands after the target
             // when dragged rightwards and before it when dragged leftwards. With A,B,C, dropping A
             // on C gives B,C,A, and dropping C on A gives C,A,B.
-            int to = re.IndexOf(tab);
-            re.Remove(moved);
-            re.Insert(to, moved);
-            // TabRows.Children is reordered with the same indices as re, so the two keep the same
+            int to = _tabs.IndexOf(tab);
+            _tabs.Remove(moved);
+            _tabs.Insert(to, moved);
+            // TabRows.Children is reordered with the same indices as _tabs, so the two keep the same
             // order.
             TabRows.Children.Remove(moved.Row);
             TabRows.Children.Insert(to, moved.Row);
@@ -70,11 +70,11 @@ public partial class MainWindow : Window
 
         tab.Row.Children.Add(tab.Select);
         tab.Row.Children.Add(tab.Close);
-        re.Add(tab);
+        _tabs.Add(tab);
         TabRows.Children.Add(tab.Row);
         StyleTab(tab);
-        // Skipped while ri is set. SaveSession also returns early then.
-        if (!ri)
+        // Skipped while _startingUp is set. SaveSession also returns early then.
+        if (!_startingUp)
         {
             SizeTabs();
             UpdateHistory();
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         return tab;
     }
 
-    private (string Label, string Icon)? PanelHeading => rn switch
+    private (string Label, string Icon)? PanelHeading => _activePanel switch
     {
         "shield" => ("Werbeblocker", "shield"),
         "settings" => ("Einstellungen", "settings"),
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 
     private void StyleTab(Tab tab)
     {
-        bool active = ReferenceEquals(tab, rh);
+        bool active = ReferenceEquals(tab, _tab);
         (string Label, string Icon)? heading = active ? PanelHeading : null;
         // A panel heading replaces the label only on the active tab.
         string text = heading?.Label ?? (tab.AtHome ? "Neuer Tab" : tab.Title);
@@ -132,25 +132,25 @@ public partial class MainWindow : Window
     private void ActivateTab(Tab tab)
     {
         // Tabs that were already closed, for example through a stale click, are ignored.
-        if (rj || !re.Contains(tab))
+        if (_closing || !_tabs.Contains(tab))
         {
             return;
         }
 
-        if (rp)
+        if (_fullScreen)
         {
-            CloseOverlay();
+            ExitFullScreen();
         }
 
-        var previous = rh;
-        if (tab.AtHome || !IsInSplit(tab))
+        var previous = _tab;
+        if (tab.AtHome || !IsSplitPane(tab))
         {
-            EndSplitView();
+            ClearSplit();
         }
 
         // Selecting any tab, including the active one, closes an open panel.
-        rh = tab;
-        rn = null;
+        _tab = tab;
+        _activePanel = null;
         PanelMount.Content = null;
         PanelMount.Visibility = Visibility.Collapsed;
         if (previous is not null)
@@ -165,63 +165,62 @@ public partial class MainWindow : Window
 
     private void ShowSelected()
     {
-        var tab = rh;
+        var tab = _tab;
         if (tab is null)
         {
             return;
         }
 
-        bool home = tab.AtHome && rn is null;
+        bool home = tab.AtHome && _activePanel is null;
         HomeMount.Visibility = home ? Visibility.Visible : Visibility.Collapsed;
         StyleTab(tab);
-        UpdateSplitLayout();
-        ShowTabView(tab);
+        UpdateSplitLayout(tab);
         UpdateChrome(true);
     }
 
     private BrowserView CreateView(Tab tab)
     {
-        var view = new BrowserView(rb, _blocker, rc);
+        var view = new BrowserView(_session, _blocker, _settings);
         tab.View = view;
         Grid.SetRow(view, 1);
-        view.ContentFocused += () => SelectFocusedTab(tab);
+        view.ContentFocused += () => FocusPane(tab);
         view.PerformanceStateChanged += () =>
         {
             // Events from a view that was replaced or disposed are ignored.
-            if (rj || tab.View != view)
+            if (_closing || tab.View != view)
             {
                 return;
             }
 
             StyleTab(tab);
-            qs?.Invoke(tab);
+            _performanceUpdate?.Invoke(tab);
         };
         view.StateChanged += (_, _) => SyncTab(tab);
-        if (!qz)
+        if (!_secondary)
         {
-            view.PageFaviconAvailable += (page, initial) => LoadHostFavicon(tab, view, page, initial);
+            view.PageFaviconAvailable += (page, initial) => RefreshShortcutIcons(tab, view, page, initial);
         }
 
         view.OpenTabRequested += OpenAddressInNewTab;
         view.ResourceBlocked += () =>
         {
-            if (qz)
+            if (_secondary)
             {
-                ro++;
+                _blockedCount++;
             }
             else
             {
-                ra.RecordBlocked();
+                _store.RecordBlocked();
             }
 
             if (PanelMount.Content is ManagerPane pane)
             {
-                pane.SetBlockedCount(qz ? ro : ra.BlockedTotal);
+                pane.SetBlockedCount(_secondary ? _blockedCount : _store.BlockedTotal);
             }
         };
         view.CreatePopupTab = () =>
         {
-            if (rj)
+            if (_closing)
             {
                 return null;
             }
@@ -238,7 +237,7 @@ public partial class MainWindow : Window
         };
         view.CloseTabRequested += () =>
         {
-            if (!rj)
+            if (!_closing)
             {
                 CloseTab(tab);
             }
@@ -246,7 +245,7 @@ public partial class MainWindow : Window
         view.FullScreenRequested += enabled =>
         {
             // Full screen is honoured only for the active tab while no panel is shown.
-            if (ReferenceEquals(tab, rh) && rn is null)
+            if (ReferenceEquals(tab, _tab) && _activePanel is null)
             {
                 SetFullScreen(enabled);
             }
@@ -257,7 +256,7 @@ public partial class MainWindow : Window
 
     private void SyncTab(Tab tab)
     {
-        if (rj || tab.Prewarmed || tab.View is not { } view)
+        if (_closing || tab.Prewarmed || tab.View is not { } view)
         {
             return;
         }
@@ -277,7 +276,7 @@ public partial class MainWindow : Window
 
         // This runs on every finished state change, not only on changes, so a revisited URL moves
         // back to the top.
-        if (!qz && !view.IsLoading && tab.Url is not null)
+        if (!_secondary && !view.IsLoading && tab.Url is not null)
         {
             RememberVisit(tab.Title, tab.Url);
         }
@@ -290,7 +289,7 @@ public partial class MainWindow : Window
             SaveSession();
         }
 
-        if (ReferenceEquals(tab, rh))
+        if (ReferenceEquals(tab, _tab))
         {
             UpdateChrome(false);
         }
@@ -299,58 +298,70 @@ public partial class MainWindow : Window
     private void RememberVisit(string title, string url)
     {
         // Each URL appears at most once, newest first, with at most 32 entries.
-        rg.RemoveAll(e => e.Item2 == url);
-        rg.Insert(0, (title, url));
-        if (rg.Count > 32)
+        _openedTabs.RemoveAll(e => e.Item2 == url);
+        _openedTabs.Insert(0, (title, url));
+        if (_openedTabs.Count > 32)
         {
-            rg.RemoveAt(rg.Count - 1);
+            _openedTabs.RemoveAt(_openedTabs.Count - 1);
         }
+    }
+
+    private void UpdateHistory()
+    {
+        // Runs wherever the set of tabs or a tab address changes, so the duplicate markers follow.
+        UpdateDuplicateMarkers();
+    }
+
+    private void RefreshTabLists()
+    {
+        // The tab lists (performance centre, split picker) are built when their page opens, so
+        // nothing shown needs a refresh here.
     }
 
     private void SaveSession()
     {
-        if (qz || ri || rj || rh is null)
+        if (_secondary || _startingUp || _closing || _tab is null)
         {
             return;
         }
 
         // Start-page tabs are saved with no URL and the title "Startseite". Max guards the index
         // against -1.
-        ra.Session.Tabs = re.Select(t => new SessionTab(t.AtHome ? null : t.Url, t.AtHome ? "Startseite" : t.Title)).ToList();
-        ra.Session.ActiveIndex = Math.Max(0, re.IndexOf(rh));
-        ra.SaveSoon();
+        _store.Session.Tabs = _tabs.Select(t => new SessionTab(t.AtHome ? null : t.Url, t.AtHome ? "Startseite" : t.Title)).ToList();
+        _store.Session.ActiveIndex = Math.Max(0, _tabs.IndexOf(_tab));
+        _store.SaveSoon();
     }
 
     private void UpdateChrome(bool force = false)
     {
-        var tab = rh;
+        var tab = _tab;
         if (tab is null)
         {
             return;
         }
 
-        bool onPage = !tab.AtHome && rn is null;
+        bool onPage = !tab.AtHome && _activePanel is null;
         bool loading = onPage && tab.View?.IsLoading == true;
 
         // Back is enabled on a panel, where it closes the panel, or on a page that can go back. It
         // is also enabled on a tab that began on the start page, where BackClick returns to it.
-        BackButton.IsEnabled = rn is not null || onPage && (tab.StartedAtHome || tab.View?.CanGoBack == true);
+        BackButton.IsEnabled = _activePanel is not null || onPage && (tab.StartedAtHome || tab.View?.CanGoBack == true);
         // From the start page, Forward works only while a view still holds the earlier page, which
         // ForwardClick then reveals.
-        ForwardButton.IsEnabled = rn is null && (tab.AtHome ? tab.View is not null : tab.View?.CanGoForward == true);
+        ForwardButton.IsEnabled = _activePanel is null && (tab.AtHome ? tab.View is not null : tab.View?.CanGoForward == true);
         ReloadButton.IsEnabled = onPage;
         ReloadIcon.Kind = loading ? "close" : "reload";
         ReloadButton.ToolTip = loading ? "Laden abbrechen (Esc)" : "Neu laden (Strg+R)";
         LoadLine.Visibility = loading ? Visibility.Visible : Visibility.Collapsed;
 
         var host = !tab.AtHome && Uri.TryCreate(tab.Url, UriKind.Absolute, out var uri) ? uri : null;
-        string text = rn switch
+        string text = _activePanel switch
         {
             "shield" => "cylenor://werbeblocker",
             "settings" => "cylenor://einstellungen",
             "bookmarks" => "cylenor://lesezeichen",
             null => tab.AtHome ? "" : tab.Url ?? "",
-            _ => "cylenor://" + rn,
+            _ => "cylenor://" + _activePanel,
         };
         // Text the user is typing is kept unless the refresh is forced, as ShowSelected does.
         if (force || !AddressBox.IsKeyboardFocused)
@@ -361,28 +372,28 @@ public partial class MainWindow : Window
         // The lock needs HTTPS, a finished load and no load error. A tab without a view never
         // counts as secure.
         bool secure = host?.Scheme == "https" && !loading && tab.View?.HasLoadError == false;
-        AddressIcon.Kind = !onPage ? tab.AtHome && rn is null ? "search" : "start"
+        AddressIcon.Kind = !onPage ? tab.AtHome && _activePanel is null ? "search" : "start"
             : secure ? "lock" : "globe";
         FullScreenOrigin.Text = host?.GetLeftPart(UriPartial.Authority) ?? "Cylenor Browser";
 
-        StarButton.Visibility = onPage && !qz && host is not null ? Visibility.Visible : Visibility.Collapsed;
-        bool saved = !qz && ra.Bookmarks.Any(b => b.Url == tab.Url);
+        StarButton.Visibility = onPage && !_secondary && host is not null ? Visibility.Visible : Visibility.Collapsed;
+        bool saved = !_secondary && _store.Bookmarks.Any(b => b.Url == tab.Url);
         StarIcon.Ink = saved ? AccentInk : MutedInk;
         StarButton.ToolTip = saved ? "Lesezeichen entfernen (Strg+D)" : "Lesezeichen speichern (Strg+D)";
 
         // With no host (start page or a panel), the shield follows only the global ad-block
         // setting.
-        bool shielded = rc.AdBlockEnabled && (host is null || !_blocker.IsSiteAllowed(host));
+        bool shielded = _settings.AdBlockEnabled && (host is null || !_blocker.IsSiteAllowed(host));
         ShieldIcon.Kind = shielded ? "shield" : "shield-off";
         ShieldIcon.Ink = shielded ? AccentInk : MutedInk;
 
         string heading = PanelHeading?.Label ?? (tab.AtHome ? "Startseite" : tab.Title);
-        Title = heading + (qz ? " · Privat" : "") + " – Cylenor Browser";
+        Title = heading + (_secondary ? " · Privat" : "") + " – Cylenor Browser";
     }
 
     private void NavigateInput(string input)
     {
-        var tab = rh;
+        var tab = _tab;
         if (tab is null)
         {
             return;
@@ -404,10 +415,10 @@ public partial class MainWindow : Window
                 ShowPanel("bookmarks");
                 return;
             case "cylenor://design":
-                OpenDesign();
+                ShowDesignCenter();
                 return;
             case "cylenor://datenschutz":
-                OpenDataCenter();
+                ShowPrivacy();
                 return;
             case "cylenor://leistung":
                 OpenPerformanceCenter();
@@ -416,16 +427,16 @@ public partial class MainWindow : Window
                 OpenSplitPicker();
                 return;
             case "cylenor://arbeit":
-                OpenDeskTools();
+                OpenWorkspace();
                 return;
             case "cylenor://ki":
-                OpenAiDesk();
+                ShowAssistant();
                 return;
             case "cylenor://medien":
-                OpenMediaDesk();
+                ShowMedia();
                 return;
             case "cylenor://uebertragen":
-                OpenTransferDesk();
+                ShowMigrationPage();
                 return;
         }
 
@@ -442,11 +453,11 @@ public partial class MainWindow : Window
 
         // When the URL is already open elsewhere, that tab is shown. An empty start tab that never
         // had a view is discarded.
-        if (tab.AtHome && TrySwitchToOpenTab(target, tab))
+        if (tab.AtHome && FocusDuplicate(target, tab))
         {
             if (tab.View is null)
             {
-                re.Remove(tab);
+                _tabs.Remove(tab);
                 TabRows.Children.Remove(tab.Row);
                 SizeTabs();
                 SaveSession();
@@ -478,19 +489,19 @@ public partial class MainWindow : Window
 
     internal void OpenAddressInNewTab(string address)
     {
-        if (!BrowserAddress.IsWebUrl(address) || rj)
+        if (!BrowserAddress.IsWebUrl(address) || _closing)
         {
             return;
         }
 
-        // While rq is set, addresses are queued in rr instead of opening tabs.
-        if (rq)
+        // While _clearingSiteData is set, addresses are queued in _localLinks instead of opening tabs.
+        if (_clearingSiteData)
         {
-            rr.Add(address);
+            _localLinks.Add(address);
             return;
         }
 
-        if (!TrySwitchToOpenTab(address, null))
+        if (!FocusDuplicate(address, null))
         {
             ActivateTab(AddTab(address));
         }
@@ -504,9 +515,9 @@ public partial class MainWindow : Window
 
     private void ShowStart()
     {
-        if (rh?.AtHome is true)
+        if (_tab?.AtHome is true)
         {
-            ActivateTab(rh);
+            ActivateTab(_tab);
             return;
         }
 
@@ -515,13 +526,13 @@ public partial class MainWindow : Window
 
     private void BackClick()
     {
-        var tab = rh;
+        var tab = _tab;
         if (tab is null)
         {
             return;
         }
 
-        if (rn is not null)
+        if (_activePanel is not null)
         {
             ActivateTab(tab);
         }
@@ -541,7 +552,7 @@ public partial class MainWindow : Window
 
     private void ForwardClick()
     {
-        if (rn is null && rh is { } tab)
+        if (_activePanel is null && _tab is { } tab)
         {
             if (tab.AtHome && tab.View is not null)
             {
@@ -557,7 +568,7 @@ public partial class MainWindow : Window
 
     private void CloseTab(Tab tab)
     {
-        int index = re.IndexOf(tab);
+        int index = _tabs.IndexOf(tab);
         if (index < 0)
         {
             return;
@@ -565,37 +576,37 @@ public partial class MainWindow : Window
 
         // Closed tabs are kept oldest first and capped at 24. ReopenTab takes from the end, so the
         // last closed tab comes back first.
-        rf.Add(new SessionTab(tab.AtHome ? null : tab.Url, tab.Title));
-        if (rf.Count > 24)
+        _closedTabs.Add(new SessionTab(tab.AtHome ? null : tab.Url, tab.Title));
+        if (_closedTabs.Count > 24)
         {
-            rf.RemoveAt(0);
+            _closedTabs.RemoveAt(0);
         }
 
-        // A tab in split view hands focus to the other of qp and qq. A tab outside the split gives
+        // A tab in split view hands focus to the other of _splitLeft and _splitRight. A tab outside the split gives
         // null here.
-        var next = IsInSplit(tab) ? ReferenceEquals(tab, qp) ? qq : qp : null;
+        var next = IsSplitPane(tab) ? ReferenceEquals(tab, _splitLeft) ? _splitRight : _splitLeft : null;
         if (next is not null)
         {
-            EndSplitView();
+            ClearSplit();
         }
 
-        re.RemoveAt(index);
+        _tabs.RemoveAt(index);
         TabRows.Children.Remove(tab.Row);
         DisposeView(tab);
 
         // The strip is never left empty. A start tab is added before the next tab is picked, so
         // the index below is always valid.
-        if (re.Count == 0)
+        if (_tabs.Count == 0)
         {
             AddTab(null);
         }
 
         SizeTabs();
-        if (ReferenceEquals(rh, tab))
+        if (ReferenceEquals(_tab, tab))
         {
             // Min picks the tab that moved into the closed slot, or the new last tab. Closing
             // index 2 of 3 tabs activates index 1.
-            ActivateTab(next ?? re[Math.Min(index, re.Count - 1)]);
+            ActivateTab(next ?? _tabs[Math.Min(index, _tabs.Count - 1)]);
         }
         else
         {
@@ -624,78 +635,78 @@ public partial class MainWindow : Window
 
     private void ReopenTab()
     {
-        if (rf.Count == 0)
+        if (_closedTabs.Count == 0)
         {
             return;
         }
 
-        var previous = rf[^1];
-        rf.RemoveAt(rf.Count - 1);
+        var previous = _closedTabs[^1];
+        _closedTabs.RemoveAt(_closedTabs.Count - 1);
         ActivateTab(AddTab(previous.Url, previous.Title));
     }
 
     private void AddBookmark()
     {
-        if (qz || rn is not null || rh is not { AtHome: false, Url: { } url } tab)
+        if (_secondary || _activePanel is not null || _tab is not { AtHome: false, Url: { } url } tab)
         {
             return;
         }
 
         // Toggles the bookmark: existing entries for the URL are removed, otherwise a new one goes
         // to the front.
-        if (ra.Bookmarks.RemoveAll(b => b.Url == url) == 0)
+        if (_store.Bookmarks.RemoveAll(b => b.Url == url) == 0)
         {
-            ra.Bookmarks.Insert(0, new Bookmark(tab.Title, url));
+            _store.Bookmarks.Insert(0, new Bookmark(tab.Title, url));
         }
 
-        ra.SaveSoon();
+        _store.SaveSoon();
         UpdateChrome(false);
     }
 
     private void ShowPanel(string kind)
     {
-        if (rh is null || qz && kind == "bookmarks")
+        if (_tab is null || _secondary && kind == "bookmarks")
         {
             return;
         }
 
-        if (rp)
+        if (_fullScreen)
         {
-            CloseOverlay();
+            ExitFullScreen();
         }
 
         // Asking for the open panel again closes it.
-        if (rn == kind)
+        if (_activePanel == kind)
         {
-            ActivateTab(rh);
+            ActivateTab(_tab);
             return;
         }
 
-        rn = kind;
-        var host = !rh.AtHome && Uri.TryCreate(rh.Url, UriKind.Absolute, out var uri) ? uri : null;
-        var pane = new ManagerPane(kind, qz, rc, _blocker, ra, host, qz ? ro : ra.BlockedTotal);
+        _activePanel = kind;
+        var host = !_tab.AtHome && Uri.TryCreate(_tab.Url, UriKind.Absolute, out var uri) ? uri : null;
+        var pane = new ManagerPane(kind, _secondary, _settings, _blocker, _store, host, _secondary ? _blockedCount : _store.BlockedTotal);
 
         pane.CloseRequested += () =>
         {
-            if (rh is { } active)
+            if (_tab is { } active)
             {
                 ActivateTab(active);
             }
         };
 
-        pane.NewPrivateRequested += () => qy.ShowBrowser(true, null);
+        pane.NewPrivateRequested += () => _app.ShowBrowser(true, null);
         pane.ClearSiteDataRequested += ClearSiteData;
         pane.NavigateRequested += NavigateInput;
         pane.Changed += () =>
         {
-            rd.MotionEnabled = rc.StartPageMotion;
-            foreach (var tab in re)
+            _homeView.MotionEnabled = _settings.StartPageMotion;
+            foreach (var tab in _tabs)
             {
                 tab.View?.RefreshAdLayout();
                 tab.View?.RefreshCookieProtection();
             }
 
-            if (!qz)
+            if (!_secondary)
             {
                 SaveSession();
             }
@@ -717,14 +728,14 @@ public partial class MainWindow : Window
     {
         // ActualWidth is 0 before the first layout. TabAreaSizeChanged calls this again once the
         // area has a size.
-        if (TabArea.ActualWidth <= 0 || re.Count == 0)
+        if (TabArea.ActualWidth <= 0 || _tabs.Count == 0)
         {
             return;
         }
 
         // Clamped to at least 1 so a very narrow window never yields zero or negative widths.
         double available = Math.Max(1, Math.Floor(TabArea.ActualWidth - AddTabButton.Width));
-        bool scrolls = re.Count * 108.0 > available;
+        bool scrolls = _tabs.Count * 108.0 > available;
         ScrollTabsLeft.Visibility = ScrollTabsRight.Visibility = scrolls ? Visibility.Visible : Visibility.Collapsed;
         if (scrolls)
         {
@@ -734,24 +745,24 @@ public partial class MainWindow : Window
         // Each slot is between 108 and 218 wide. For example, 3 tabs in 1000 gives 333, clamped to
         // 218, and the viewport becomes 654. With 12 tabs in 900 the strip scrolls, and each slot
         // stays at 108.
-        rk = Math.Clamp(Math.Floor(available / re.Count), 108, 218);
-        TabViewport.Width = Math.Min(available, re.Count * rk);
-        foreach (var tab in re)
+        _tabWidth = Math.Clamp(Math.Floor(available / _tabs.Count), 108, 218);
+        TabViewport.Width = Math.Min(available, _tabs.Count * _tabWidth);
+        foreach (var tab in _tabs)
         {
-            // Subtracting the right margin matches the rk - 4 width given to new rows in AddTab.
-            tab.Row.Width = rk - tab.Row.Margin.Right;
+            // Subtracting the right margin matches the _tabWidth - 4 width given to new rows in AddTab.
+            tab.Row.Width = _tabWidth - tab.Row.Margin.Right;
         }
     }
 
     private void RequestActiveTabSizing()
     {
-        if (rh is null)
+        if (_tab is null)
         {
             return;
         }
 
         // Loaded priority runs after layout, so the widths set by SizeTabs are measured by then.
-        Dispatcher.InvokeAsync(ScrollActiveTabIntoView, DispatcherPriority.Loaded);
+        Dispatcher.InvokeAsync(BringCurrentTabIntoView, DispatcherPriority.Loaded);
     }
 
     private void TabStripScrollChanged(object sender, ScrollChangedEventArgs e)
@@ -763,7 +774,7 @@ public partial class MainWindow : Window
 
     private void ScrollTabStripClick(object sender, RoutedEventArgs e)
     {
-        double delta = sender == ScrollTabsLeft ? -rk : rk;
+        double delta = sender == ScrollTabsLeft ? -_tabWidth : _tabWidth;
         TabViewport.ScrollToHorizontalOffset(TabViewport.HorizontalOffset + delta);
     }
 
@@ -776,42 +787,42 @@ public partial class MainWindow : Window
         }
 
         // Wheeling up moves the strip one slot to the left.
-        TabViewport.ScrollToHorizontalOffset(TabViewport.HorizontalOffset - Math.Sign(e.Delta) * rk);
+        TabViewport.ScrollToHorizontalOffset(TabViewport.HorizontalOffset - Math.Sign(e.Delta) * _tabWidth);
         e.Handled = true;
     }
 
     private void BeginTabDrag(Tab tab, MouseEventArgs e)
     {
-        if (rl is not null || e.LeftButton != MouseButtonState.Pressed || !tab.Select.IsMouseCaptured)
+        if (_dragging is not null || e.LeftButton != MouseButtonState.Pressed || !tab.Select.IsMouseCaptured)
         {
             return;
         }
 
-        // Only horizontal movement from the press point recorded in rm counts toward starting a
+        // Only horizontal movement from the press point recorded in _tabDrag counts toward starting a
         // drag.
-        if (Math.Abs(e.GetPosition(TabRows).X - rm.X) < SystemParameters.MinimumHorizontalDragDistance)
+        if (Math.Abs(e.GetPosition(TabRows).X - _tabDrag.X) < SystemParameters.MinimumHorizontalDragDistance)
         {
             return;
         }
 
-        rl = tab;
+        _dragging = tab;
         try
         {
-            // DoDragDrop blocks until the drop ends. The finally clears rl even if the drop
+            // DoDragDrop blocks until the drop ends. The finally clears _dragging even if the drop
             // throws, so later DragOver events reject the data.
             DragDrop.DoDragDrop(tab.Select, new DataObject("Cylenor.Tab", "tab"), DragDropEffects.Move);
         }
         finally
         {
-            rl = null;
+            _dragging = null;
         }
     }
 
     private void FocusAddressBar()
     {
-        if (rp)
+        if (_fullScreen)
         {
-            CloseOverlay();
+            ExitFullScreen();
         }
 
         AddressBox.Focus();

@@ -17,27 +17,27 @@ public partial class MainWindow : Window
 {
     private async void ClearSiteData()
     {
-        if (privateMode || clearingSiteData)
+        if (_secondary || _clearingSiteData)
             return;
         if (!BrowserDialog.Confirm(this, "Website-Daten löschen?",
             "Cylenor schließt alle normalen Tabs und löscht Cookies, Cache, Website-Berechtigungen und Verlauf. Du wirst auf Websites abgemeldet. Lesezeichen und Filterregeln bleiben verfügbar.",
             "Daten löschen", "Abbrechen", "trash"))
             return;
-        clearingSiteData = true;
+        _clearingSiteData = true;
         IsEnabled = false;
         try
         {
             try
             {
-                foreach (Tab tab in tabs)
-                    ReleaseTabView(tab);
-                tabs.Clear();
+                foreach (Tab tab in _tabs)
+                    DisposeView(tab);
+                _tabs.Clear();
                 TabRows.Children.Clear();
-                closedTabs.Clear();
-                recentTabs.Clear();
-                SelectTab(CreateTab(null, null));
-                shortcuts.Flush();
-                await profile.ClearSiteDataAsync(new WindowInteropHelper(this).Handle);
+                _closedTabs.Clear();
+                _openedTabs.Clear();
+                ActivateTab(AddTab(null, null));
+                _store.Flush();
+                await _session.ClearSiteDataAsync(new WindowInteropHelper(this).Handle);
                 BrowserDialog.Inform(this, "Website-Daten gelöscht",
                     "Alle normalen Tabs wurden geschlossen und die Website-Daten gelöscht.", "check");
             }
@@ -51,10 +51,10 @@ public partial class MainWindow : Window
         finally
         {
             IsEnabled = true;
-            clearingSiteData = false;
-            foreach (string address in pendingAddresses)
+            _clearingSiteData = false;
+            foreach (string address in _localLinks)
                 OpenAddressInNewTab(address);
-            pendingAddresses.Clear();
+            _localLinks.Clear();
         }
     }
 
@@ -63,10 +63,10 @@ public partial class MainWindow : Window
         bool failed = false;
         try
         {
-            await profile.ClearCookiesOnExitAsync(() =>
+            await _session.ClearCookiesOnExitAsync(() =>
             {
-                foreach (Tab tab in tabs)
-                    ReleaseTabView(tab);
+                foreach (Tab tab in _tabs)
+                    DisposeView(tab);
             });
         }
         catch (Exception)
@@ -76,9 +76,9 @@ public partial class MainWindow : Window
         if (failed)
         {
             await Task.Yield();
-            if (!profile.HasPendingCookieCleanup)
+            if (!_session.HasPendingCookieCleanup)
             {
-                closing = false;
+                _closing = false;
                 IsEnabled = true;
                 BrowserDialog.Inform(this, "Cookies beim Beenden",
                     "Die Cookie-Löschung konnte nicht gestartet werden. Prüfe den Schreibzugriff auf den Profilordner und schließe das Fenster erneut.",
@@ -90,23 +90,31 @@ public partial class MainWindow : Window
                 "Die Cookie-Löschung wird vor dem nächsten normalen Websitebesuch erneut versucht.", "shield");
         }
         await Task.Yield();
-        profile.Dispose();
-        closeAllowed = true;
+        _session.Dispose();
+        _closeAllowed = true;
         Close();
+    }
+
+    private void ResumeAfterCancelledClose()
+    {
+        // While _closing was set, tab events, chrome updates and session saves were skipped, so
+        // the current tab is shown and the session saved again.
+        ShowSelected();
+        SaveSession();
     }
 
     private async void PreloadHoveredTab(Tab tab)
     {
-        if (!settings.Performance.SmartPreloading || tab.AtHome || tab == selected
-            || !PerformanceFeaturesAllowed() || tab.View != null && !tab.Prewarmed)
+        if (!_settings.Performance.SmartPreloading || tab.AtHome || tab == _tab
+            || !CanRunBackgroundWork() || tab.View != null && !tab.Prewarmed)
             return;
         await Task.Delay(350);
-        if (!settings.Performance.SmartPreloading || !tab.Row.IsMouseOver || tab.AtHome
-            || tab.View != null && !tab.Prewarmed || tab == selected || !tabs.Contains(tab)
-            || !PerformanceFeaturesAllowed())
+        if (!_settings.Performance.SmartPreloading || !tab.Row.IsMouseOver || tab.AtHome
+            || tab.View != null && !tab.Prewarmed || tab == _tab || !_tabs.Contains(tab)
+            || !CanRunBackgroundWork())
             return;
-        foreach (Tab other in tabs.Where(other => other != tab && other.Prewarmed).ToArray())
-            ReleaseTabView(other);
+        foreach (Tab other in _tabs.Where(other => other != tab && other.Prewarmed).ToArray())
+            DisposeView(other);
         BrowserView? view = tab.View;
         if (view == null)
         {
@@ -115,12 +123,12 @@ public partial class MainWindow : Window
             view.Visibility = Visibility.Collapsed;
         }
         await view.WarmRendererAsync();
-        if (!settings.Performance.PreloadWebContent || tab.ContentPreloadAttempted || !tab.Prewarmed)
+        if (!_settings.Performance.PreloadWebContent || tab.ContentPreloadAttempted || !tab.Prewarmed)
             return;
         await Task.Delay(750);
         if (!IsActive || !tab.Row.IsMouseOver || tab.View != view || !tab.Prewarmed
-            || tab.ContentPreloadAttempted || !settings.Performance.PreloadWebContent
-            || !settings.Performance.SmartPreloading || !PerformanceFeaturesAllowed()
+            || tab.ContentPreloadAttempted || !_settings.Performance.PreloadWebContent
+            || !_settings.Performance.SmartPreloading || !CanRunBackgroundWork()
             || PerformanceConditions.Current().BatterySaver
             || !Uri.TryCreate(tab.Url, UriKind.Absolute, out Uri? address)
             || !PerformancePreloading.IsPublicReadingAddress(address)
@@ -130,13 +138,13 @@ public partial class MainWindow : Window
         view.StartPreparedContent(address);
     }
 
-    private async void WarmUpBrowserEnvironment()
+    private async Task WarmUpBrowserEnvironment()
     {
-        if (!settings.Performance.StartupBoost || !PerformanceFeaturesAllowed())
+        if (!_settings.Performance.StartupBoost || !CanRunBackgroundWork())
             return;
         try
         {
-            await profile.GetEnvironmentAsync();
+            await _session.GetEnvironmentAsync();
         }
         catch (Exception ex) when (ex is COMException or InvalidOperationException or IOException
             or UnauthorizedAccessException or NotSupportedException or DllNotFoundException
@@ -147,15 +155,15 @@ public partial class MainWindow : Window
 
     private async void RefreshShortcutIcons(Tab tab, BrowserView view, Uri page, Uri? initial)
     {
-        if (closing || clearingSiteData || tab.AtHome || tab.View != view)
+        if (_closing || _clearingSiteData || tab.AtHome || tab.View != view)
             return;
-        Bookmark[] matches = shortcuts.Shortcuts.Where(shortcut =>
+        Bookmark[] matches = _store.Shortcuts.Where(shortcut =>
             Uri.TryCreate(shortcut.Url, UriKind.Absolute, out Uri? address)
             && (address.Equals(page) || address.Equals(initial))).ToArray();
         if (matches.Length == 0)
             return;
         using MemoryStream? icon = await view.ReadPageFaviconAsync(page);
-        if (icon == null || closing || clearingSiteData || tab.AtHome || tab.View != view)
+        if (icon == null || _closing || _clearingSiteData || tab.AtHome || tab.View != view)
             return;
         try
         {
@@ -163,7 +171,7 @@ public partial class MainWindow : Window
             if (image == null || image.Length > 16 * 1024)
                 return;
             foreach (Bookmark bookmark in matches)
-                speedDial.UpdateShortcutIcon(bookmark, image);
+                _homeView.UpdateShortcutIcon(bookmark, image);
         }
         catch (Exception ex) when (ShortcutIcon.IsImageError(ex))
         {

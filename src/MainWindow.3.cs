@@ -15,7 +15,7 @@ public partial class MainWindow : Window
 {
     private void MainWindowKeyDown(object sender, KeyEventArgs e)
     {
-        if (rj || rh is null || e.Handled) return;
+        if (_closing || _tab is null || e.Handled) return;
         // Alt combinations arrive as Key.System with the real key in SystemKey, so without this
         // Alt+D, Alt+Left and Alt+Home would never match.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
@@ -26,22 +26,22 @@ public partial class MainWindow : Window
         var shift = modifiers == (ModifierKeys.Control | ModifierKeys.Shift);
         Action? action = (key, modifiers) switch
         {
-            (Key.L, ModifierKeys.Control) or (Key.D, ModifierKeys.Alt) or (Key.F6, ModifierKeys.None) => FocusAddress,
-            (Key.D, ModifierKeys.Control) => ToggleBookmark,
-            (Key.O, ModifierKeys.Control | ModifierKeys.Shift) => () => HandleAddressCommand("bookmarks"),
+            (Key.L, ModifierKeys.Control) or (Key.D, ModifierKeys.Alt) or (Key.F6, ModifierKeys.None) => FocusAddressBar,
+            (Key.D, ModifierKeys.Control) => AddBookmark,
+            (Key.O, ModifierKeys.Control | ModifierKeys.Shift) => () => ShowPanel("bookmarks"),
             (Key.T, ModifierKeys.Control) => NewTab,
             (Key.T, ModifierKeys.Control | ModifierKeys.Shift) => ReopenTab,
-            (Key.Tab, _) when ctrl || shift => () => SelectTab(re[(re.IndexOf(rh!) + (ctrl ? 1 : -1) + re.Count) % re.Count]),
-            (Key.W, ModifierKeys.Control) => () => CloseTab(rh!),
-            (Key.N, ModifierKeys.Control | ModifierKeys.Shift) => () => qy.ShowBrowser(true),
-            (Key.J, ModifierKeys.Control) when !rh.AtHome && rn is null => () => rh!.View?.OpenDownloads(),
-            (>= Key.D1 and <= Key.D9, ModifierKeys.Control) => () => SelectTab(re[key == Key.D9 ? re.Count - 1 : Math.Min((int)key - (int)Key.D1, re.Count - 1)]),
-            (Key.Left, ModifierKeys.Alt) => Back,
-            (Key.Right, ModifierKeys.Alt) => Forward,
-            (Key.R, ModifierKeys.Control) when rn is null && !rh.AtHome => () => rh!.View?.Reload(),
-            (Key.F5, ModifierKeys.None) when rn is null && !rh.AtHome => () => rh!.View?.Reload(),
-            (Key.F11, ModifierKeys.None) => () => { if (rp) ExitFullScreen(); else SetFullScreen(true); },
-            (Key.Home, ModifierKeys.Alt) => GoHome,
+            (Key.Tab, _) when ctrl || shift => () => ActivateTab(_tabs[(_tabs.IndexOf(_tab!) + (ctrl ? 1 : -1) + _tabs.Count) % _tabs.Count]),
+            (Key.W, ModifierKeys.Control) => () => CloseTab(_tab!),
+            (Key.N, ModifierKeys.Control | ModifierKeys.Shift) => () => _app.ShowBrowser(true),
+            (Key.J, ModifierKeys.Control) when !_tab.AtHome && _activePanel is null => () => _tab!.View?.OpenDownloads(),
+            (>= Key.D1 and <= Key.D9, ModifierKeys.Control) => () => ActivateTab(_tabs[key == Key.D9 ? _tabs.Count - 1 : Math.Min((int)key - (int)Key.D1, _tabs.Count - 1)]),
+            (Key.Left, ModifierKeys.Alt) => BackClick,
+            (Key.Right, ModifierKeys.Alt) => ForwardClick,
+            (Key.R, ModifierKeys.Control) when _activePanel is null && !_tab.AtHome => () => _tab!.View?.Reload(),
+            (Key.F5, ModifierKeys.None) when _activePanel is null && !_tab.AtHome => () => _tab!.View?.Reload(),
+            (Key.F11, ModifierKeys.None) => () => { if (_fullScreen) ExitFullScreen(); else SetFullScreen(true); },
+            (Key.Home, ModifierKeys.Alt) => ShowStart,
             _ => null
         };
         if (action is null) return;
@@ -52,15 +52,15 @@ public partial class MainWindow : Window
     }
     private void AddressBoxKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Escape || Keyboard.Modifiers != ModifierKeys.None || rj || rh is null || e.IsRepeat) return;
-        if (rp) ExitFullScreen();
-        else if (rn is not null) SelectTab(rh);
+        if (e.Key != Key.Escape || Keyboard.Modifiers != ModifierKeys.None || _closing || _tab is null || e.IsRepeat) return;
+        if (_fullScreen) ExitFullScreen();
+        else if (_activePanel is not null) ActivateTab(_tab);
         else if (AddressBox.IsKeyboardFocused)
         {
             Keyboard.ClearFocus();
-            UpdateAddressMode(true);
+            UpdateChrome(true);
         }
-        else if (rh.View?.IsLoading == true) rh.View.Stop();
+        else if (_tab.View?.IsLoading == true) _tab.View.Stop();
         else return;
         e.Handled = true;
     }
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
     private void AddressGotFocus(object sender, KeyboardFocusChangedEventArgs e) => AddressBox.SelectAll();
     private void AddressLostFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        UpdateAddressMode(true);
+        UpdateChrome(true);
     }
     private void DragTitle(object sender, MouseButtonEventArgs e)
     {
@@ -94,44 +94,44 @@ public partial class MainWindow : Window
     }
     private void SetFullScreen(bool value)
     {
-        // Returning here keeps a second call from overwriting rs with the maximized state.
-        if (rp == value) return;
-        rp = value;
+        // Returning here keeps a second call from overwriting _restoreState with the maximized state.
+        if (_fullScreen == value) return;
+        _fullScreen = value;
         if (value)
         {
             // The previous state is stored before maximizing so leaving full screen can restore
             // it.
-            rs = WindowState;
+            _restoreState = WindowState;
             ResizeMode = ResizeMode.NoResize;
             WindowState = WindowState.Maximized;
         }
         else
         {
             ResizeMode = ResizeMode.CanResize;
-            WindowState = rs;
+            WindowState = _restoreState;
         }
         TabStrip.Visibility = Toolbar.Visibility = value ? Visibility.Collapsed : Visibility.Visible;
         FullScreenBar.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-        if (rh is not null) UpdateNavigation(rh);
+        if (_tab is not null) ShowSelected();
     }
     private void ExitFullScreen()
     {
         // The page's own full screen is left before the window's.
-        rh?.View?.ExitPageFullScreen();
+        _tab?.View?.ExitPageFullScreen();
         SetFullScreen(false);
     }
     private void EndFullScreenClick(object sender, RoutedEventArgs e) => ExitFullScreen();
     private void NewTabClick(object sender, RoutedEventArgs e) => NewTab();
-    private void BackClick(object sender, RoutedEventArgs e) => Back();
-    private void ForwardClick(object sender, RoutedEventArgs e) => Forward();
+    private void BackClick(object sender, RoutedEventArgs e) => BackClick();
+    private void ForwardClick(object sender, RoutedEventArgs e) => ForwardClick();
     private void ReloadClick(object sender, RoutedEventArgs e)
     {
         // While a page loads, the reload button stops it instead.
-        if (rh?.View?.IsLoading == true) rh.View.Stop();
-        else rh?.View?.Reload();
+        if (_tab?.View?.IsLoading == true) _tab.View.Stop();
+        else _tab?.View?.Reload();
     }
-    private void StarClick(object sender, RoutedEventArgs e) => ToggleBookmark();
-    private void ShieldClick(object sender, RoutedEventArgs e) => HandleAddressCommand("shield");
+    private void StarClick(object sender, RoutedEventArgs e) => AddBookmark();
+    private void ShieldClick(object sender, RoutedEventArgs e) => ShowPanel("shield");
     private void MaxClick(object sender, RoutedEventArgs e) => MaximizeOrRestore();
     private void MinClick(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     private void CloseClick(object sender, RoutedEventArgs e) => Close();
@@ -140,32 +140,32 @@ public partial class MainWindow : Window
     {
         var menu = BrowserMenus.Create(333);
         BrowserMenus.Add(menu, "Neuer Tab", "plus", NewTab, "Strg+T");
-        BrowserMenus.Add(menu, "Privates Fenster", "private", () => qy.ShowBrowser(true), "Strg+Umschalt+N");
-        BrowserMenus.Add(menu, "Geschlossenen Tab öffnen", "history", ReopenTab, "Strg+Umschalt+T", rf.Count > 0);
+        BrowserMenus.Add(menu, "Privates Fenster", "private", () => _app.ShowBrowser(true), "Strg+Umschalt+N");
+        BrowserMenus.Add(menu, "Geschlossenen Tab öffnen", "history", ReopenTab, "Strg+Umschalt+T", _closedTabs.Count > 0);
         BrowserMenus.Divide(menu);
-        BrowserMenus.Add(menu, "Startseite", "home", GoHome, "Alt+Pos1");
-        if (!qz)
+        BrowserMenus.Add(menu, "Startseite", "home", ShowStart, "Alt+Pos1");
+        if (!_secondary)
         {
-            BrowserMenus.Add(menu, "Lesezeichen", "bookmark", () => HandleAddressCommand("bookmarks"), "Strg+Umschalt+O");
-            // The recent submenu is disabled when rg is empty but is still shown.
-            var recentMenu = BrowserMenus.Add(menu, "Zuletzt geöffnet", "history", enabled: rg.Count > 0);
-            foreach (var entry in rg)
+            BrowserMenus.Add(menu, "Lesezeichen", "bookmark", () => ShowPanel("bookmarks"), "Strg+Umschalt+O");
+            // The recent submenu is disabled when _openedTabs is empty but is still shown.
+            var recentMenu = BrowserMenus.Add(menu, "Zuletzt geöffnet", "history", enabled: _openedTabs.Count > 0);
+            foreach (var entry in _openedTabs)
                 BrowserMenus.Add(recentMenu, entry.Item1, "globe", () => OpenAddressInNewTab(entry.Item2)).ToolTip = entry.Item2;
         }
         // These conditions match the Ctrl+J guard in MainWindowKeyDown.
-        BrowserMenus.Add(menu, "Downloads dieser Sitzung", "download", () => rh?.View?.OpenDownloads(), "Strg+J", rn is null && rh?.AtHome == false && rh.View is not null);
+        BrowserMenus.Add(menu, "Downloads dieser Sitzung", "download", () => _tab?.View?.OpenDownloads(), "Strg+J", _activePanel is null && _tab?.AtHome == false && _tab.View is not null);
         BrowserMenus.Divide(menu);
         var tools = BrowserMenus.Add(menu, "Werkzeuge", "tools");
         BrowserMenus.Add(tools, "Geteilte Ansicht", "sidebar", OpenSplitPicker);
-        BrowserMenus.Add(tools, "Arbeitsbereich", "layers", ShowWorkspace);
-        BrowserMenus.Add(tools, "KI-Assistent", "sparkle", AI);
-        BrowserMenus.Add(tools, "Mediensteuerung", "play", Media);
-        BrowserMenus.Add(tools, "Teilen und Übertragen", "share", CastShare);
-        BrowserMenus.Add(menu, "Darstellung", "theme", OpenDesignStudio);
+        BrowserMenus.Add(tools, "Arbeitsbereich", "layers", OpenWorkspace);
+        BrowserMenus.Add(tools, "KI-Assistent", "sparkle", ShowAssistant);
+        BrowserMenus.Add(tools, "Mediensteuerung", "play", ShowMedia);
+        BrowserMenus.Add(tools, "Teilen und Übertragen", "share", ShowMigrationPage);
+        BrowserMenus.Add(menu, "Darstellung", "theme", ShowDesignCenter);
         BrowserMenus.Add(menu, "Leistung und Tabs", "speed", OpenPerformanceCenter);
-        BrowserMenus.Add(menu, "Datenschutz", "shield", PrivacyCenter);
+        BrowserMenus.Add(menu, "Datenschutz", "shield", ShowPrivacy);
         BrowserMenus.Divide(menu);
-        BrowserMenus.Add(menu, "Einstellungen", "settings", () => HandleAddressCommand("settings"));
+        BrowserMenus.Add(menu, "Einstellungen", "settings", () => ShowPanel("settings"));
         BrowserMenus.OpenBelow(menu, MenuButton);
     }
 
@@ -173,45 +173,45 @@ public partial class MainWindow : Window
     {
         // The base call runs first so a cancel set by Closing handlers is seen below.
         base.OnClosing(e);
-        if (rt) return;
-        // Once rj is set, further close requests are cancelled unless rt is set.
-        if (rq || rj) { e.Cancel = true; return; }
+        if (_closeAllowed) return;
+        // Once _closing is set, further close requests are cancelled unless _closeAllowed is set.
+        if (_clearingSiteData || _closing) { e.Cancel = true; return; }
         // A cancelled close returns before anything is saved or marked.
         if (e.Cancel) return;
         AttachWorkspaceForProtectedClose();
-        rj = true;
-        if (!qz && rc.ClearCookiesOnExit)
+        _closing = true;
+        if (!_secondary && _settings.ClearCookiesOnExit)
         {
             // Das Fenster bleibt deaktiviert, bis das geschützte Schließen asynchron abgeschlossen ist.
             e.Cancel = true;
             IsEnabled = false;
             // Pending data is flushed before the asynchronous close starts.
-            ra.Flush();
-            _ = CompleteProtectedClosingAsync();
+            _store.Flush();
+            _ = CloseAfterCookieCleanupAsync();
         }
         else
         {
-            // A copy of re is iterated, so changes to re while saving do not break the loop.
-            foreach (var tab in re.ToArray()) SaveTabProfile(tab);
-            rb.Dispose();
-            // With qz set, ra is never flushed here, as in SetStartPageMotion.
-            if (!qz) ra.Flush();
+            // A copy of _tabs is iterated, so changes to _tabs while saving do not break the loop.
+            foreach (var tab in _tabs.ToArray()) SaveTabProfile(tab);
+            _session.Dispose();
+            // With _secondary set, _store is never flushed here, as in SetStartPageMotion.
+            if (!_secondary) _store.Flush();
         }
     }
 
     private void SaveShortcuts(IReadOnlyList<Bookmark> shortcuts)
     {
         // After closing has begun, shortcut changes are ignored.
-        if (rj) return;
+        if (_closing) return;
         // Clearing first makes the list a full replacement, so duplicates do not build up.
-        ra.Shortcuts.Clear();
-        ra.Shortcuts.AddRange(shortcuts);
-        ra.SaveSoon();
+        _store.Shortcuts.Clear();
+        _store.Shortcuts.AddRange(shortcuts);
+        _store.SaveSoon();
     }
     private void SetStartPageMotion(bool enabled)
     {
-        rc.StartPageMotion = enabled;
-        if (!qz) ra.SaveSoon();
+        _settings.StartPageMotion = enabled;
+        if (!_secondary) _store.SaveSoon();
     }
     private void WindowStateChangedUpdateIcon(object? sender, EventArgs e)
     {
@@ -219,13 +219,24 @@ public partial class MainWindow : Window
     }
     private void BringCurrentTabIntoView()
     {
-        var tab = rh;
+        var tab = _tab;
         if (tab is null) return;
         tab.Row.BringIntoView();
     }
     private void SaveAllTabs()
     {
-        foreach (var tab in re) SaveTabProfile(tab);
+        foreach (var tab in _tabs) SaveTabProfile(tab);
+    }
+    private void SaveTabProfile(Tab tab)
+    {
+        // A tab keeps no state of its own beyond the session list, so closing only releases its
+        // view before the browser session is disposed.
+        DisposeView(tab);
+    }
+    private void AttachWorkspaceForProtectedClose()
+    {
+        // The workspace is handed to the store before closing starts, so Flush writes it.
+        SaveWorkspace();
     }
 
     private sealed class Tab

@@ -10,6 +10,12 @@ public partial class MainWindow
 {
     private sealed partial class ek
     {
+        public MainWindow aph = null!;
+        public FeaturePage page = null!;
+        public StackPanel items = null!;
+        public TextBlock status = null!;
+        public Button refresh = null!;
+
         internal async Task LoadAsync()
         {
             // The disabled refresh button doubles as a re-entrancy guard. Overlapping loads would
@@ -21,7 +27,7 @@ public partial class MainWindow
                 // Snapshot the tabs before the first await, so tabs opened or closed during the
                 // listing cannot disturb the enumeration. Tabs at home or without a view are
                 // skipped.
-                var results = await Task.WhenAll(aph.tabs
+                var results = await Task.WhenAll(aph._tabs
                     .Where(t => t.View is not null && !t.AtHome)
                     .Select(t => (tab: t, view: t.View!))
                     .ToArray()
@@ -49,7 +55,7 @@ public partial class MainWindow
                 {
                     // Drop results for tabs that were closed or got a new view while listing. Tabs
                     // without media get no group.
-                    if (!aph.tabs.Contains(tab) || tab.View != view || targets.Count == 0) continue;
+                    if (!aph._tabs.Contains(tab) || tab.View != view || targets.Count == 0) continue;
                     var group = FeaturePage.Group(items, tab.Title);
                     var background = new CheckBox
                     {
@@ -60,7 +66,7 @@ public partial class MainWindow
                     background.Checked += (_, _) => view.BackgroundPlayback = true;
                     background.Unchecked += (_, _) => view.BackgroundPlayback = false;
                     group.Children.Add(background);
-                    Action showTab = () => aph.ShowTab(tab);
+                    Action showTab = () => aph.ActivateTab(tab);
                     foreach (var target in targets)
                     {
                         count++;
@@ -89,23 +95,23 @@ public partial class MainWindow
                             {
                                 bool play = !playing;
                                 await ActAsync(play ? "play" : "pause");
-                                if (aph.PanelMount.Content != page || !aph.tabs.Contains(tab) || tab.View != view) return;
+                                if (aph.PanelMount.Content != page || !aph._tabs.Contains(tab) || tab.View != view) return;
                                 // An empty status text means the play command reported no error.
                                 // Only then is a playback that still does not advance treated as
                                 // stalled.
                                 bool stalled = play && string.IsNullOrEmpty(mediaStatus.Text) && !await view.PlaybackAdvancedAsync(target);
                                 if (stalled)
                                 {
-                                    if (aph.PanelMount.Content != page || !aph.tabs.Contains(tab) || tab.View != view) return;
+                                    if (aph.PanelMount.Content != page || !aph._tabs.Contains(tab) || tab.View != view) return;
                                     // Bring the tab to the front, then retry play once before
                                     // telling the user.
-                                    aph.ShowTab(tab);
+                                    aph.ActivateTab(tab);
                                     string message = await view.MediaActionAsync(target, "play", null);
                                     if (message.Length == 0 && !await view.PlaybackAdvancedAsync(target))
                                         message = "Die Wiedergabe startet noch nicht. Bitte verwende die Wiedergabetaste auf der Website.";
                                     // Show the dialog only outside agent mode, while this tab is
                                     // still current and no other dialog is open.
-                                    if (message.Length != 0 && !aph.agentMode && aph.currentTab == tab && aph.openDialog is null)
+                                    if (message.Length != 0 && !aph._agentMode && aph._tab == tab && !aph._modalOpen)
                                         BrowserDialog.Inform(aph, "Medienwiedergabe", message, "play");
                                     return;
                                 }
@@ -137,7 +143,7 @@ public partial class MainWindow
                         {
                             actions.Children.Add(FeaturePage.ActionButton("Bild-in-Bild", async () =>
                             {
-                                aph.ShowTab(tab);
+                                aph.ActivateTab(tab);
                                 string message = await view.MediaActionAsync(target, "pip", null);
                                 // Only messages with these prefixes open a dialog. Any other
                                 // result of the pip command is not shown.
@@ -248,7 +254,7 @@ public partial class MainWindow
             {
                 return;
             }
-            if (!owner.chatHistory.TryGetValue(HistoryKey(AccountKey(endpoint)), out var turns)) return;
+            if (!owner._threads.TryGetValue(HistoryKey(AccountKey(endpoint)), out var turns)) return;
             foreach (var turn in turns)
             {
                 var speaker = FeaturePage.Text(turn.Role == "user" ? "Du" : SelectedProvider().Name, 14);
@@ -297,7 +303,7 @@ public partial class MainWindow
             else
                 options.Keys[account] = password.Password;
             // No save is scheduled while settings are being restored.
-            if (!owner.restoring) owner.settingsSaver.SaveSoon();
+            if (!owner._startingUp) owner._store.SaveSoon();
         }
 
         internal void ProviderChanged(object sender, SelectionChangedEventArgs e)
@@ -331,6 +337,68 @@ public partial class MainWindow
             _ = RunAsync(true);
         }
 
+        /// <summary>
+        /// Loads the provider's models, or sends the chat with the new message. One request runs at
+        /// a time; Cancel and closing the page cancel it.
+        /// </summary>
+        internal async Task RunAsync(bool loadModels)
+        {
+            if (active is not null || providers.SelectedItem is null) return;
+            Uri endpoint;
+            try
+            {
+                endpoint = AiClient.BaseUri(address.Text);
+            }
+            catch (InvalidDataException exception)
+            {
+                status.Text = exception.Message;
+                return;
+            }
+            // Taken now, so a reply lands in the conversation it was asked in.
+            AiProvider provider = SelectedProvider();
+            string key = password.Password, model = models.Text.Trim(), thread = HistoryKey(AccountKey(endpoint));
+            using var cancellation = active = new CancellationTokenSource();
+            send.IsEnabled = false;
+            cancel.IsEnabled = true;
+            try
+            {
+                if (loadModels)
+                {
+                    status.Text = "Modelle werden geladen …";
+                    var list = await AiClient.ModelsAsync(provider, endpoint, key, cancellation.Token);
+                    models.ItemsSource = list;
+                    models.Text = model;
+                    status.Text = $"{list.Count} Modelle geladen.";
+                }
+                else
+                {
+                    // The user's turn joins the history only together with the reply.
+                    List<ChatTurn> turns = [.. owner._threads.GetValueOrDefault(thread) ?? [], new ChatTurn("user", input.Text)];
+                    status.Text = "Warte auf Antwort …";
+                    string reply = await AiClient.ChatAsync(provider, endpoint, key, model, turns, cancellation.Token);
+                    turns.Add(new ChatTurn("assistant", reply));
+                    owner._threads[thread] = turns;
+                    input.Clear();
+                    status.Text = "";
+                    RenderHistory();
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                status.Text = cancellation.IsCancellationRequested ? "Abgebrochen." : "Die API hat nicht rechtzeitig geantwortet.";
+            }
+            catch (Exception exception) when (exception is System.Net.Http.HttpRequestException or InvalidDataException)
+            {
+                status.Text = exception.Message;
+            }
+            finally
+            {
+                active = null;
+                send.IsEnabled = true;
+                cancel.IsEnabled = false;
+            }
+        }
+
         internal void Save()
         {
             try
@@ -360,7 +428,7 @@ public partial class MainWindow
             if (active is not null) return;
             try
             {
-                owner.chatHistory.Remove(HistoryKey(AccountKey(AiClient.BaseUri(address.Text))));
+                owner._threads.Remove(HistoryKey(AccountKey(AiClient.BaseUri(address.Text))));
                 RenderHistory();
             }
             catch (InvalidDataException)
@@ -389,10 +457,10 @@ public partial class MainWindow
         {
             // Both sides must be chosen, differ, and still be open tabs.
             if (left.SelectedValue is not Tab first || right.SelectedValue is not Tab second || first == second
-                || !owner.tabs.Contains(first) || !owner.tabs.Contains(second)) return;
-            owner.splitLeft = first;
-            owner.splitRight = second;
-            owner.ShowTab(first);
+                || !owner._tabs.Contains(first) || !owner._tabs.Contains(second)) return;
+            owner._splitLeft = first;
+            owner._splitRight = second;
+            owner.ActivateTab(first);
         }
 
         internal void UpdateStart()

@@ -1,12 +1,41 @@
 using System.Windows;
 using System.Windows.Controls;
 using ComboBox = System.Windows.Controls.ComboBox;
+using System.Net.NetworkInformation;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace Cylenor;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// Builds the "Leistung und Tabs" page: the switch section, the sleep timeout, the result line
+    /// and the tab list, which RefreshPerformanceCenter fills.
+    /// </summary>
+    private void OpenPerformanceCenter()
+    {
+        var page = new FeaturePage("Leistung und Tabs");
+        var options = _settings.Performance;
+        var section = FeaturePage.Group(page.Body, "Ressourcen sparen");
+        var result = FeaturePage.Text("", 14);
+        page.Body.Children.Add(result);
+        // The saved value is listed even when it is not one of the offered steps, so it is selected.
+        var timeout = new ComboBox { MinWidth = 160, HorizontalAlignment = HorizontalAlignment.Left, ItemStringFormat = "{0} Minuten" };
+        foreach (var minutes in new[] { 5, 10, 15, 30, 60 }.Append(options.SleepAfterMinutes).Distinct().Order())
+            timeout.Items.Add(minutes);
+        // Selected before RefreshPerformanceCenter hooks SelectionChanged, so opening saves nothing.
+        timeout.SelectedItem = options.SleepAfterMinutes;
+        var sleep = FeaturePage.Group(page.Body, "Tab-Ruhezeit");
+        sleep.Children.Add(FeaturePage.Text("Hintergrundtabs ruhen nach", 14));
+        sleep.Children.Add(timeout);
+        var list = FeaturePage.Group(page.Body, "Geöffnete Tabs");
+        RefreshPerformanceCenter(options, section, timeout, new Dictionary<Tab, TextBlock>(), list, result);
+        ShowPanel("leistung", page);
+    }
+
+    /// <summary>The device counts as online while any network connection is available.</summary>
+    private static bool Online() => NetworkInterface.GetIsNetworkAvailable();
+
     /// <summary>
     /// Puts the resource-saving switches into section, wires the sleep timeout and lists every tab
     /// with a status label. labels maps each tab to its status text so single rows can be updated
@@ -33,29 +62,29 @@ public partial class MainWindow
         }
 
         // The delegate is kept in a variable so Unloaded can compare it by reference.
-        // performanceUpdate is cleared only if it still holds this page's callback, because a
+        // _performanceUpdate is cleared only if it still holds this page's callback, because a
         // newer page may have replaced it.
         Action<Tab> update = Update;
-        list.Loaded += (_, _) => performanceUpdate = update;
+        list.Loaded += (_, _) => _performanceUpdate = update;
         list.Unloaded += (_, _) =>
         {
-            if (performanceUpdate == update) performanceUpdate = null;
+            if (_performanceUpdate == update) _performanceUpdate = null;
         };
 
         void SaveAndRefresh()
         {
-            // Nothing is saved while restoring is set.
-            if (!restoring) store.SaveSoon();
+            // Nothing is saved while _startingUp is set.
+            if (!_startingUp) _store.SaveSoon();
 
-            RefreshFloatingCleaner();
-            foreach (var tab in tabs)
+            UpdateDuplicateMarkers();
+            foreach (var tab in _tabs)
             {
                 // A prewarmed tab keeps its view only if smart preloading is on and the device is
                 // online. If content preloading is off and a content preload was already
                 // attempted, the view is released too.
                 if (tab.Prewarmed && (!options.SmartPreloading || !Online() ||
                     (tab.ContentPreloadAttempted && !options.PreloadWebContent)))
-                    ReleaseWebView(tab);
+                    DisposeView(tab);
                 else
                     tab.View?.RefreshPerformance();
             }
@@ -103,7 +132,7 @@ public partial class MainWindow
                 options.StartupBoost = value;
                 // The warm-up starts only when the switch is turned on and is not awaited. Turning
                 // the switch off starts nothing.
-                if (value) _ = WarmUpStartupCacheAsync();
+                if (value) _ = WarmUpBrowserEnvironment();
             });
         Switch("Low Bandwidth", "Reduziert Hover- und Hintergrundlast.", options.LowBandwidth,
             value => options.LowBandwidth = value);
@@ -115,8 +144,8 @@ public partial class MainWindow
             var sleeping = 0;
             // The active tab and home tabs are skipped. ToArray takes a snapshot because the tab
             // list can change during each await.
-            foreach (var tab in tabs.Where(item => item != activeTab && !ReferenceEquals(item, activeTab)
-                && !IsHome(item)).ToArray())
+            foreach (var tab in _tabs.Where(item => item != _tab && !ReferenceEquals(item, _tab)
+                && !item.AtHome).ToArray())
             {
                 // Only tabs whose view reports that it went to sleep are counted. Tabs without a
                 // view are skipped.
@@ -126,6 +155,8 @@ public partial class MainWindow
             // Rows are rebuilt so their labels show the new sleep states.
             Rebuild();
         }
+        section.Children.Add(SettingsLayout.Divider());
+        section.Children.Add(FeaturePage.ActionButton("Jetzt aufräumen", CleanNow));
 
         void Rebuild()
         {
@@ -133,9 +164,9 @@ public partial class MainWindow
             // closed.
             labels.Clear();
             list.Children.Clear();
-            foreach (var tab in tabs)
+            foreach (var tab in _tabs)
             {
-                var open = FeaturePage.ActionButton(tab.Title, () => SelectTab(tab));
+                var open = FeaturePage.ActionButton(tab.Title, () => ActivateTab(tab));
                 var state = FeaturePage.Text("", 12);
                 labels[tab] = state;
                 Update(tab);

@@ -18,28 +18,17 @@ public partial class MainWindow
     /// Builds the page for importing browser data, creating encrypted backups and turning links
     /// into QR codes.
     /// </summary>
-    private void ShowMigrationPage(PageMetrics? metrics)
+    private void ShowMigrationPage()
     {
-        var page = FeaturePage.Create(AddressField(), metrics,
-            FeaturePage.Section("Browserdaten übernehmen", true, out var migration),
-            Note("Diamond, Vivaldi, Opera oder Brave können ihre Lesezeichen als HTML-Datei exportieren. Öffne danach die exportierte Datei hier."),
-            FeaturePage.Section("Andere Gerätetypen", null, out _),
-            Note("Diesen Code kannst du mit dem Kamera-App deines Smartphones scannen. Das Smartphone muss genug Abstand zum Monitor haben."));
+        var page = new FeaturePage("Teilen und Übertragen");
+        var migration = FeaturePage.Group(page.Body, "Browserdaten übernehmen");
+        migration.Children.Add(FeaturePage.Text("Diamond, Vivaldi, Opera oder Brave können ihre Lesezeichen als HTML-Datei exportieren. Öffne danach die exportierte Datei hier.", 14));
+        var devices = FeaturePage.Group(page.Body, "Andere Gerätetypen");
+        devices.Children.Add(FeaturePage.Text("Diesen Code kannst du mit der Kamera-App deines Smartphones scannen. Das Smartphone muss genug Abstand zum Monitor haben.", 14));
 
-        // The scaled width is kept between 560 and 900. For example, a scale of 0.5 gives 450,
-        // which becomes 560.
-        var link = new TextBox
-        {
-            Width = Math.Clamp(900 * FeaturePage.Scale(metrics), 560, 900),
-            Height = 48,
-            MinWidth = 480, MinHeight = 48, Padding = new(16),
-            VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
-            Background = Brush("MenuBackgroundBrush"), Foreground = Brush("PrimaryTextBrush"),
-            BorderBrush = Brush("SeparatorBrush"), CaretBrush = Brush("AccentBrush"),
-            SelectionBrush = Brush("SelectionBrush")
-        };
-        var status = Note("Gib eine vollständige HTTP- oder HTTPS-Adresse ein.");
-        var message = Note("");
+        var link = FeaturePage.Field("Link", "", false);
+        var status = FeaturePage.Text("Gib eine vollständige HTTP- oder HTTPS-Adresse ein.", 14);
+        var message = FeaturePage.Text("", 14);
         var profiles = new WrapPanel();
         var qr = new Image
         {
@@ -49,7 +38,7 @@ public partial class MainWindow
         // Holds the PNG bytes of the code on screen. null means there is nothing to save.
         byte[]? png = null;
         var save = FeaturePage.ActionButton("QR-Code als PNG speichern",
-            Save, accent: true);
+            Save);
         save.IsEnabled = false;
 
         void Save()
@@ -61,7 +50,7 @@ public partial class MainWindow
                 AddToRecent = false
             };
             if (dialog.ShowDialog(this) == true)
-                _ = Run(() => File.WriteAllBytes(dialog.FileName, png), status);
+                RunReporting(() => File.WriteAllBytes(dialog.FileName, png), status);
         }
 
         void Generate()
@@ -130,13 +119,13 @@ public partial class MainWindow
                     // The file is read on the thread pool so the UI stays responsive.
                     var data = await Task.Run(() => BrowserMigration.Read(path, password));
                     // If the window started closing during the read, no state is touched.
-                    if (closing) return;
+                    if (_closing) return;
 
-                    var bookmarks = MergeBookmarks(store.Bookmarks, data.Bookmarks);
-                    var shortcuts = MergeBookmarks(store.Shortcuts, data.Shortcuts);
+                    var bookmarks = MergeBookmarks(_store.Bookmarks, data.Bookmarks);
+                    var shortcuts = MergeBookmarks(_store.Shortcuts, data.Shortcuts);
                     // The set uses ordinal comparison. Add returns false for URLs that are already
                     // open and for repeats within the import, so each URL is opened only once.
-                    var openUrls = tabs.Select(t => t.Url).ToHashSet(StringComparer.Ordinal);
+                    var openUrls = _tabs.Select(t => t.Url).ToHashSet(StringComparer.Ordinal);
                     var tabsAdded = 0;
                     foreach (var restored in data.Tabs)
                     {
@@ -145,9 +134,9 @@ public partial class MainWindow
                         tabsAdded++;
                     }
                     // Quick access is refreshed only when shortcuts were added.
-                    if (shortcuts != 0) quickAccess.SetShortcuts(store.Shortcuts.ToArray());
+                    if (shortcuts != 0) _homeView.SetShortcuts(_store.Shortcuts.ToArray());
                     if (tabsAdded != 0) RefreshTabIndex();
-                    store.SaveSoon();
+                    _store.SaveSoon();
                     message.Text = $"Übernommen: {bookmarks} Lesezeichen, {shortcuts} Schnellzugriffe, {tabsAdded} Tabs.";
                 }
                 finally
@@ -205,9 +194,9 @@ public partial class MainWindow
                     // left out.
                     var data = new MigrationData
                     {
-                        Bookmarks = store.Bookmarks.Select(b => new Bookmark(b.Title, b.Url)).ToList(),
-                        Shortcuts = store.Shortcuts.Select(b => new Bookmark(b.Title, b.Url)).ToList(),
-                        Tabs = tabs.Where(t => !t.AtHome && t.Url is not null)
+                        Bookmarks = _store.Bookmarks.Select(b => new Bookmark(b.Title, b.Url)).ToList(),
+                        Shortcuts = _store.Shortcuts.Select(b => new Bookmark(b.Title, b.Url)).ToList(),
+                        Tabs = _tabs.Where(t => !t.AtHome && t.Url is not null)
                             .Select(t => new SessionTab(t.Url!, t.Title)).ToList()
                     };
                     var path = save.FileName;
@@ -235,10 +224,10 @@ public partial class MainWindow
             FeaturePage.ActionButton("Cylenor-Sicherung erstellen", CreateBackup)));
         migration.Children.Add(message);
         migration.Children.Add(profiles);
-        migration.Children.Add(FeaturePage.Actions(FeaturePage.ActionButton("QR-Code erzeugen", Generate),
+        devices.Children.Add(FeaturePage.Actions(FeaturePage.ActionButton("QR-Code erzeugen", Generate),
             save));
-        migration.Children.Add(link); migration.Children.Add(status); migration.Children.Add(qr);
+        devices.Children.Add(link); devices.Children.Add(status); devices.Children.Add(qr);
 
-        NavigatePage(PageId.Migration, page);
+        ShowPanel("uebertragen", page);
     }
 }

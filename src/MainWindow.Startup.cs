@@ -7,15 +7,33 @@ public partial class MainWindow
     private void SelectFirstTabWhenLoaded(Tab first)
     {
         // Runs after the window has loaded, so layout exists before the first tab is selected.
-        // startingUp is cleared before the tab index is refreshed.
+        // _startingUp is cleared before the tab index is refreshed.
         Loaded += (_, _) =>
         {
             ApplyInitialLayout();
-            SelectTab(first);
-            startingUp = false;
+            ActivateTab(first);
+            _startingUp = false;
             RefreshTabIndex();
             RefreshFloatingCleaner();
-            _ = WarmUpStartupCacheAsync();
+            _ = WarmUpBrowserEnvironment();
         };
+    }
+
+    private void ApplyInitialLayout()
+    {
+        // AddTab skips the strip sizing while _startingUp is set, so it runs once here.
+        SizeTabs();
+    }
+
+    private void RefreshTabIndex()
+    {
+        // Stores the tab list and the current tab's index in the session.
+        SaveSession();
+    }
+
+    private void RefreshFloatingCleaner()
+    {
+        // Brings the duplicate markers in line with the tabs and the Duplicate Detection switch.
+        UpdateDuplicateMarkers();
     }
 }

@@ -10,7 +10,7 @@ namespace Cylenor;
 
 public partial class MainWindow
 {
-    private void ShowWhiteboard(PageMetrics? metrics)
+    private void ShowWhiteboard(FeaturePage page)
     {
         var canvas = new InkCanvas
         {
@@ -32,6 +32,13 @@ public partial class MainWindow
         // The current board serialized as base64. Each change pushes it onto undo before replacing
         // it.
         var state = Workspace.Board;
+        // The saved board is loaded before StrokesChanged is hooked, so loading adds no undo entry
+        // and the first new stroke keeps it.
+        if (state.Length > 0)
+        {
+            using var saved = new MemoryStream(Convert.FromBase64String(state));
+            canvas.Strokes.Add(new StrokeCollection(saved));
+        }
         canvas.Strokes.StrokesChanged += (_, _) =>
         {
             if (!restoring)
@@ -45,7 +52,7 @@ public partial class MainWindow
             // The board is saved even while restoring, so Workspace.Board matches the canvas after
             // an undo.
             Workspace.Board = state = Convert.ToBase64String(stream.ToArray());
-            RefreshWhiteboardIfVisible();
+            SaveWorkspace();
         };
         void Use(System.Windows.Media.Color color)
         {
@@ -112,24 +119,15 @@ public partial class MainWindow
                 BrowserDialog.Inform(this, "Whiteboard speichern", exception.Message, "logo");
             }
         }
-        UseButtonVisuals(null, IconButton("Zurück", "arrow-left", (_, _) => RevealPage()));
-
-        var page = new StackPanel
-        {
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
-            Margin = new Thickness(0, metrics?.PageTop ?? 64, 0, 0),
-            Children =
-            {
-                PageHeader("Whiteboard", "Entwerfe schnell auf einer skalierten Arbeitsfläche.", metrics),
-                FeaturePage.Actions(FeaturePage.ActionButton("Stift", () => { Use(System.Windows.Media.Colors.Black); }),
+        var group = FeaturePage.Group(page.Body, null);
+        group.Children.Add(FeaturePage.Text("Entwerfe schnell auf einer skalierten Arbeitsfläche.", 14));
+        group.Children.Add(FeaturePage.Actions(FeaturePage.ActionButton("Stift", () => { Use(System.Windows.Media.Colors.Black); }),
                     FeaturePage.ActionButton("Rot", () => { Use(System.Windows.Media.Colors.Firebrick); }),
                     FeaturePage.ActionButton("Blau", () => { Use(System.Windows.Media.Colors.RoyalBlue); }),
                     FeaturePage.ActionButton("Radierer", () => { canvas.EditingMode = InkCanvasEditingMode.EraseByStroke; }),
                     FeaturePage.ActionButton("Rückgängig", Undo),
-                    FeaturePage.ActionButton("Bild speichern", Export)),
-                Frame(canvas)
-            }
-        };
-        NavigatePage(PageId.Whiteboard, page);
+                    FeaturePage.ActionButton("Bild speichern", Export)));
+        // The Viewbox scales the 900 by 510 board down to the card width; the export keeps its size.
+        group.Children.Add(new Viewbox { Child = canvas, StretchDirection = StretchDirection.DownOnly });
     }
 }

@@ -24,45 +24,45 @@ public partial class MainWindow
 
     private void UpdateSplitLayout(Tab active)
     {
-        bool and = rn == null && !rp && qp != null && qq != null && A(active);
+        bool and = _activePanel == null && !_fullScreen && _splitLeft != null && _splitRight != null && IsSplitPane(active);
         bool should = PaneDivider.Visibility == Visibility.Visible;
         // The grid is touched only when the split state flips, so dragged column widths survive
         // repeated calls.
         if (and != should)
         {
-            // Leaving split mode stores the current widths in qt and qu, so re-entering restores
+            // Leaving split mode stores the current widths in _splitSavedLeft and _splitSavedRight, so re-entering restores
             // the user's division.
-            if (should) { qt = SplitLeftColumn.Width; qu = SplitRightColumn.Width; }
+            if (should) { _splitSavedLeft = SplitLeftColumn.Width; _splitSavedRight = SplitRightColumn.Width; }
             // A 100 px minimum keeps either pane from being dragged to nothing; collapsed columns
             // must allow 0.
             SplitLeftColumn.MinWidth = SplitRightColumn.MinWidth = and ? 100 : 0;
-            SplitLeftColumn.Width = and ? qt : new GridLength(1,GridUnitType.Star);
-            SplitRightColumn.Width = and ? qu : new GridLength(0);
+            SplitLeftColumn.Width = and ? _splitSavedLeft : new GridLength(1,GridUnitType.Star);
+            SplitRightColumn.Width = and ? _splitSavedRight : new GridLength(0);
             DividerColumn.Width = new GridLength(and ? 5 : 0);
             LeftPaneTitle.Visibility = RightPaneBar.Visibility = PaneDivider.Visibility = and ? Visibility.Visible : Visibility.Collapsed;
         }
-        if (and) { f(); }
-        foreach (Tab tab in re)
+        if (and) { UpdatePaneTitles(); }
+        foreach (Tab tab in _tabs)
         {
             // A pane shows only for tabs away from home that are the active tab or, in split mode,
             // a tab for which A holds.
-            bool paneVisible = rn == null && !tab.AtHome && (tab == active || (and && A(tab)));
+            bool paneVisible = _activePanel == null && !tab.AtHome && (tab == active || (and && IsSplitPane(tab)));
             // Views are created lazily, or taken over from a prewarmed state, only once a tab
             // becomes visible.
             if (paneVisible && tab.Url is string url && (tab.View == null || tab.Prewarmed))
             {
-                var view = tab.View ?? d(tab);
+                var view = tab.View ?? CreateView(tab);
                 // Prewarmed is cleared first so a later call does not activate or navigate the
                 // same view again.
                 tab.Prewarmed = false;
-                if (view.ActivatePreparedContent()) { E(tab); }
+                if (view.ActivatePreparedContent()) { SyncTab(tab); }
                 else { _ = view.NavigateAsync(url); }
             }
             if (tab.View is BrowserView browser)
             {
-                // The right tab (qq) goes to column 2, past the divider column; every other view
+                // The right tab (_splitRight) goes to column 2, past the divider column; every other view
                 // sits in column 0.
-                Grid.SetColumn(browser, and && tab == qq ? 2 : 0);
+                Grid.SetColumn(browser, and && tab == _splitRight ? 2 : 0);
                 browser.Visibility = paneVisible ? Visibility.Visible : Visibility.Collapsed;
                 browser.WatchPaneFocus(and && paneVisible);
             }
@@ -73,7 +73,7 @@ public partial class MainWindow
     {
         var page=new FeaturePage("Geteilte Ansicht");
         var body=FeaturePage.Group(page.Body,null);
-        var webTabs=re.Where(tab=>!tab.AtHome&&BrowserAddress.IsWebUrl(tab.Url)).ToList();
+        var webTabs=_tabs.Where(tab=>!tab.AtHome&&BrowserAddress.IsWebUrl(tab.Url)).ToList();
         if (webTabs.Count<2)
         {
             body.Children.Add(FeaturePage.Text("Öffne zwei Webseiten in eigenen Tabs, um sie nebeneinander anzuzeigen.",14));
@@ -83,9 +83,9 @@ public partial class MainWindow
             body.Children.Add(FeaturePage.Text("Wähle die beiden Tabs. Die Adressleiste steuert anschließend die zuletzt aktivierte Seite.",14));
             // Left defaults to the current left tab, else the active tab if it is a web tab, else
             // the first web tab.
-            var left=Tabbox("Linke Ansicht",webTabs,qp??(rh!=null&&webTabs.Contains(rh)?rh:webTabs[0]));
+            var left=Tabbox("Linke Ansicht",webTabs,_splitLeft??(_tab!=null&&webTabs.Contains(_tab)?_tab:webTabs[0]));
             // With at least two web tabs, a tab different from the left choice always exists.
-            var right=Tabbox("Rechte Ansicht",webTabs,qq??webTabs.First(tab=>!ReferenceEquals(tab,left.SelectedValue)));
+            var right=Tabbox("Rechte Ansicht",webTabs,_splitRight??webTabs.First(tab=>!ReferenceEquals(tab,left.SelectedValue)));
             body.Children.Add(FeaturePage.Text("Linke Ansicht",14));
             body.Children.Add(left);
             body.Children.Add(FeaturePage.Text("Rechte Ansicht",14));
@@ -100,14 +100,14 @@ public partial class MainWindow
                 // itself.
                 if (ReferenceEquals(selectedLeft,selectedRight))
                 {
-                    BrowserDialog.Notify(this,"Geteilte Ansicht","Wähle zwei unterschiedliche Tabs aus.");
+                    BrowserDialog.Inform(this,"Geteilte Ansicht","Wähle zwei unterschiedliche Tabs aus.");
                     return;
                 }
-                qp=selectedLeft;
-                qq=selectedRight;
+                _splitLeft=selectedLeft;
+                _splitRight=selectedRight;
                 // The right tab is passed as the active one, so it is shown and activated last.
                 UpdateSplitLayout(selectedRight);
-                D(selectedRight);
+                ActivateTab(selectedRight);
             });
             void updateStart()=>start.IsEnabled=left.SelectedValue is Tab selectedLeft&&right.SelectedValue is Tab selectedRight&&!ReferenceEquals(selectedLeft,selectedRight);
             left.SelectionChanged+=(_,_)=>updateStart();
@@ -115,15 +115,15 @@ public partial class MainWindow
             updateStart();
             body.Children.Add(start);
         }
-        if (qp!=null)
+        if (_splitLeft!=null)
         {
             body.Children.Add(FeaturePage.ActionButton("Teilung beenden",()=>
             {
-                F();
-                if (rh!=null) { D(rh); }
+                ClearSplit();
+                if (_tab!=null) { ActivateTab(_tab); }
             }));
         }
-        A("geteilte-ansicht",page);
+        ShowPanel("geteilte-ansicht",page);
     }
 
     static ComboBox Tabbox(string name,List<Tab> tabs,Tab selected)
@@ -142,8 +142,8 @@ public partial class MainWindow
 
     private bool CanRunBackgroundWork()
     {
-        if (rj || rq || qz || rb.IsTor || rc.Performance.LowBandwidth) { return false; }
-        return !rc.Performance.AdaptivePerformance || !PerformanceConditions.Current().Conserve;
+        if (_closing || _clearingSiteData || _secondary || _session.IsTor || _settings.Performance.LowBandwidth) { return false; }
+        return !_settings.Performance.AdaptivePerformance || !PerformanceConditions.Current().Conserve;
     }
 
     private static string DuplicateKey(Tab tab)
@@ -155,11 +155,11 @@ public partial class MainWindow
 
     private bool FocusDuplicate(string url, Tab except = null)
     {
-        if (!rc.Performance.DuplicateDetection || !Uri.TryCreate(url, UriKind.Absolute, out var target)) { return false; }
+        if (!_settings.Performance.DuplicateDetection || !Uri.TryCreate(url, UriKind.Absolute, out var target)) { return false; }
         // except excludes the tab being navigated so it cannot match itself.
-        var existing = re.FirstOrDefault(tab => !ReferenceEquals(tab, except) && DuplicateKey(tab) == target.AbsoluteUri);
+        var existing = _tabs.FirstOrDefault(tab => !ReferenceEquals(tab, except) && DuplicateKey(tab) == target.AbsoluteUri);
         if (existing == null) { return false; }
-        D(existing);
+        ActivateTab(existing);
         return true;
     }
 
@@ -167,17 +167,18 @@ public partial class MainWindow
     {
         // Only keys held by more than one tab; with detection off the empty set clears every
         // marker.
-        var duplicates = rc.Performance.DuplicateDetection
-            ? re.Select(DuplicateKey).Where(url => url != null).GroupBy(url => url).Where(group => group.Count() > 1).Select(group => group.Key).ToHashSet()
+        var duplicates = _settings.Performance.DuplicateDetection
+            ? _tabs.Select(DuplicateKey).Where(url => url != null).GroupBy(url => url).Where(group => group.Count() > 1).Select(group => group.Key).ToHashSet()
             : new HashSet<string>();
-        foreach (var tab in re)
+        foreach (var tab in _tabs)
         {
             bool duplicate = duplicates.Contains(DuplicateKey(tab));
-            // c is called only for tabs whose marker changed.
+            // StyleTab is called only for tabs whose marker changed.
             if (duplicate != tab.HasDuplicate)
             {
                 tab.HasDuplicate = duplicate;
-                c(tab);
+                StyleTab(tab);
+                _performanceUpdate?.Invoke(tab);
             }
         }
     }
@@ -207,13 +208,13 @@ public partial class MainWindow
     internal ITextClipboard TextClipboard { get; set; } = new WindowsTextClipboard();
 
     /// <summary>
-    /// Private windows keep their workspace in qv and never persist it, matching SaveWorkspace.
+    /// Private windows keep their workspace in _workspace and never persist it, matching SaveWorkspace.
     /// </summary>
-    private WorkspaceState Workspace => qz ? qv : ra.Workspace;
+    private WorkspaceState Workspace => _secondary ? _workspace : _store.Workspace;
 
     private void SaveWorkspace()
     {
-        if (!qz) { ra.SaveSoon(); }
+        if (!_secondary) { _store.SaveSoon(); }
     }
 
     private void OpenWorkspace()
@@ -224,13 +225,13 @@ public partial class MainWindow
         {
             var button = FeaturePage.ActionButton(name, () =>
             {
-                if (qx != name)
+                if (_workspaceSection != name)
                 {
-                    qx = name;
+                    _workspaceSection = name;
                     OpenWorkspace();
                 }
             });
-            if (name == qx)
+            if (name == _workspaceSection)
             {
                 button.SetResourceReference(Control.BackgroundProperty, "UiSelected");
                 button.SetResourceReference(Control.ForegroundProperty, "UiSelectedText");
@@ -239,14 +240,14 @@ public partial class MainWindow
             sections.Children.Add(button);
         }
         page.Body.Children.Add(sections);
-        if (qz)
+        if (_secondary)
         {
             page.Body.Children.Add(FeaturePage.Text("Dieser Arbeitsbereich gehört nur zu diesem privaten Fenster.", 14));
         }
-        switch (qx)
+        switch (_workspaceSection)
         {
             case "Whiteboard":
-                B(page);
+                ShowWhiteboard(page);
                 break;
             case "Zwischenablage":
                 BuildClipsSection(page);
@@ -255,7 +256,7 @@ public partial class MainWindow
                 BuildNotesSection(page);
                 break;
         }
-        A("arbeit", page);
+        ShowPanel("arbeit", page);
     }
 
     private void BuildNotesSection(FeaturePage page)
@@ -263,20 +264,20 @@ public partial class MainWindow
         var notes = Workspace.Notes;
         // The notes list is never left empty, so the index below is always valid.
         if (notes.Count == 0) { notes.Add(new QuickNote()); }
-        // Keeps qw in range after a deletion, e.g. three notes with qw 3 gives 2.
-        qw = Math.Clamp(qw, 0, notes.Count - 1);
-        var note = notes[qw];
+        // Keeps _noteIndex in range after a deletion, e.g. three notes with _noteIndex 3 gives 2.
+        _noteIndex = Math.Clamp(_noteIndex, 0, notes.Count - 1);
+        var note = notes[_noteIndex];
         var list = new ComboBox { MinWidth = 160, MaxWidth = 400, VerticalAlignment = VerticalAlignment.Center };
         foreach (var entry in notes)
         {
             list.Items.Add(new ComboBoxItem { Content = entry.Title });
         }
-        list.SelectedIndex = qw;
+        list.SelectedIndex = _noteIndex;
         list.SelectionChanged += (_, _) =>
         {
             if (list.SelectedIndex >= 0)
             {
-                qw = list.SelectedIndex;
+                _noteIndex = list.SelectedIndex;
                 OpenWorkspace();
             }
         };
@@ -287,7 +288,7 @@ public partial class MainWindow
             FeaturePage.ActionButton("Neue Notiz", () =>
             {
                 notes.Add(new QuickNote());
-                qw = notes.Count - 1;
+                _noteIndex = notes.Count - 1;
                 SaveWorkspace();
                 OpenWorkspace();
             }),
@@ -322,7 +323,7 @@ public partial class MainWindow
         group.Children.Add(title);
         group.Children.Add(FeaturePage.Text("Notiz", 14));
         group.Children.Add(body);
-        var address = rh?.Url;
+        var address = _tab?.Url;
         if (address != null)
         {
             group.Children.Add(FeaturePage.ActionButton("Tab-Adresse einfügen", () => body.AppendText(Environment.NewLine + address)));
@@ -399,78 +400,78 @@ public partial class MainWindow
 
     public MainWindow(App app, bool isPrivate, string incomingAddress, bool tor = false, string torExecutable = null)
     {
-        qy = app;
-        qz = isPrivate;
-        ra = app.Store;
+        _app = app;
+        _secondary = isPrivate;
+        _store = app.Store!;
         // A private window works on a cloned settings object so its changes never reach the shared
         // store.
-        rc = isPrivate ? app.Store.Settings.Clone() : app.Store.Settings;
-        _blocker = new AdBlocker(rc);
-        rb = new BrowserSession(isPrivate, app.ProfileRoot, rc.Privacy, tor, torExecutable);
+        _settings = isPrivate ? app.Store.Settings.Clone() : app.Store.Settings;
+        _blocker = new AdBlocker(_settings);
+        _session = new BrowserSession(isPrivate, app.ProfileRoot, _settings.Privacy, tor, torExecutable);
         InitializeComponent();
         Width = Math.Min(Width, SystemParameters.WorkArea.Width);
         Height = Math.Min(Height, SystemParameters.WorkArea.Height);
-        rd = new HomeView(isPrivate, !tor, !tor && rb.NetworkSettings.SecureDns ? PrivacyHttp.SecureClient : null);
-        rd.NavigateRequested += NavigateInput;
-        rd.SetShortcuts(isPrivate ? Array.Empty<Bookmark>() : ra.Shortcuts.ToArray());
+        _homeView = new HomeView(isPrivate, !tor, !tor && _session.NetworkSettings.SecureDns ? PrivacyHttp.SecureClient : null);
+        _homeView.NavigateRequested += NavigateInput;
+        _homeView.SetShortcuts(isPrivate ? Array.Empty<Bookmark>() : _store.Shortcuts.ToArray());
         if (!isPrivate)
         {
-            rd.ShortcutsChanged += shortcuts =>
+            _homeView.ShortcutsChanged += shortcuts =>
             {
-                if (rj) { return; }
-                ra.Shortcuts.Clear();
-                ra.Shortcuts.AddRange(shortcuts);
-                ra.SaveSoon();
+                if (_closing) { return; }
+                _store.Shortcuts.Clear();
+                _store.Shortcuts.AddRange(shortcuts);
+                _store.SaveSoon();
             };
         }
-        rd.MotionEnabled = rc.StartPageMotion;
-        rd.MotionChanged += enabled =>
+        _homeView.MotionEnabled = _settings.StartPageMotion;
+        _homeView.MotionChanged += enabled =>
         {
-            rc.StartPageMotion = enabled;
-            if (!qz) { ra.SaveSoon(); }
+            _settings.StartPageMotion = enabled;
+            if (!_secondary) { _store.SaveSoon(); }
         };
-        HomeMount.Content = rd;
-        a();
+        HomeMount.Content = _homeView;
+        InitializeDesign();
         if (isPrivate)
         {
             PrivateIndicator.Visibility = Visibility.Visible;
-            if (tor) { D(); }
+            if (tor) { MarkTorWindow(); }
         }
-        if (!isPrivate && rc.RestoreSession)
+        if (!isPrivate && _settings.RestoreSession)
         {
-            foreach (var saved in ra.Session.Tabs)
+            foreach (var saved in _store.Session.Tabs)
             {
                 if (saved.Url == null || BrowserAddress.IsWebUrl(saved.Url))
                 {
-                    A(saved.Url, saved.Title);
-                    if (saved.Url != null) { a(saved.Title, saved.Url); }
+                    AddTab(saved.Url, saved.Title);
+                    if (saved.Url != null) { RememberVisit(saved.Title, saved.Url); }
                 }
             }
         }
         // Clamps the saved index to the restored tabs, e.g. index 5 with three tabs gives 2, and 0
         // with none.
-        int activeIndex = Math.Clamp(ra.Session.ActiveIndex, 0, Math.Max(0, re.Count - 1));
+        int activeIndex = Math.Clamp(_store.Session.ActiveIndex, 0, Math.Max(0, _tabs.Count - 1));
         if (incomingAddress != null)
         {
-            A(incomingAddress, (string)null);
-            activeIndex = re.Count - 1;
+            AddTab(incomingAddress);
+            activeIndex = _tabs.Count - 1;
         }
-        // Guarantees at least one tab so re[activeIndex] is valid.
-        if (re.Count == 0) { A((string)null, (string)null); }
-        var first = re[activeIndex];
+        // Guarantees at least one tab so _tabs[activeIndex] is valid.
+        if (_tabs.Count == 0) { AddTab(null); }
+        var first = _tabs[activeIndex];
         Loaded += (_, _) =>
         {
-            O();
-            D(first);
-            ri = false;
-            K();
+            ApplyInitialLayout();
+            ActivateTab(first);
+            _startingUp = false;
+            RefreshTabIndex();
             UpdateDuplicateMarkers();
-            g();
+            _ = WarmUpBrowserEnvironment();
         };
         StateChanged += (_, _) => MaxIcon.Kind = WindowState == WindowState.Maximized ? "restore" : "max";
         // handledEventsToo is true, so this handler also sees keys that were already handled.
-        AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(A), true);
-        AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(a));
+        AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(AddressBoxKeyDown), true);
+        AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(MainWindowKeyDown));
     }
 
     protected override void OnSourceInitialized(EventArgs e)
@@ -480,13 +481,13 @@ public partial class MainWindow
         // both the call and the subscription.
         if (!OperatingSystem.IsWindowsVersionAtLeast(10,0,22000)) { return; }
         ApplyBorderColor();
-        SystemParameters.StaticPropertyChanged += OnSystemParametersChanged;
+        SystemParameters.StaticPropertyChanged += OnBorderParametersChanged;
         // SystemParameters raises a static event that would keep this window alive, so the handler
         // must be removed when the window closes.
-        Closed += (_, _) => SystemParameters.StaticPropertyChanged -= OnSystemParametersChanged;
+        Closed += (_, _) => SystemParameters.StaticPropertyChanged -= OnBorderParametersChanged;
     }
 
-    private void OnSystemParametersChanged(object sender, PropertyChangedEventArgs e)
+    private void OnBorderParametersChanged(object sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == "HighContrast") { ApplyBorderColor(); }
     }

@@ -24,9 +24,9 @@ public partial class MainWindow : Window
 
     [DllImport("dwmapi.dll", EntryPoint = "DwmSetWindowAttribute", ExactSpelling = true)]
     private static extern int DwmSetWindowAttribute(nint window, int attribute, ref uint value, int size);
-    private readonly WorkspaceState _workspace;
+    private readonly WorkspaceState _workspace = new();
     private int _dragIndex;
-    private string? _dragging;
+    private Tab? _dragging;
     private readonly App _app;
     private readonly bool _secondary;
     private readonly BrowserStore _store;
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     private readonly HomeView _homeView;
     private readonly List<Tab> _tabs = [];
     private readonly List<SessionTab> _initialTabs;
-    private readonly List<(string Title, string Url)> _openedTabs;
+    private readonly List<(string Title, string Url)> _openedTabs = [];
     private Tab? _tab;
     private bool _magicTor, _closing;
     private double _railWidth;
@@ -48,12 +48,20 @@ public partial class MainWindow : Window
     private readonly List<string> _localLinks = [];
     private WindowState _restoreState = WindowState.Maximized;
     private bool _modalOpen;
+    private Action<Tab>? _performanceUpdate;
+    private bool _startingUp = true;
+    private readonly List<SessionTab> _closedTabs = [];
+    private bool _clearingSiteData, _closeAllowed, _agentMode;
+    private int _noteIndex;
+    private string _workspaceSection = "Notizen";
+    private double _tabWidth = 218;
+    private long _blockedCount;
 
     internal bool IsTorWindow => _session.IsTor;
 
     private void ShowAssistant()
     {
-        var assistant = new AssistantState { owner = this };
+        var assistant = new ChatPanel { owner = this };
         FeaturePage page = new FeaturePage("KI-Assistent");
         // A Tor window shows only a notice here. No connection fields are built, so no assistant
         // request can start from it.
@@ -87,10 +95,10 @@ public partial class MainWindow : Window
         assistant.cancel = new Button();
         assistant.send = new Button();
         assistant.active = null;
-        assistant.providers.SelectionChanged += assistant.OnProviderChanged;
-        assistant.address.TextChanged += assistant.OnAddressChanged;
-        assistant.models.LostKeyboardFocus += assistant.OnModelLostFocus;
-        assistant.models.SelectionChanged += assistant.OnModelChanged;
+        assistant.providers.SelectionChanged += assistant.ProviderChanged;
+        assistant.address.TextChanged += assistant.AddressChanged;
+        assistant.models.LostKeyboardFocus += assistant.AddressLostFocus;
+        assistant.models.SelectionChanged += assistant.ModelChanged;
         assistant.config.Children.Add(FeaturePage.Text("Anbieter", 14));
         assistant.config.Children.Add(assistant.providers);
         assistant.config.Children.Add(FeaturePage.Text("API-Basisadresse", 14));
@@ -102,7 +110,7 @@ public partial class MainWindow : Window
         assistant.config.Children.Add(FeaturePage.Actions(new UIElement[]
         {
             FeaturePage.ActionButton("Modelle laden", assistant.LoadModels),
-            FeaturePage.ActionButton("Verbindung speichern", assistant.SaveConnection)
+            FeaturePage.ActionButton("Verbindung speichern", assistant.Save)
         }));
         StackPanel chat = FeaturePage.Group(page.Body, "Chat");
         chat.Children.Add(assistant.history);
@@ -117,13 +125,13 @@ public partial class MainWindow : Window
         {
             assistant.send,
             assistant.cancel,
-            FeaturePage.ActionButton("Chat leeren", assistant.ClearChat)
+            FeaturePage.ActionButton("Chat leeren", assistant.ClearHistory)
         }));
         chat.Children.Add(assistant.status);
-        // Selection is set only after the handlers at 92-95 are attached, so OnProviderChanged
+        // Selection is set only after the handlers above are attached, so ProviderChanged
         // runs for the saved provider, or for the first one when none matches.
-        assistant.providers.SelectedItem = AiProvider.All.FirstOrDefault(assistant.IsSelectedProvider) ?? AiProvider.All[0];
-        page.Unloaded += assistant.OnUnloaded;
+        assistant.providers.SelectedItem = AiProvider.All.FirstOrDefault(assistant.IsSavedProvider) ?? AiProvider.All[0];
+        page.Unloaded += assistant.Closed;
         ShowPanel("ki", page);
     }
 
@@ -134,15 +142,15 @@ public partial class MainWindow : Window
         _settings.Design ??= new DesignOptions();
         _settings.Design.AllSites ??= new WebsiteStyle();
         _settings.Design.Sites ??= new Dictionary<string, WebsiteStyle>(StringComparer.OrdinalIgnoreCase);
-        AddSidebarItem("start", "Startseite", "home", ShowHome);
-        AddSidebarItem("arbeit", "Arbeitsbereich", "layers", ShowWorkspace);
+        AddSidebarItem("start", "Startseite", "home", ShowStart);
+        AddSidebarItem("arbeit", "Arbeitsbereich", "layers", OpenWorkspace);
         AddSidebarItem("ki", "KI-Assistent", "search", ShowAssistant);
         AddSidebarItem("medien", "Medien", "play", ShowMedia);
         AddSidebarItem("datenschutz", "Datenschutz", "shield", ShowPrivacy);
         AddSidebarItem("design", "Darstellung", "settings", ShowDesignCenter);
         // This must be set after the settings defaults and sidebar items exist. ApplyDesign and
-        // UpdateSidebar return early while it is false, so moving it below 153 would skip the
-        // first theme pass.
+        // UpdateSidebar return early while it is false, so moving it below the SourceInitialized
+        // line would skip the first theme pass.
         _designReady = true;
         SizeChanged += (_, _) => UpdateSidebar();
         Toolbar.IsVisibleChanged += (_, _) => UpdateSidebar();
@@ -270,7 +278,7 @@ public partial class MainWindow : Window
         Resources["UiSelected"] = highContrast ? SystemColors.HighlightBrush : DesignMaterial.Solid(DesignMaterial.Mix(Color.FromRgb(32, 30, 36), theme.accent, 0.16));
         Resources["Text"] = highContrast ? SystemColors.WindowTextBrush : DesignMaterial.Solid(Color.FromRgb(243, 242, 244));
         Resources["Muted"] = highContrast ? SystemColors.WindowTextBrush : DesignMaterial.Solid(Color.FromRgb(179, 176, 185));
-        // The same brush instance serves as Text. Line at 249 likewise aliases UiLine.
+        // The same brush instance serves as Text. Line below likewise aliases UiLine.
         Resources["UiSelectedText"] = highContrast ? SystemColors.HighlightTextBrush : Resources["Text"];
         Resources["UiOnAccent"] = highContrast ? SystemColors.HighlightTextBrush : DesignMaterial.Solid(Color.FromRgb(21, 21, 25));
         Resources["Line"] = Resources["UiLine"];
@@ -340,7 +348,7 @@ public partial class MainWindow : Window
         string hex = $"#{theme.accent.R:X2}{theme.accent.G:X2}{theme.accent.B:X2}";
         foreach (Tab tab in _tabs)
         {
-            ApplyTabStyle(tab);
+            StyleTab(tab);
             // The non-short-circuit | evaluates both flags. Either one triggers the page refresh.
             if (force | accentChanged)
                 tab.View?.RefreshPageStyle(hex);
@@ -367,7 +375,7 @@ public partial class MainWindow : Window
         }, () =>
         {
             if (_tab != null)
-                SelectTab(_tab);
+                ActivateTab(_tab);
         }, _app.ProfileRoot);
         ShowPanel("design", center);
     }
@@ -389,27 +397,27 @@ public partial class MainWindow : Window
             page.BackRequested += () =>
             {
                 if (_tab != null)
-                    SelectTab(_tab);
+                    ActivateTab(_tab);
             };
         }
         PanelMount.Content = content;
         PanelMount.Visibility = Visibility.Visible;
-        RefreshContent();
+        ShowSelected();
     }
 
     private void ShowMedia()
     {
-        var media = new MediaState { owner = this };
+        var media = new ek { aph = this };
         media.page = new FeaturePage("Mediensteuerung");
         media.items = new StackPanel();
         media.status = FeaturePage.Text("", 14);
         media.refresh = new Button();
-        media.refresh = FeaturePage.ActionButton("Player aktualisieren", media.RefreshPlayers);
+        media.refresh = FeaturePage.ActionButton("Player aktualisieren", media.Reload);
         media.page.Body.Children.Add(media.refresh);
         media.page.Body.Children.Add(media.status);
         media.page.Body.Children.Add(media.items);
         ShowPanel("medien", media.page);
-        media.LoadPlayers();
+        media.Reload();
     }
 
     private void MarkTorWindow()
@@ -432,7 +440,7 @@ public partial class MainWindow : Window
             () =>
             {
                 if (_tab != null)
-                    SelectTab(_tab);
+                    ActivateTab(_tab);
             });
         ShowPanel("datenschutz", center);
     }
@@ -505,7 +513,7 @@ public partial class MainWindow : Window
     private void EndSplitClick(object sender, RoutedEventArgs e)
     {
         ClearSplit();
-        RefreshContent();
+        ShowSelected();
     }
 
     private void FocusLeftPane(object sender, RoutedEventArgs e)
@@ -525,7 +533,7 @@ public partial class MainWindow : Window
         // Switching panes happens only in the plain page view, and only when the other pane is not
         // already current.
         if (_activePanel == null && !_fullScreen && _tab != tab && IsSplitPane(tab))
-            SelectTab(tab);
+            ActivateTab(tab);
     }
 
     private void UpdatePaneTitles()
@@ -537,5 +545,31 @@ public partial class MainWindow : Window
         RightPaneTitle.Content = "Rechts · " + _splitRight.Title;
         LeftPaneTitle.Foreground = _tab == _splitLeft ? AccentInk : MutedInk;
         RightPaneTitle.Foreground = _tab == _splitRight ? AccentInk : MutedInk;
+    }
+
+    /// <summary>
+    /// The values of one ApplyDesign pass. The clock timer keeps the first instance's OnClockTick,
+    /// so that handler uses only owner.
+    /// </summary>
+    private sealed class ThemeState
+    {
+        public MainWindow owner = null!;
+        public DesignOptions design = null!;
+        public Color accent;
+        public bool original;
+
+        /// <summary>
+        /// A surface grey, tinted toward the accent unless the original greys apply.
+        /// </summary>
+        internal Brush Surface(byte r, byte g, byte b)
+        {
+            Color grey = Color.FromRgb(r, g, b);
+            return DesignMaterial.Solid(original ? grey : DesignMaterial.Mix(grey, accent, 0.055));
+        }
+
+        /// <summary>
+        /// Re-applies the design each minute, so the time-of-day accent follows the clock.
+        /// </summary>
+        internal void OnClockTick(object? sender, EventArgs e) => owner.ApplyDesign(false);
     }
 }

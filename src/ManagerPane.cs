@@ -148,7 +148,7 @@ public sealed class ManagerPane : UserControl
             open.Content = SettingsLayout.IconRow("bookmark", item.Title, item.Url);
             open.ToolTip = item.Url;
             Button remove = SettingsLayout.Button("Lesezeichen entfernen", () => Mutate(() =>
-                _store.Bookmarks.Remove(item)), "trash", destructive: true);
+                _store.Bookmarks.Remove(item)), "trash");
             list.Children.Add(SettingsLayout.Pair(open, remove));
         }
         _body.Children.Add(SettingsLayout.Card(list));
@@ -319,7 +319,7 @@ public sealed class ManagerPane : UserControl
                 TextBlock domainLabel = SettingsLayout.Label(rule, 13, "Text");
                 // Removal is by value, so List.Remove deletes the first entry equal to this
                 // string.
-                Button remove = SettingsLayout.Button("Regel entfernen: " + rule, () => Mutate(() => rules.Remove(rule)), "trash", destructive: true);
+                Button remove = SettingsLayout.Button("Regel entfernen: " + rule, () => Mutate(() => rules.Remove(rule)), "trash");
                 Grid row = SettingsLayout.Pair(domainLabel, remove);
                 row.Margin = new Thickness(2, 5, 0, 0);
                 panel.Children.Add(row);

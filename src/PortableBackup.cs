@@ -17,6 +17,9 @@ internal static partial class PortableBackup
     internal const int MaxContentBytes = 32 * 1024 * 1024;
     const int Iterations = 600_000;
 
+    /// <summary>"CYLENOR"; Save writes the version after it, in byte 7.</summary>
+    static ReadOnlySpan<byte> Magic => "CYLENOR"u8;
+
     internal static bool IsBackup(ReadOnlySpan<byte> prefix)
         => prefix.StartsWith(Magic);
 

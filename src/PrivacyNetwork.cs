@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -159,11 +160,14 @@ static class PrivacyNetwork
 
 sealed class PrivacyPermissions(FrameworkElement view, BrowserSession session)
 {
-    internal async void Requested(object sender, CoreWebView2PermissionRequestedEventArgs e)
+    internal async void Requested(object? sender, CoreWebView2PermissionRequestedEventArgs e)
     {
         // The deferral keeps the request open across the awaits; the finally completes it on every
         // path.
         CoreWebView2Deferral deferral = e.GetDeferral();
+        // Filled once the request is one that can be prompted; the finally records the decision.
+        string? host = null, kind = null;
+        bool allowed = false;
         try
         {
             // Deny is set first so every early return and caught exception leaves the request
@@ -171,23 +175,23 @@ sealed class PrivacyPermissions(FrameworkElement view, BrowserSession session)
             e.State = CoreWebView2PermissionState.Deny;
             // Camera and microphone grants are not saved, so an allowance covers this request
             // only.
-            if (e.PermissionKind is CoreWebView2PermissionKind.MicrophoneAudioCapture or
-                CoreWebView2PermissionKind.CameraVideoCapture)
+            if (e.PermissionKind is CoreWebView2PermissionKind.Microphone or
+                CoreWebView2PermissionKind.Camera)
                 e.SavesInProfile = false;
             if (e.PermissionKind == CoreWebView2PermissionKind.UnknownPermission ||
                 !Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri? uri) ||
                 uri.Scheme != Uri.UriSchemeHttps) return;
-            var kind = e.PermissionKind switch {
+            kind = e.PermissionKind switch {
                 CoreWebView2PermissionKind.Geolocation => "Standort",
                 CoreWebView2PermissionKind.Notifications => "Benachrichtigungen",
                 CoreWebView2PermissionKind.OtherSensors => "Sensoren",
                 CoreWebView2PermissionKind.ClipboardRead => "Zwischenablage lesen",
-                CoreWebView2PermissionKind.DisplayCapture => "Bildschirm teilen",
-                CoreWebView2PermissionKind.CameraVideoCapture => "Kamera",
-                CoreWebView2PermissionKind.MicrophoneAudioCapture => "Mikrofon",
+                CoreWebView2PermissionKind.Camera => "Kamera",
+                CoreWebView2PermissionKind.Microphone => "Mikrofon",
                 _ => "Erweiterte Berechtigung"
             };
             var origin = uri.GetLeftPart(UriPartial.Authority);
+            host = uri.Host;
             var owner = Window.GetWindow(view);
             // No prompt is shown unless the view is visible in the active window; otherwise the
             // request stays denied.
@@ -199,10 +203,14 @@ sealed class PrivacyPermissions(FrameworkElement view, BrowserSession session)
             // Allow also needs the view still visible after the dialog and the session check to
             // pass.
             if (view.IsVisible && session.Gesture(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)))
-                e.State = CoreWebView2PermissionState.Allow;
+            { e.State = CoreWebView2PermissionState.Allow; allowed = true; }
         }
         catch (Exception) { e.State = CoreWebView2PermissionState.Deny; Diagnostics.Write("WEBVIEW2_PERMISSION_FAILED"); }
-        finally { deferral.Complete(); }
+        finally
+        {
+            deferral.Complete();
+            if (host != null) session.Activity.Permission(host, kind!, allowed ? "Erlaubt" : "Abgelehnt");
+        }
     }
 }
 
@@ -346,4 +354,10 @@ sealed class PrivacyTorProcess : IDisposable
         Stop();
         lifetime.Dispose();
     }
+}
+
+/// <summary>Schreibt Diagnosecodes in die Ablaufverfolgung.</summary>
+static class Diagnostics
+{
+    internal static void Write(string code) => Trace.WriteLine(code);
 }

@@ -16,6 +16,11 @@ internal static partial class ProfileCipher
     /// </summary>
     const int NonceOffset = 13;
     const int WrappedKeyOffset = 25;
+    /// <summary>
+    /// Unlike the backup magic ("CYLENOR") within its first seven bytes, and unlike the start of a
+    /// PNG, JSON or text file, so plaintext is never taken for an envelope.
+    /// </summary>
+    static ReadOnlySpan<byte> Magic => "CYLNPROF"u8;
 
     internal static bool IsEnvelope(ReadOnlySpan<byte> data)
         => data.StartsWith(Magic);

@@ -45,7 +45,7 @@ public sealed partial class ShortcutIcon : Grid {
                 // Fall through to the letter placeholder.
             }
         }
-        string host = Uri.TryCreate(bookmark.Url, UriKind.Absolute, out Uri parsed) ? parsed.Host : "";
+        string host = Uri.TryCreate(bookmark.Url, UriKind.Absolute, out Uri? parsed) ? parsed.Host : "";
         if (host.StartsWith("www.", StringComparison.OrdinalIgnoreCase)) host = host.Substring(4);
         string initial = host.Length == 0 ? "•" : new StringInfo(host).SubstringByTextElements(0, 1).ToUpperInvariant();
         TextBlock letter = new TextBlock {
@@ -67,6 +67,33 @@ public sealed partial class ShortcutIcon : Grid {
         // When nothing is found, the same instance comes back, so callers can tell "no icon" by an
         // empty IconPng.
         return png is null ? bookmark : bookmark with { IconPng = png };
+    }
+
+    static ReadOnlySpan<byte> PngMagic => [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+
+    /// <summary>
+    /// Re-encodes a PNG, ICO, JPEG, GIF or BMP icon as a 32 px PNG in base64. Other bytes give null;
+    /// decoding errors throw. An ICO's PNG frame closest to 32 px is used when it has one.
+    /// </summary>
+    internal static string? NormalizeImage(MemoryStream source) {
+        ArraySegment<byte> raw = source.TryGetBuffer(out ArraySegment<byte> buffer) ? buffer : source.ToArray();
+        ReadOnlySpan<byte> head = raw.AsSpan();
+        bool ico = head.StartsWith((ReadOnlySpan<byte>)[0, 0, 1, 0]);
+        if (!ico && !head.StartsWith(PngMagic) && !head.StartsWith((ReadOnlySpan<byte>)[0xFF, 0xD8, 0xFF])
+            && !head.StartsWith("GIF8"u8) && !head.StartsWith("BM"u8))
+            return null;
+        using MemoryStream stream = (ico ? FindPngFrame(raw) : null) ?? new MemoryStream(raw.Array!, raw.Offset, raw.Count, false);
+        BitmapImage image = new BitmapImage();
+        image.BeginInit();
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        image.DecodePixelWidth = 32;
+        image.StreamSource = stream;
+        image.EndInit();
+        PngBitmapEncoder encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(image));
+        using MemoryStream output = new MemoryStream();
+        encoder.Save(output);
+        return Convert.ToBase64String(output.GetBuffer(), 0, (int)output.Length);
     }
 
     // Picks the PNG frame of an ICO file whose larger side is closest to 32 px.

@@ -24,7 +24,7 @@ public sealed class WebsiteStyle
     /// Computed, so it is kept out of saved JSON. Whitespace-only CSS counts as empty.
     /// </summary>
     [JsonIgnore] public bool IsEmpty =>
-        Typeface == WebTypeface.Site && TextSize == 100 && !SpaciousText &&
+        Typeface == WebTypeface.Original && TextSize == 100 && !SpaciousText &&
         !AccentLinks && string.IsNullOrWhiteSpace(Css);
 }
 

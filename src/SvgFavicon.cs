@@ -2,6 +2,9 @@ using System.Globalization;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
+using System.IO;
+using System.Xml;
+using System.Windows.Media.Imaging;
 
 namespace Cylenor;
 
@@ -52,6 +55,44 @@ internal static class SvgFavicon
     /// Pixel i's fourth byte sits at i*4+3, so pixel 1 reads byte 7; any nonzero value counts.
     /// </summary>
     private sealed class PixelBuffer { public byte[] pixels = null!; internal bool IsOpaque(int i) => pixels[i * 4 + 3] != 0; }
+
+    /// <summary>
+    /// Keeps only allow-listed SVG elements and attributes with safe values, renders the result at
+    /// Size px and returns it as base64 PNG. Oversized, malformed, non-SVG or blank input gives null.
+    /// </summary>
+    internal static string? Normalize(byte[] svg)
+    {
+        if (svg.Length > InputLimit) return null;
+        XElement root;
+        try
+        {
+            // A DTD is refused and nothing external is resolved.
+            using var reader = XmlReader.Create(new MemoryStream(svg, false), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+            root = XDocument.Load(reader).Root!;
+        }
+        catch (XmlException)
+        {
+            return null;
+        }
+        if (root.Name != SvgNamespace + "svg") return null;
+        // Disallowed elements go with their content; namespaced attributes (xlink) are never listed.
+        root.Descendants().Where(e => e.Name.Namespace != SvgNamespace || !AllowedElements.Contains(e.Name.LocalName)).Remove();
+        root.DescendantsAndSelf().Attributes().Where(a => a.Name.Namespace != XNamespace.None ||
+            !AllowedAttributes.Contains(a.Name.LocalName) || !IsSafeValue(a.Value)).Remove();
+        // Without a viewBox the declared size becomes the drawing's coordinate space, then the
+        // drawing is scaled to fill Size by Size.
+        if (root.Attribute("viewBox") is null)
+            root.SetAttributeValue("viewBox", string.Create(CultureInfo.InvariantCulture, $"0 0 {Length((string?)root.Attribute("width"))} {Length((string?)root.Attribute("height"))}"));
+        root.SetAttributeValue("width", Size);
+        root.SetAttributeValue("height", Size);
+        var buffer = new PixelBuffer { pixels = Render(System.Text.Encoding.UTF8.GetBytes(root.ToString(SaveOptions.DisableFormatting))) };
+        if (!Enumerable.Range(0, Size * Size).Any(buffer.IsOpaque)) return null;
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(BitmapSource.Create(Size, Size, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, buffer.pixels, Size * 4)));
+        using var output = new MemoryStream();
+        encoder.Save(output);
+        return Convert.ToBase64String(output.ToArray());
+    }
 
     private static byte[] Render(byte[] svg)
     {
