@@ -27,19 +27,7 @@ public sealed partial class ShortcutIcon : Grid {
         if (icon is { Length: > 0 and <= MaxSavedChars }) {
             try {
                 using MemoryStream stream = new MemoryStream(Convert.FromBase64String(icon));
-                BitmapImage image = new BitmapImage();
-                image.BeginInit();
-                // OnLoad reads the whole stream during EndInit, so disposing the stream at the end
-                // of the try block leaves the bitmap intact.
-                image.CacheOption = BitmapCacheOption.OnLoad;
-                // Decoding at 32 px caps memory whatever size the stored image has.
-                image.DecodePixelWidth = 32;
-                image.StreamSource = stream;
-                image.EndInit();
-                // Once frozen, the bitmap can no longer be changed and may be used from any
-                // thread.
-                image.Freeze();
-                Children.Add(new Image { Source = image, Stretch = Stretch.Uniform });
+                Children.Add(new Image { Source = Decode(stream), Stretch = Stretch.Uniform });
                 return;
             } catch (Exception ex) when (IsImageError(ex)) {
                 // Fall through to the letter placeholder.
@@ -83,17 +71,27 @@ public sealed partial class ShortcutIcon : Grid {
             && !head.StartsWith("GIF8"u8) && !head.StartsWith("BM"u8))
             return null;
         using MemoryStream stream = (ico ? FindPngFrame(raw) : null) ?? new MemoryStream(raw.Array!, raw.Offset, raw.Count, false);
-        BitmapImage image = new BitmapImage();
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.DecodePixelWidth = 32;
-        image.StreamSource = stream;
-        image.EndInit();
         PngBitmapEncoder encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(image));
+        encoder.Frames.Add(BitmapFrame.Create(Decode(stream)));
         using MemoryStream output = new MemoryStream();
         encoder.Save(output);
         return Convert.ToBase64String(output.GetBuffer(), 0, (int)output.Length);
+    }
+
+    static BitmapImage Decode(Stream stream) {
+        BitmapImage image = new BitmapImage();
+        image.BeginInit();
+        // OnLoad reads the whole stream during EndInit, so disposing the stream at the end
+        // of the try block leaves the bitmap intact.
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        // Decoding at 32 px caps memory whatever size the stored image has.
+        image.DecodePixelWidth = 32;
+        image.StreamSource = stream;
+        image.EndInit();
+        // Once frozen, the bitmap can no longer be changed and may be used from any
+        // thread.
+        image.Freeze();
+        return image;
     }
 
     // Picks the PNG frame of an ICO file whose larger side is closest to 32 px.
