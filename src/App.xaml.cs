@@ -78,6 +78,8 @@ public partial class App : Application
             var message = ex is EncryptedWebStorageException or CryptographicException
                 ? ex.Message
                 : "Die vorhandenen Profildateien konnten nicht sicher umgestellt werden. Prüfe den freien Speicherplatz und die Zugriffsrechte des Profilordners.";
+            // Closing the dialog must not end the app with exit code 0 before Shutdown(2) below.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // In protect mode there is no dialog, so the message goes to standard error.
             if (protectProfile) Console.Error.WriteLine(message);
             else BrowserDialog.Inform(null, "Browserprofil schützen", message, "logo");

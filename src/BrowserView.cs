@@ -389,7 +389,8 @@ public sealed class BrowserView : Grid
                 // Completions of cancelled or replaced navigations leave the current one alone.
                 if (e.NavigationId != navigation) return;
                 loading = false;
-                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
+                // A page the server answered, such as a 404 page, is shown as it came.
+                if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && e.HttpStatusCode == 0)
                     ShowLoadError("Diese Seite ist nicht erreichbar", Describe(e.WebErrorStatus));
                 else if (e.IsSuccess) AnnounceFavicon(created);
                 RaiseState();

@@ -176,6 +176,7 @@ public partial class MainWindow : Window
         StyleTab(tab);
         UpdateSplitLayout(tab);
         UpdateChrome(true);
+        UpdateSidebar();
     }
 
     private BrowserView CreateView(Tab tab)

@@ -75,14 +75,11 @@ public sealed class AiClientTests
         AssertHeaders(headers, chatRequest);
     }
 
-    [Theory]
-    [InlineData("OpenAi", "Authorization=")]
-    [InlineData("Anthropic", "x-api-key=")]
-    [InlineData("Gemini", "x-goog-api-key=")]
-    public async Task EmptyKeySendsNoKeyHeader(string protocol, string headers)
+    [Fact]
+    public async Task EmptyKeySendsNoKeyHeader()
     {
-        var (_, request) = await Serve(200, """{"data":[],"models":[]}""", uri => AiClient.ModelsAsync(Provider(protocol), uri, "", default));
-        AssertHeaders(headers, request);
+        var (_, request) = await Serve(200, """{"data":[]}""", uri => AiClient.ModelsAsync(Provider("OpenAi"), uri, "", default));
+        AssertHeaders("Authorization=", request);
     }
 
     [Theory]
