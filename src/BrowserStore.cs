@@ -88,7 +88,6 @@ public sealed class BrowserStore : IDisposable
         lock (_timer)
         {
             _pending = false;
-            var staging = Path.Combine(_root, $"browser-data.{Guid.NewGuid():N}.tmp");
             try
             {
                 var plaintext = JsonSerializer.SerializeToUtf8Bytes(_data);
@@ -96,21 +95,12 @@ public sealed class BrowserStore : IDisposable
                 try { encrypted = ProfileCipher.Encrypt(plaintext, Purpose); }
                 finally { CryptographicOperations.ZeroMemory(plaintext); }
                 Directory.CreateDirectory(_root);
-                using (var output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                {
-                    output.Write(encrypted);
-                    output.Flush(flushToDisk: true);
-                }
-                File.Move(staging, _file, overwrite: true);
+                PortableBackup.WriteAtomically(_file, encrypted);
                 LastError = null;
             }
             catch (Exception ex)
             {
                 LastError = $"Die Profildaten konnten nicht gespeichert werden. ({ex.Message})";
-            }
-            finally
-            {
-                try { File.Delete(staging); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
         }
     }

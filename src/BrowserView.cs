@@ -20,11 +20,7 @@ public sealed class BrowserView : Grid
     public static readonly RoutedEvent DesignAccentChangedEvent = EventManager.RegisterRoutedEvent(
         "DesignAccentChanged", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(BrowserView));
 
-    private static readonly Lazy<string> MediaScript = new(() =>
-    {
-        using var reader = new StreamReader(typeof(BrowserView).Assembly.GetManifestResourceStream("Cylenor.Media.js")!);
-        return reader.ReadToEnd().TrimEnd().TrimEnd(';');
-    });
+    private static readonly Lazy<string> MediaScript = new(() => CookieProtection.ReadScript("Cylenor.Media.js"));
     private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     private readonly BrowserSession session;

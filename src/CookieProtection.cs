@@ -59,7 +59,7 @@ internal sealed class CookieProtection : IDisposable
     /// Trailing whitespace and semicolons are stripped so the text can be wrapped in parentheses
     /// and called.
     /// </summary>
-    private static string ReadScript(string name)
+    internal static string ReadScript(string name)
     {
         using Stream stream = typeof(CookieProtection).Assembly.GetManifestResourceStream(name)!;
         using StreamReader reader = new(stream);

@@ -113,7 +113,7 @@ internal static partial class PortableBackup
         }
     }
 
-    static void WriteAtomically(string path, byte[] bytes)
+    internal static void WriteAtomically(string path, byte[] bytes)
     {
         var destination = Path.GetFullPath(path);
         // The temporary file is in the destination directory, so the move replaces the destination
