@@ -49,7 +49,7 @@ public sealed class BrowserSettings
 public sealed class PerformanceOptions
 {
     public bool SmartTabSleep { get; set; }
-    public int SleepAfterMinutes { get; set; }
+    public int SleepAfterMinutes { get; set; } = 15;
     public bool RamSaver { get; set; }
     public bool BackgroundLimiter { get; set; }
     public bool AdaptivePerformance { get; set; }

@@ -392,6 +392,9 @@ public sealed class BrowserView : Grid
                 RaiseState();
                 UpdateState();
             };
+            // A navigation that turns into a download ends unsuccessfully just before this; the page
+            // stays, and the download runs in WebView2's own list.
+            created.DownloadStarting += (_, _) => { ClearLoadError(); RaiseState(); };
             created.FaviconChanged += (_, _) => AnnounceFavicon(created);
             created.NewWindowRequested += OnNewWindowRequested;
             created.WindowCloseRequested += (_, _) => CloseTabRequested?.Invoke();

@@ -315,8 +315,10 @@ public partial class MainWindow : Window
 
     private void RefreshTabLists()
     {
-        // The tab lists (performance centre, split picker) are built when their page opens, so
-        // nothing shown needs a refresh here.
+        // The split pane titles and an open performance centre show tab titles; the centre is
+        // opened again, as its close button does.
+        UpdatePaneTitles();
+        if (_activePanel == "leistung") OpenPerformanceCenter();
     }
 
     private void SaveSession()
