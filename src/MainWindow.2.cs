@@ -285,8 +285,9 @@ public partial class MainWindow : Window
         if (changed)
         {
             StyleTab(tab);
-            RefreshTabLists();
+            // Duplicate markers first, so a rebuilt performance centre shows them.
             UpdateHistory();
+            RefreshTabLists();
             SaveSession();
         }
 
