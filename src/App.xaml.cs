@@ -145,7 +145,8 @@ public partial class App : Application
             {
                 break;
             }
-            catch (IOException) { /* Einzelnen fehlerhaften Start ignorieren. */ }
+            // A client that sends nothing within four seconds ends only its own read.
+            catch (Exception exception) when (exception is IOException or OperationCanceledException) { /* Einzelnen fehlerhaften Start ignorieren. */ }
         }
     }
 

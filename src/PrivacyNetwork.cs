@@ -173,11 +173,9 @@ sealed class PrivacyPermissions(FrameworkElement view, BrowserSession session)
             // Deny is set first so every early return and caught exception leaves the request
             // denied.
             e.State = CoreWebView2PermissionState.Deny;
-            // Camera and microphone grants are not saved, so an allowance covers this request
+            // No decision is saved in the profile, so an allowance or a denial covers this request
             // only.
-            if (e.PermissionKind is CoreWebView2PermissionKind.Microphone or
-                CoreWebView2PermissionKind.Camera)
-                e.SavesInProfile = false;
+            e.SavesInProfile = false;
             if (e.PermissionKind == CoreWebView2PermissionKind.UnknownPermission ||
                 !Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri? uri) ||
                 uri.Scheme != Uri.UriSchemeHttps) return;
@@ -247,6 +245,9 @@ sealed class PrivacyTorProcess : IDisposable
     internal async Task<int> StartAsync()
     {
         if (IsRunning) return port;
+        // A Tor that exited after an earlier start still holds its control connection and process
+        // handle; they are released before the new start replaces them.
+        Stop();
         lifetime.Token.ThrowIfCancellationRequested();
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         // Startup is capped at two minutes and also ends when Dispose cancels lifetime.
