@@ -17,7 +17,7 @@ public partial class MainWindow : Window
 {
     private async void ClearSiteData()
     {
-        if (_secondary || _clearingSiteData)
+        if (_isPrivate || _clearingSiteData)
             return;
         if (!BrowserDialog.Confirm(this, "Website-Daten löschen?",
             "Cylenor schließt alle normalen Tabs und löscht Cookies, Cache, Website-Berechtigungen und Verlauf. Du wirst auf Websites abgemeldet. Lesezeichen und Filterregeln bleiben verfügbar.",
@@ -52,9 +52,9 @@ public partial class MainWindow : Window
         {
             IsEnabled = true;
             _clearingSiteData = false;
-            foreach (string address in _localLinks)
+            foreach (string address in _queuedAddresses)
                 OpenAddressInNewTab(address);
-            _localLinks.Clear();
+            _queuedAddresses.Clear();
         }
     }
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
         try
         {
             string? image = ShortcutIcon.NormalizeImage(icon);
-            if (image == null || image.Length > 16 * 1024)
+            if (image == null || image.Length > ShortcutIcon.MaxSavedChars)
                 return;
             foreach (Bookmark bookmark in matches)
                 _homeView.UpdateShortcutIcon(bookmark, image);

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         e.Handled = true;
         if (!e.IsRepeat) action();
     }
-    private void AddressBoxKeyDown(object sender, KeyEventArgs e)
+    private void EscapePreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Escape || Keyboard.Modifiers != ModifierKeys.None || _closing || _tab is null || e.IsRepeat) return;
         if (_fullScreen) ExitFullScreen();
@@ -144,13 +144,13 @@ public partial class MainWindow : Window
         BrowserMenus.Add(menu, "Geschlossenen Tab öffnen", "history", ReopenTab, "Strg+Umschalt+T", _closedTabs.Count > 0);
         BrowserMenus.Divide(menu);
         BrowserMenus.Add(menu, "Startseite", "home", ShowStart, "Alt+Pos1");
-        if (!_secondary)
+        if (!_isPrivate)
         {
             BrowserMenus.Add(menu, "Lesezeichen", "bookmark", () => ShowPanel("bookmarks"), "Strg+Umschalt+O");
             // The recent submenu is disabled when _openedTabs is empty but is still shown.
             var recentMenu = BrowserMenus.Add(menu, "Zuletzt geöffnet", "history", enabled: _openedTabs.Count > 0);
             foreach (var entry in _openedTabs)
-                BrowserMenus.Add(recentMenu, entry.Item1, "globe", () => OpenAddressInNewTab(entry.Item2)).ToolTip = entry.Item2;
+                BrowserMenus.Add(recentMenu, entry.Title, "globe", () => OpenAddressInNewTab(entry.Url)).ToolTip = entry.Url;
         }
         // These conditions match the Ctrl+J guard in MainWindowKeyDown.
         BrowserMenus.Add(menu, "Downloads dieser Sitzung", "download", () => _tab?.View?.OpenDownloads(), "Strg+J", _activePanel is null && _tab?.AtHome == false && _tab.View is not null);
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         if (e.Cancel) return;
         AttachWorkspaceForProtectedClose();
         _closing = true;
-        if (!_secondary && _settings.ClearCookiesOnExit)
+        if (!_isPrivate && _settings.ClearCookiesOnExit)
         {
             // Das Fenster bleibt deaktiviert, bis das geschützte Schließen asynchron abgeschlossen ist.
             e.Cancel = true;
@@ -191,11 +191,11 @@ public partial class MainWindow : Window
         }
         else
         {
-            // A copy of _tabs is iterated, so changes to _tabs while saving do not break the loop.
-            foreach (var tab in _tabs.ToArray()) SaveTabProfile(tab);
+            // A copy of _tabs is iterated, so changes to _tabs while views are released do not break the loop.
+            foreach (var tab in _tabs.ToArray()) DisposeView(tab);
             _session.Dispose();
-            // With _secondary set, _store is never flushed here, as in SetStartPageMotion.
-            if (!_secondary) _store.Flush();
+            // With _isPrivate set, _store is never flushed here, as in SetStartPageMotion.
+            if (!_isPrivate) _store.Flush();
         }
     }
 
@@ -211,7 +211,7 @@ public partial class MainWindow : Window
     private void SetStartPageMotion(bool enabled)
     {
         _settings.StartPageMotion = enabled;
-        if (!_secondary) _store.SaveSoon();
+        if (!_isPrivate) _store.SaveSoon();
     }
     private void WindowStateChangedUpdateIcon(object? sender, EventArgs e)
     {
@@ -225,13 +225,7 @@ public partial class MainWindow : Window
     }
     private void SaveAllTabs()
     {
-        foreach (var tab in _tabs) SaveTabProfile(tab);
-    }
-    private void SaveTabProfile(Tab tab)
-    {
-        // A tab keeps no state of its own beyond the session list, so closing only releases its
-        // view before the browser session is disposed.
-        DisposeView(tab);
+        foreach (var tab in _tabs) DisposeView(tab);
     }
     private void AttachWorkspaceForProtectedClose()
     {

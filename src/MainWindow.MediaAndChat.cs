@@ -8,9 +8,9 @@ namespace Cylenor;
 
 public partial class MainWindow
 {
-    private sealed partial class ek
+    private sealed partial class MediaPanel
     {
-        public MainWindow aph = null!;
+        public MainWindow owner = null!;
         public FeaturePage page = null!;
         public StackPanel items = null!;
         public TextBlock status = null!;
@@ -27,7 +27,7 @@ public partial class MainWindow
                 // Snapshot the tabs before the first await, so tabs opened or closed during the
                 // listing cannot disturb the enumeration. Tabs at home or without a view are
                 // skipped.
-                var results = await Task.WhenAll(aph._tabs
+                var results = await Task.WhenAll(owner._tabs
                     .Where(t => t.View is not null && !t.AtHome)
                     .Select(t => (tab: t, view: t.View!))
                     .ToArray()
@@ -48,14 +48,14 @@ public partial class MainWindow
                     }));
                 // The panel may have been swapped out during the awaits. In that case the results
                 // are dropped without touching its items.
-                if (aph.PanelMount.Content != page) return;
+                if (owner.PanelMount.Content != page) return;
                 items.Children.Clear();
                 int count = 0;
                 foreach (var (tab, view, targets) in results)
                 {
                     // Drop results for tabs that were closed or got a new view while listing. Tabs
                     // without media get no group.
-                    if (!aph._tabs.Contains(tab) || tab.View != view || targets.Count == 0) continue;
+                    if (!owner._tabs.Contains(tab) || tab.View != view || targets.Count == 0) continue;
                     var group = FeaturePage.Group(items, tab.Title);
                     var background = new CheckBox
                     {
@@ -66,7 +66,7 @@ public partial class MainWindow
                     background.Checked += (_, _) => view.BackgroundPlayback = true;
                     background.Unchecked += (_, _) => view.BackgroundPlayback = false;
                     group.Children.Add(background);
-                    Action showTab = () => aph.ActivateTab(tab);
+                    Action showTab = () => owner.ActivateTab(tab);
                     foreach (var target in targets)
                     {
                         count++;
@@ -78,12 +78,12 @@ public partial class MainWindow
                         async Task ActAsync(string command, object? settings = null)
                         {
                             string result = await view.MediaActionAsync(target, command, settings);
-                            if (aph.PanelMount.Content == page) mediaStatus.Text = result;
+                            if (owner.PanelMount.Content == page) mediaStatus.Text = result;
                         }
 
                         // Declared before the assignment so the click handler can refer to the
                         // button it belongs to.
-                        var toggle = new Button();
+                        Button toggle = null!;
                         // Last known state for this item, captured by the toggle and updated after
                         // each click. It is not refreshed live, so the label can lag behind the
                         // page.
@@ -95,24 +95,24 @@ public partial class MainWindow
                             {
                                 bool play = !playing;
                                 await ActAsync(play ? "play" : "pause");
-                                if (aph.PanelMount.Content != page || !aph._tabs.Contains(tab) || tab.View != view) return;
+                                if (owner.PanelMount.Content != page || !owner._tabs.Contains(tab) || tab.View != view) return;
                                 // An empty status text means the play command reported no error.
                                 // Only then is a playback that still does not advance treated as
                                 // stalled.
                                 bool stalled = play && string.IsNullOrEmpty(mediaStatus.Text) && !await view.PlaybackAdvancedAsync(target);
                                 if (stalled)
                                 {
-                                    if (aph.PanelMount.Content != page || !aph._tabs.Contains(tab) || tab.View != view) return;
+                                    if (owner.PanelMount.Content != page || !owner._tabs.Contains(tab) || tab.View != view) return;
                                     // Bring the tab to the front, then retry play once before
                                     // telling the user.
-                                    aph.ActivateTab(tab);
+                                    owner.ActivateTab(tab);
                                     string message = await view.MediaActionAsync(target, "play", null);
                                     if (message.Length == 0 && !await view.PlaybackAdvancedAsync(target))
                                         message = "Die Wiedergabe startet noch nicht. Bitte verwende die Wiedergabetaste auf der Website.";
                                     // Show the dialog only outside agent mode, while this tab is
                                     // still current and no other dialog is open.
-                                    if (message.Length != 0 && !aph._agentMode && aph._tab == tab && !aph._modalOpen)
-                                        BrowserDialog.Inform(aph, "Medienwiedergabe", message, "play");
+                                    if (message.Length != 0 && !owner._agentMode && owner._tab == tab && !owner._modalOpen)
+                                        BrowserDialog.Inform(owner, "Medienwiedergabe", message, "play");
                                     return;
                                 }
                                 // Re-list to read the real playing state, matching by frame,
@@ -143,12 +143,12 @@ public partial class MainWindow
                         {
                             actions.Children.Add(FeaturePage.ActionButton("Bild-in-Bild", async () =>
                             {
-                                aph.ActivateTab(tab);
+                                owner.ActivateTab(tab);
                                 string message = await view.MediaActionAsync(target, "pip", null);
                                 // Only messages with these prefixes open a dialog. Any other
                                 // result of the pip command is not shown.
                                 if (message.StartsWith("Diese Seite") || message.StartsWith("Starte das Video"))
-                                    BrowserDialog.Inform(aph, "Bild-in-Bild", message, "play");
+                                    BrowserDialog.Inform(owner, "Bild-in-Bild", message, "play");
                             }));
                         }
                         group.Children.Add(actions);
@@ -320,7 +320,7 @@ public partial class MainWindow
             LoadConnection();
         }
 
-        internal void AddressLostFocus(object sender, KeyboardFocusChangedEventArgs e)
+        internal void ModelLostFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
             RenderHistory();
         }

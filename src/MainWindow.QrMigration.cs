@@ -135,7 +135,7 @@ public partial class MainWindow
                     }
                     // Quick access is refreshed only when shortcuts were added.
                     if (shortcuts != 0) _homeView.SetShortcuts(_store.Shortcuts.ToArray());
-                    if (tabsAdded != 0) RefreshTabIndex();
+                    if (tabsAdded != 0) SaveSession();
                     _store.SaveSoon();
                     message.Text = $"Übernommen: {bookmarks} Lesezeichen, {shortcuts} Schnellzugriffe, {tabsAdded} Tabs.";
                 }

@@ -13,8 +13,8 @@ public partial class MainWindow
             ApplyInitialLayout();
             ActivateTab(first);
             _startingUp = false;
-            RefreshTabIndex();
-            RefreshFloatingCleaner();
+            SaveSession();
+            UpdateDuplicateMarkers();
             _ = WarmUpBrowserEnvironment();
         };
     }
@@ -23,17 +23,5 @@ public partial class MainWindow
     {
         // AddTab skips the strip sizing while _startingUp is set, so it runs once here.
         SizeTabs();
-    }
-
-    private void RefreshTabIndex()
-    {
-        // Stores the tab list and the current tab's index in the session.
-        SaveSession();
-    }
-
-    private void RefreshFloatingCleaner()
-    {
-        // Brings the duplicate markers in line with the tabs and the Duplicate Detection switch.
-        UpdateDuplicateMarkers();
     }
 }

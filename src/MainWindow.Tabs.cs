@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         if (!_startingUp)
         {
             SizeTabs();
-            UpdateHistory();
+            UpdateDuplicateMarkers();
         }
 
         return tab;
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         }
 
         ShowSelected();
-        RequestActiveTabSizing();
+        QueueBringCurrentTabIntoView();
         SaveSession();
     }
 
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
             _performanceUpdate?.Invoke(tab);
         };
         view.StateChanged += (_, _) => SyncTab(tab);
-        if (!_secondary)
+        if (!_isPrivate)
         {
             view.PageFaviconAvailable += (page, initial) => RefreshShortcutIcons(tab, view, page, initial);
         }
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         view.OpenTabRequested += OpenAddressInNewTab;
         view.ResourceBlocked += () =>
         {
-            if (_secondary)
+            if (_isPrivate)
             {
                 _blockedCount++;
             }
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
 
             if (PanelMount.Content is ManagerPane pane)
             {
-                pane.SetBlockedCount(_secondary ? _blockedCount : _store.BlockedTotal);
+                pane.SetBlockedCount(_isPrivate ? _blockedCount : _store.BlockedTotal);
             }
         };
         view.CreatePopupTab = () =>
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
 
         // This runs on every finished state change, not only on changes, so a revisited URL moves
         // back to the top.
-        if (!_secondary && !view.IsLoading && tab.Url is not null)
+        if (!_isPrivate && !view.IsLoading && tab.Url is not null)
         {
             RememberVisit(tab.Title, tab.Url);
         }
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
         {
             StyleTab(tab);
             // Duplicate markers first, so a rebuilt performance centre shows them.
-            UpdateHistory();
+            UpdateDuplicateMarkers();
             RefreshTabLists();
             SaveSession();
         }
@@ -300,18 +300,12 @@ public partial class MainWindow : Window
     private void RememberVisit(string title, string url)
     {
         // Each URL appears at most once, newest first, with at most 32 entries.
-        _openedTabs.RemoveAll(e => e.Item2 == url);
+        _openedTabs.RemoveAll(e => e.Url == url);
         _openedTabs.Insert(0, (title, url));
         if (_openedTabs.Count > 32)
         {
             _openedTabs.RemoveAt(_openedTabs.Count - 1);
         }
-    }
-
-    private void UpdateHistory()
-    {
-        // Runs wherever the set of tabs or a tab address changes, so the duplicate markers follow.
-        UpdateDuplicateMarkers();
     }
 
     private void RefreshTabLists()
@@ -324,7 +318,7 @@ public partial class MainWindow : Window
 
     private void SaveSession()
     {
-        if (_secondary || _startingUp || _closing || _tab is null)
+        if (_isPrivate || _startingUp || _closing || _tab is null)
         {
             return;
         }
@@ -380,8 +374,8 @@ public partial class MainWindow : Window
             : secure ? "lock" : "globe";
         FullScreenOrigin.Text = host?.GetLeftPart(UriPartial.Authority) ?? "Cylenor Browser";
 
-        StarButton.Visibility = onPage && !_secondary && host is not null ? Visibility.Visible : Visibility.Collapsed;
-        bool saved = !_secondary && _store.Bookmarks.Any(b => b.Url == tab.Url);
+        StarButton.Visibility = onPage && !_isPrivate && host is not null ? Visibility.Visible : Visibility.Collapsed;
+        bool saved = !_isPrivate && _store.Bookmarks.Any(b => b.Url == tab.Url);
         StarIcon.Ink = saved ? AccentInk : MutedInk;
         StarButton.ToolTip = saved ? "Lesezeichen entfernen (Strg+D)" : "Lesezeichen speichern (Strg+D)";
 
@@ -392,7 +386,7 @@ public partial class MainWindow : Window
         ShieldIcon.Ink = shielded ? AccentInk : MutedInk;
 
         string heading = PanelHeading?.Label ?? (tab.AtHome ? "Startseite" : tab.Title);
-        Title = heading + (_secondary ? " · Privat" : "") + " – Cylenor Browser";
+        Title = heading + (_isPrivate ? " · Privat" : "") + " – Cylenor Browser";
     }
 
     private void NavigateInput(string input)
@@ -480,7 +474,7 @@ public partial class MainWindow : Window
         tab.AtHome = false;
         tab.Url = target;
         tab.Title = new Uri(target).IdnHost;
-        UpdateHistory();
+        UpdateDuplicateMarkers();
         // Taken before ActivateTab so only a view that already existed is sent to the target here.
         bool hadView = tab.View is not null;
         Keyboard.ClearFocus();
@@ -498,10 +492,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        // While _clearingSiteData is set, addresses are queued in _localLinks instead of opening tabs.
+        // While _clearingSiteData is set, addresses are queued in _queuedAddresses instead of opening tabs.
         if (_clearingSiteData)
         {
-            _localLinks.Add(address);
+            _queuedAddresses.Add(address);
             return;
         }
 
@@ -619,7 +613,7 @@ public partial class MainWindow : Window
             SaveSession();
         }
 
-        UpdateHistory();
+        UpdateDuplicateMarkers();
     }
 
     private void DisposeView(Tab tab)
@@ -651,7 +645,7 @@ public partial class MainWindow : Window
 
     private void AddBookmark()
     {
-        if (_secondary || _activePanel is not null || _tab is not { AtHome: false, Url: { } url } tab)
+        if (_isPrivate || _activePanel is not null || _tab is not { AtHome: false, Url: { } url } tab)
         {
             return;
         }
@@ -669,7 +663,7 @@ public partial class MainWindow : Window
 
     private void ShowPanel(string kind)
     {
-        if (_tab is null || _secondary && kind == "bookmarks")
+        if (_tab is null || _isPrivate && kind == "bookmarks")
         {
             return;
         }
@@ -688,7 +682,7 @@ public partial class MainWindow : Window
 
         _activePanel = kind;
         var host = !_tab.AtHome && Uri.TryCreate(_tab.Url, UriKind.Absolute, out var uri) ? uri : null;
-        var pane = new ManagerPane(kind, _secondary, _settings, _blocker, _store, host, _secondary ? _blockedCount : _store.BlockedTotal);
+        var pane = new ManagerPane(kind, _isPrivate, _settings, _blocker, _store, host, _isPrivate ? _blockedCount : _store.BlockedTotal);
 
         pane.CloseRequested += () =>
         {
@@ -710,7 +704,7 @@ public partial class MainWindow : Window
                 tab.View?.RefreshCookieProtection();
             }
 
-            if (!_secondary)
+            if (!_isPrivate)
             {
                 SaveSession();
             }
@@ -725,7 +719,7 @@ public partial class MainWindow : Window
     private void TabAreaSizeChanged(object sender, SizeChangedEventArgs e)
     {
         SizeTabs();
-        RequestActiveTabSizing();
+        QueueBringCurrentTabIntoView();
     }
 
     private void SizeTabs()
@@ -758,7 +752,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void RequestActiveTabSizing()
+    private void QueueBringCurrentTabIntoView()
     {
         if (_tab is null)
         {

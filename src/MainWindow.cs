@@ -24,29 +24,29 @@ public partial class MainWindow
 
     private void UpdateSplitLayout(Tab active)
     {
-        bool and = _activePanel == null && !_fullScreen && _splitLeft != null && _splitRight != null && IsSplitPane(active);
-        bool should = PaneDivider.Visibility == Visibility.Visible;
+        bool split = _activePanel == null && !_fullScreen && _splitLeft != null && _splitRight != null && IsSplitPane(active);
+        bool wasSplit = PaneDivider.Visibility == Visibility.Visible;
         // The grid is touched only when the split state flips, so dragged column widths survive
         // repeated calls.
-        if (and != should)
+        if (split != wasSplit)
         {
             // Leaving split mode stores the current widths in _splitSavedLeft and _splitSavedRight, so re-entering restores
             // the user's division.
-            if (should) { _splitSavedLeft = SplitLeftColumn.Width; _splitSavedRight = SplitRightColumn.Width; }
+            if (wasSplit) { _splitSavedLeft = SplitLeftColumn.Width; _splitSavedRight = SplitRightColumn.Width; }
             // A 100 px minimum keeps either pane from being dragged to nothing; collapsed columns
             // must allow 0.
-            SplitLeftColumn.MinWidth = SplitRightColumn.MinWidth = and ? 100 : 0;
-            SplitLeftColumn.Width = and ? _splitSavedLeft : new GridLength(1,GridUnitType.Star);
-            SplitRightColumn.Width = and ? _splitSavedRight : new GridLength(0);
-            DividerColumn.Width = new GridLength(and ? 5 : 0);
-            LeftPaneTitle.Visibility = RightPaneBar.Visibility = PaneDivider.Visibility = and ? Visibility.Visible : Visibility.Collapsed;
+            SplitLeftColumn.MinWidth = SplitRightColumn.MinWidth = split ? 100 : 0;
+            SplitLeftColumn.Width = split ? _splitSavedLeft : new GridLength(1,GridUnitType.Star);
+            SplitRightColumn.Width = split ? _splitSavedRight : new GridLength(0);
+            DividerColumn.Width = new GridLength(split ? 5 : 0);
+            LeftPaneTitle.Visibility = RightPaneBar.Visibility = PaneDivider.Visibility = split ? Visibility.Visible : Visibility.Collapsed;
         }
-        if (and) { UpdatePaneTitles(); }
+        if (split) { UpdatePaneTitles(); }
         foreach (Tab tab in _tabs)
         {
             // A pane shows only for tabs away from home that are the active tab or, in split mode,
-            // a tab for which A holds.
-            bool paneVisible = _activePanel == null && !tab.AtHome && (tab == active || (and && IsSplitPane(tab)));
+            // one of the two split panes.
+            bool paneVisible = _activePanel == null && !tab.AtHome && (tab == active || (split && IsSplitPane(tab)));
             // Views are created lazily, or taken over from a prewarmed state, only once a tab
             // becomes visible.
             if (paneVisible && tab.Url is string url && (tab.View == null || tab.Prewarmed))
@@ -62,9 +62,9 @@ public partial class MainWindow
             {
                 // The right tab (_splitRight) goes to column 2, past the divider column; every other view
                 // sits in column 0.
-                Grid.SetColumn(browser, and && tab == _splitRight ? 2 : 0);
+                Grid.SetColumn(browser, split && tab == _splitRight ? 2 : 0);
                 browser.Visibility = paneVisible ? Visibility.Visible : Visibility.Collapsed;
-                browser.WatchPaneFocus(and && paneVisible);
+                browser.WatchPaneFocus(split && paneVisible);
             }
         }
     }
@@ -142,7 +142,7 @@ public partial class MainWindow
 
     private bool CanRunBackgroundWork()
     {
-        if (_closing || _clearingSiteData || _secondary || _session.IsTor || _settings.Performance.LowBandwidth) { return false; }
+        if (_closing || _clearingSiteData || _isPrivate || _session.IsTor || _settings.Performance.LowBandwidth) { return false; }
         return !_settings.Performance.AdaptivePerformance || !PerformanceConditions.Current().Conserve;
     }
 
@@ -210,11 +210,11 @@ public partial class MainWindow
     /// <summary>
     /// Private windows keep their workspace in _workspace and never persist it, matching SaveWorkspace.
     /// </summary>
-    private WorkspaceState Workspace => _secondary ? _workspace : _store.Workspace;
+    private WorkspaceState Workspace => _isPrivate ? _workspace : _store.Workspace;
 
     private void SaveWorkspace()
     {
-        if (!_secondary) { _store.SaveSoon(); }
+        if (!_isPrivate) { _store.SaveSoon(); }
     }
 
     private void OpenWorkspace()
@@ -240,7 +240,7 @@ public partial class MainWindow
             sections.Children.Add(button);
         }
         page.Body.Children.Add(sections);
-        if (_secondary)
+        if (_isPrivate)
         {
             page.Body.Children.Add(FeaturePage.Text("Dieser Arbeitsbereich gehört nur zu diesem privaten Fenster.", 14));
         }
@@ -401,7 +401,7 @@ public partial class MainWindow
     public MainWindow(App app, bool isPrivate, string incomingAddress, bool tor = false, string torExecutable = null)
     {
         _app = app;
-        _secondary = isPrivate;
+        _isPrivate = isPrivate;
         _store = app.Store!;
         // A private window works on a cloned settings object so its changes never reach the shared
         // store.
@@ -428,7 +428,7 @@ public partial class MainWindow
         _homeView.MotionChanged += enabled =>
         {
             _settings.StartPageMotion = enabled;
-            if (!_secondary) { _store.SaveSoon(); }
+            if (!_isPrivate) { _store.SaveSoon(); }
         };
         HomeMount.Content = _homeView;
         InitializeDesign();
@@ -464,13 +464,13 @@ public partial class MainWindow
             ApplyInitialLayout();
             ActivateTab(first);
             _startingUp = false;
-            RefreshTabIndex();
+            SaveSession();
             UpdateDuplicateMarkers();
             _ = WarmUpBrowserEnvironment();
         };
         StateChanged += (_, _) => MaxIcon.Kind = WindowState == WindowState.Maximized ? "restore" : "max";
         // handledEventsToo is true, so this handler also sees keys that were already handled.
-        AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(AddressBoxKeyDown), true);
+        AddHandler(Keyboard.PreviewKeyDownEvent, new KeyEventHandler(EscapePreviewKeyDown), true);
         AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(MainWindowKeyDown));
     }
 

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     private int _dragIndex;
     private Tab? _dragging;
     private readonly App _app;
-    private readonly bool _secondary;
+    private readonly bool _isPrivate;
     private readonly BrowserStore _store;
     private readonly BrowserSession _session;
     private readonly AdBlocker _blocker;
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     private string? _activePanel;
     private long _downloadLength;
     private bool _fullScreen, _adsMenuOpen;
-    private readonly List<string> _localLinks = [];
+    private readonly List<string> _queuedAddresses = [];
     private WindowState _restoreState = WindowState.Maximized;
     private bool _modalOpen;
     private Action<Tab>? _performanceUpdate;
@@ -92,12 +92,9 @@ public partial class MainWindow : Window
         assistant.history = new StackPanel();
         assistant.input = FeaturePage.Field("Nachricht", "", true);
         assistant.status = FeaturePage.Text("", 14);
-        assistant.cancel = new Button();
-        assistant.send = new Button();
-        assistant.active = null;
         assistant.providers.SelectionChanged += assistant.ProviderChanged;
         assistant.address.TextChanged += assistant.AddressChanged;
-        assistant.models.LostKeyboardFocus += assistant.AddressLostFocus;
+        assistant.models.LostKeyboardFocus += assistant.ModelLostFocus;
         assistant.models.SelectionChanged += assistant.ModelChanged;
         assistant.config.Children.Add(FeaturePage.Text("Anbieter", 14));
         assistant.config.Children.Add(assistant.providers);
@@ -365,12 +362,12 @@ public partial class MainWindow : Window
         // (punycode) form.
         if (tab != null && !tab.AtHome && tab.Url is { } url && Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) && BrowserAddress.IsWebUrl(url))
             host = uri.IdnHost;
-        var center = new DesignCenter(_settings.Design, host, _secondary, () =>
+        var center = new DesignCenter(_settings.Design, host, _isPrivate, () =>
         {
             ApplyDesign(true);
-            // Only the primary window persists settings. Secondary windows apply changes without
+            // Only a normal window persists settings. Private windows apply changes without
             // saving.
-            if (!_secondary)
+            if (!_isPrivate)
                 _store.SaveSoon();
         }, () =>
         {
@@ -407,11 +404,10 @@ public partial class MainWindow : Window
 
     private void ShowMedia()
     {
-        var media = new ek { aph = this };
+        var media = new MediaPanel { owner = this };
         media.page = new FeaturePage("Mediensteuerung");
         media.items = new StackPanel();
         media.status = FeaturePage.Text("", 14);
-        media.refresh = new Button();
         media.refresh = FeaturePage.ActionButton("Player aktualisieren", media.Reload);
         media.page.Body.Children.Add(media.refresh);
         media.page.Body.Children.Add(media.status);
@@ -470,7 +466,7 @@ public partial class MainWindow : Window
 
     private void OpenWindow(bool tor, string? torClient = null)
     {
-        // Windows opened from here are always secondary, so they never save the store.
+        // Windows opened from here are always private, so they never save the store.
         var window = new MainWindow(_app, true, null, tor, torClient);
         if (tor)
         {
@@ -495,7 +491,7 @@ public partial class MainWindow : Window
             tab.View?.RefreshCookieProtection();
             tab.View?.RefreshAdLayout();
         }
-        if (!_secondary)
+        if (!_isPrivate)
             _store.SaveSoon();
         UpdateChrome(false);
     }
