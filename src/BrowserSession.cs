@@ -17,12 +17,12 @@ public sealed class BrowserSession : IDisposable
     private Task<CoreWebView2Environment>? environmentTask;
     private CoreWebView2Controller? torVerificationController;
     private Task? torRefresh;
-    private readonly Cylenor.PrivacyTorProcess? torProcess;
+    private readonly PrivacyTorProcess? torProcess;
     private DateTime? torVerifiedAt;
     private bool cookieCleanupInProgress;
     private bool disposed;
     internal PrivacyActivity Activity { get; } = new();
-    private readonly Queue<DateTime> gestures = new();
+    private readonly Queue<DateTime> grants = new();
     static BrowserSession()
         => AppDomain.CurrentDomain.ProcessExit += delegate
         {
@@ -54,7 +54,7 @@ public sealed class BrowserSession : IDisposable
             ? Path.Combine(privateProfileRoot, Guid.NewGuid().ToString("N"))
             : Path.Combine(storage, "WebView2");
         // A Tor process uses the same session folder, so it is only created for Tor windows.
-        if (torExecutable is not null) { if (!tor) throw new ArgumentException("Ein lokaler Tor-Prozess benötigt ein Tor-Fenster."); torProcess = new Cylenor.PrivacyTorProcess(torExecutable, sessionFolder); }
+        if (torExecutable is not null) { if (!tor) throw new ArgumentException("Ein lokaler Tor-Prozess benötigt ein Tor-Fenster."); torProcess = new PrivacyTorProcess(torExecutable, sessionFolder); }
         // The background scan for abandoned private folders runs once per private root per
         // process.
         if (automaticStorageMaintenance.TryAdd(privateProfileRoot, 0))
@@ -80,7 +80,7 @@ public sealed class BrowserSession : IDisposable
 
     private async Task<CoreWebView2Environment> CreateEnvironmentAsync()
     {
-        await WaitForProcessHandleReleaseAsync();
+        await PrepareStorageAsync();
         if (IsPrivate && activityLock is null)
             activityLock = new FileStream(Path.Combine(sessionFolder, ".cylenor-session"), FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
         // Read before the Tor process and environment start, so only a marker left by an earlier
@@ -102,7 +102,7 @@ public sealed class BrowserSession : IDisposable
         }
         if (clearCookies)
         {
-            await ClearAllAsync(environment, new IntPtr(-3), CoreWebView2BrowsingDataKinds.Cookies).ConfigureAwait(true);
+            await ClearProfileDataAsync(environment, new IntPtr(-3), CoreWebView2BrowsingDataKinds.Cookies).ConfigureAwait(true);
             File.Delete(cookieCleanupMarker);
         }
         return environment;
@@ -122,12 +122,12 @@ public sealed class BrowserSession : IDisposable
     }
 
     /// <summary>Begrenzt erteilte Berechtigungen je Profil auf window/spacing Freigaben innerhalb von <paramref name="window"/>, z. B. 3 in 30 s.</summary>
-    internal bool Gesture(TimeSpan spacing, TimeSpan window)
+    internal bool TryRecordGrant(TimeSpan spacing, TimeSpan window)
     {
         var now = DateTime.UtcNow;
-        while (gestures.TryPeek(out var at) && now - at >= window) gestures.Dequeue();
-        if (gestures.Count >= window / spacing) return false;
-        gestures.Enqueue(now);
+        while (grants.TryPeek(out var at) && now - at >= window) grants.Dequeue();
+        if (grants.Count >= window / spacing) return false;
+        grants.Enqueue(now);
         return true;
     }
     /// <summary>Zeigt an, ob eine frühere Cookie-Löschung noch aussteht.</summary>
@@ -178,11 +178,11 @@ public sealed class BrowserSession : IDisposable
         {
             closeWebViews();
             if (environmentTask is { IsFaulted: false, IsCanceled: false }) await CloseBrowserProcessAsync(await environmentTask).ConfigureAwait(true);
-            await WaitForProcessHandleReleaseAsync();
+            await PrepareStorageAsync();
             // A fresh environment on the same folder, opened only after the old browser process
             // has ended.
             var environment = await CreateCoreEnvironmentAsync();
-            await ClearAllAsync(environment, new IntPtr(-3), CoreWebView2BrowsingDataKinds.Cookies).ConfigureAwait(true);
+            await ClearProfileDataAsync(environment, new IntPtr(-3), CoreWebView2BrowsingDataKinds.Cookies).ConfigureAwait(true);
             // Deleted only after the cookies are cleared. Any failure leaves the marker for the
             // next start.
             File.Delete(cookieCleanupMarker);
@@ -214,9 +214,9 @@ public sealed class BrowserSession : IDisposable
         var environment = await GetEnvironmentAsync();
         // The session may have been disposed while the environment was awaited.
         ObjectDisposedException.ThrowIf(disposed, this);
-        await ClearAllAsync(environment, ownerHandle, CoreWebView2BrowsingDataKinds.AllProfile);
+        await ClearProfileDataAsync(environment, ownerHandle, CoreWebView2BrowsingDataKinds.AllProfile);
     }
-    private async Task ClearAllAsync(
+    private async Task ClearProfileDataAsync(
         CoreWebView2Environment environment, nint ownerHandle, CoreWebView2BrowsingDataKinds kinds)
     {
         var options = environment.CreateCoreWebView2ControllerOptions();
@@ -311,7 +311,7 @@ public sealed class BrowserSession : IDisposable
         catch (UnauthorizedAccessException) { }
         catch (EncryptedWebStorageException) { }
     }
-    private async Task WaitForProcessHandleReleaseAsync()
+    private async Task PrepareStorageAsync()
     {
         await Task.Run(() =>
         {

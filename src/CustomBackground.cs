@@ -97,8 +97,7 @@ internal static partial class CustomBackground
                 FileMode.Open,
                 FileAccess.Read,
                 FileShare.Read | FileShare.Delete);
-            var length = source.Length;
-            if (length is > MaxFileBytes or 0)
+            if (source.Length is > MaxFileBytes or 0)
                 throw new InvalidDataException("Wähle ein Bild mit höchstens 128 MB.");
 
             // The source stays open while it is decoded.
@@ -116,18 +115,18 @@ internal static partial class CustomBackground
                 }
             }
 
-            using var decoded = new PngBuffer();
+            using var png = new PngBuffer();
             cancellation.ThrowIfCancellationRequested();
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
-            encoder.Save(decoded);
+            encoder.Save(png);
             cancellation.ThrowIfCancellationRequested();
-            if (decoded.Length > MaxOwnedBytes)
+            if (png.Length > MaxOwnedBytes)
                 throw new InvalidDataException("Das normalisierte Bild ist zu groß.");
             // Trims the buffer to the exact PNG length, so GetBuffer returns only image bytes and
             // no trailing zeros get encrypted. The cast is within range because of the
             // MaxOwnedBytes check above. The setter override wipes the larger array it replaces.
-            decoded.Capacity = (int)decoded.Length;
+            png.Capacity = (int)png.Length;
 
             // Lock order is Gate first, then options, as in Reset. Taking them the other way round
             // could deadlock against a concurrent reset.
@@ -137,7 +136,7 @@ internal static partial class CustomBackground
                 // The final check and promotion happen under the options lock.
                 return WriteEncryptedFile(
                     Path.Combine(profileRoot, ImageFile),
-                    decoded.GetBuffer(),
+                    png.GetBuffer(),
                     verifyRoundTrip: false,
                     beforeCommit: staging =>
                     {
@@ -203,11 +202,11 @@ internal static partial class CustomBackground
                 .ToArray();
             // Staging files are kept unless an adopted image exists to verify.
             if (sealedStages.Length == 0 || !ManagedFileExists(adopted)) return;
-            byte[]? encrypted = null;
+            byte[]? decrypted = null;
             try
             {
-                encrypted = DecryptDurable(adopted);
-                AssertPngBytes(encrypted);
+                decrypted = DecryptDurable(adopted);
+                AssertPngBytes(decrypted);
             }
             catch (Exception ex) when (IsImageError(ex))
             {
@@ -216,7 +215,7 @@ internal static partial class CustomBackground
             }
             finally
             {
-                if (encrypted is not null) CryptographicOperations.ZeroMemory(encrypted);
+                if (decrypted is not null) CryptographicOperations.ZeroMemory(decrypted);
             }
 
             foreach (var stage in sealedStages)

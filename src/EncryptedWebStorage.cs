@@ -51,11 +51,11 @@ internal static partial class EncryptedWebStorage
             if (!Exists(sessions)) return;
             // The handle on Private stays open while its children are enumerated and encrypted.
             using var parent = Open(sessions, true, out var info);
-            Host(sessions, parent, info);
+            EnsureEncrypted(sessions, parent, info);
             foreach (var folder in new DirectoryInfo(sessions).EnumerateDirectories())
                 if (Guid.TryParseExact(folder.Name, "N", out _))
                 {
-                    using var private_ = Open(folder.FullName, true, out _);
+                    using var sessionHandle = Open(folder.FullName, true, out _);
                     if (Exists(Path.Combine(folder.FullName, ".cylenor-session")) || Exists(Path.Combine(folder.FullName, "EBWebView"))) EncryptTree(folder.FullName);
                 }
         });
@@ -80,7 +80,7 @@ internal static partial class EncryptedWebStorage
             var sessions = Path.Combine(storage, "Private");
             Directory.CreateDirectory(sessions);
             using var parent = Open(sessions, true, out var info);
-            Host(sessions, parent, info);
+            EnsureEncrypted(sessions, parent, info);
             var folder = Path.Combine(sessions, privateId);
             Directory.CreateDirectory(folder);
             EncryptTree(folder);
@@ -137,10 +137,10 @@ internal static partial class EncryptedWebStorage
     private static void EncryptTree(string folder, int depth = 0)
     {
         if (depth > 256) throw new EncryptedWebStorageException("Der Browser-Profilspeicher enthält zu tief verschachtelte Unterordner für eine sichere Prüfung.", null);
-        using var object_ = Open(folder, true, out var info);
+        using var folderHandle = Open(folder, true, out var info);
         // Encrypting the folder itself before its contents marks it, so files created there later
         // are encrypted as well.
-        Host(folder, object_, info);
+        EnsureEncrypted(folder, folderHandle, info);
         foreach (var child in new DirectoryInfo(folder).EnumerateFileSystemInfos())
         {
             var attributes = child.Attributes;
@@ -152,7 +152,7 @@ internal static partial class EncryptedWebStorage
                 // A second hard link would reach the same data under a name outside this tree, so
                 // only single-link files are accepted.
                 if (fileInfo.NumberOfLinks != 1) throw new EncryptedWebStorageException(EncryptedWebStorage.Linked, null);
-                Host(child.FullName, file, fileInfo);
+                EnsureEncrypted(child.FullName, file, fileInfo);
             }
         }
     }
@@ -178,7 +178,7 @@ internal static partial class EncryptedWebStorage
         }
         return file;
     }
-    private static void Host(string path, SafeFileHandle file, FileInformation info)
+    private static void EnsureEncrypted(string path, SafeFileHandle file, FileInformation info)
     {
         if ((info.Attributes & FileAttributes.Encrypted) != 0) return;
         // Attributes are read again from the same handle to confirm that encryption really took
@@ -188,13 +188,13 @@ internal static partial class EncryptedWebStorage
     }
     private static string FinalPath(SafeFileHandle file)
     {
-        const uint normalizedDevice = 0;
+        const uint normalizedDosPath = 0;
         var result = new StringBuilder(512);
-        var length = GetFinalPathNameByHandleW(file, result, (uint)result.Capacity, normalizedDevice);
+        var length = GetFinalPathNameByHandleW(file, result, (uint)result.Capacity, normalizedDosPath);
         if (length >= result.Capacity)
         {
             result.EnsureCapacity(checked((int)length + 1));
-            length = GetFinalPathNameByHandleW(file, result, (uint)result.Capacity, normalizedDevice);
+            length = GetFinalPathNameByHandleW(file, result, (uint)result.Capacity, normalizedDosPath);
         }
         if (length == 0 || length >= result.Capacity) throw new Win32Exception(Marshal.GetLastWin32Error());
         var path = result.ToString();
@@ -242,7 +242,7 @@ internal static partial class EncryptedWebStorage
                 {
                     Paths = root.OpenSubKey(@"Software\Policies\Microsoft\Edge\WebView2\UserDataFolder"),
                 };
-                using var policyRead1 = policyRead.Paths;
+                using var folderPolicyKey = policyRead.Paths;
                 using (var subkey = root.OpenSubKey(@"Software\Policies\Microsoft\Edge\WebView2\AdditionalBrowserArguments"))
                 {
                     // An environment variable already checked takes precedence, so the policy

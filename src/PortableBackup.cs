@@ -11,7 +11,7 @@ internal static partial class PortableBackup
     /// (36-51), then ciphertext. The header is 8 + 16 + 12 = 36 bytes, and the overhead is 36 + 16
     /// = 52.
     /// </summary>
-    const int VersionSize = 8, SaltSize = 16, NonceSize = 12,
+    const int PrefixSize = 8, SaltSize = 16, NonceSize = 12,
         TagSize = 16, HeaderSize = 36;
     internal const int Overhead = 52;
     internal const int MaxContentBytes = 32 * 1024 * 1024;
@@ -49,9 +49,9 @@ internal static partial class PortableBackup
             var result = new byte[Overhead + json.Length];
             Magic.CopyTo(result);
             result[7] = 1;
-            var salt = result.AsSpan(VersionSize, SaltSize);
+            var salt = result.AsSpan(PrefixSize, SaltSize);
             var nonce = result.AsSpan(
-                VersionSize + SaltSize, NonceSize);
+                PrefixSize + SaltSize, NonceSize);
             RandomNumberGenerator.Fill(salt);
             RandomNumberGenerator.Fill(nonce);
             Rfc2898DeriveBytes.Pbkdf2(password, salt, key,
@@ -87,11 +87,11 @@ internal static partial class PortableBackup
         try
         {
             Rfc2898DeriveBytes.Pbkdf2(password, file.AsSpan(
-                    VersionSize, SaltSize), key,
+                    PrefixSize, SaltSize), key,
                 Iterations, HashAlgorithmName.SHA256);
             using var aes = new AesGcm(key, TagSize);
             aes.Decrypt(file.AsSpan(
-                    VersionSize + SaltSize, NonceSize),
+                    PrefixSize + SaltSize, NonceSize),
                 file.AsSpan(Overhead), file.AsSpan(HeaderSize, TagSize),
                 json, file.AsSpan(0, HeaderSize));
             using var document =
@@ -121,27 +121,27 @@ internal static partial class PortableBackup
         var temporary = Path.Combine(
             Path.GetDirectoryName(destination)!,
             $".cylenor-backup-{Guid.NewGuid():N}.tmp");
-        // complete is true only while a temporary file exists that has not yet been moved; the
-        // finally block then deletes it.
-        var complete = false;
+        // temporaryPending is true only while a temporary file exists that has not yet been moved;
+        // the finally block then deletes it.
+        var temporaryPending = false;
         try
         {
             using (var stream = new FileStream(
                 temporary, FileMode.CreateNew, FileAccess.Write,
                 FileShare.None))
             {
-                complete = true;
+                temporaryPending = true;
                 stream.Write(bytes);
                 // Flushes to disk before the rename, so the destination never points at unwritten
                 // data.
                 stream.Flush(true);
             }
             File.Move(temporary, destination, overwrite: true);
-            complete = false;
+            temporaryPending = false;
         }
         finally
         {
-            if (complete) File.Delete(temporary);
+            if (temporaryPending) File.Delete(temporary);
         }
     }
 }

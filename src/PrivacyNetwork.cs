@@ -200,7 +200,7 @@ sealed class PrivacyPermissions(FrameworkElement view, BrowserSession session)
                 return;
             // Allow also needs the view still visible after the dialog and the session check to
             // pass.
-            if (view.IsVisible && session.Gesture(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)))
+            if (view.IsVisible && session.TryRecordGrant(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)))
             { e.State = CoreWebView2PermissionState.Allow; allowed = true; }
         }
         catch (Exception) { e.State = CoreWebView2PermissionState.Deny; Diagnostics.Write("WEBVIEW2_PERMISSION_FAILED"); }

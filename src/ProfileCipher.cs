@@ -28,7 +28,7 @@ internal static partial class ProfileCipher
     /// <summary>
     /// The purpose is DPAPI entropy, so an envelope only opens for the purpose it was written with.
     /// </summary>
-    static byte[] Scope(string purpose)
+    static byte[] Entropy(string purpose)
         => Encoding.UTF8.GetBytes("Cylenor/Profile/v1/" + purpose);
 
     internal static byte[] Encrypt(byte[] plaintext, string purpose)
@@ -38,7 +38,7 @@ internal static partial class ProfileCipher
         try
         {
             var wrapped = ProtectedData.Protect(
-                key, Scope(purpose), DataProtectionScope.CurrentUser);
+                key, Entropy(purpose), DataProtectionScope.CurrentUser);
             // checked makes oversized input throw instead of wrapping. For a 230-byte wrapped key
             // the tag is at 255 and the ciphertext at 271.
             var tagOffset = checked(WrappedKeyOffset + wrapped.Length);
@@ -82,7 +82,7 @@ internal static partial class ProfileCipher
         var tagOffset = WrappedKeyOffset + wrappedLength;
         var key = ProtectedData.Unprotect(
             envelope.AsSpan(WrappedKeyOffset, wrappedLength).ToArray(),
-            Scope(purpose), DataProtectionScope.CurrentUser);
+            Entropy(purpose), DataProtectionScope.CurrentUser);
         try
         {
             // Unprotect returns whatever was wrapped, so the length is checked before use.
