@@ -10,12 +10,12 @@ using Microsoft.Web.WebView2.Core;
 namespace Cylenor;
 
 /// <summary>
-/// ページごとのレイアウト補正スクリプトを実行します。ページで読み込まれたリソースのホストを記録し、
-/// DOM 構築完了（またはナビゲーション完了）のあと、ブロック対象のホストを埋め込みスクリプトに渡します。
+/// Runs the per-page layout repair script. It records the hosts of the resources a page loads and,
+/// once the DOM is built (or the navigation completes), hands the blocked ones to the embedded script.
 /// </summary>
 internal sealed class AdLayout : IDisposable
 {
-    // --- レイアウト補正スクリプト ---
+    // The layout repair script.
     private static readonly Lazy<string> _layoutJs = new(() =>
     {
         using (var s = typeof(AdLayout).Assembly.GetManifestResourceStream("Cylenor.AdLayout.js"))
@@ -27,7 +27,7 @@ internal sealed class AdLayout : IDisposable
     private readonly AdBlocker _blocker;
     private readonly DispatcherTimer _timer;
     private ulong _navigationId;
-    private bool _dom;
+    private bool _domReady;
     private bool _applied;
     private bool _disposed;
     private readonly HashSet<(string Host, string Context)> _hosts = new();
@@ -53,7 +53,7 @@ internal sealed class AdLayout : IDisposable
         // current id keeps the hosts recorded so far.
         if (e.Cancel || e.NavigationId == _navigationId) return;
         _navigationId = e.NavigationId;
-        _dom = false;
+        _domReady = false;
         _applied = false;
         _hosts.Clear();
         _timer.Stop();
@@ -61,23 +61,23 @@ internal sealed class AdLayout : IDisposable
 
     private void OnDomContentLoaded(object? _, CoreWebView2DOMContentLoadedEventArgs e)
     {
-        if (e.NavigationId != _navigationId) return;   // 新しい遷移はすでに動いている
-        _dom = true;
+        if (e.NavigationId != _navigationId) return;   // A newer navigation is already under way.
+        _domReady = true;
         Refresh();
     }
 
-    // DOMContentLoaded が届かなかったページでは Completed を起点にします。
+    // On pages where DOMContentLoaded never arrives, Completed starts the script instead.
     private void OnNavigationCompleted(object? _, CoreWebView2NavigationCompletedEventArgs e)
     {
         if (e.NavigationId != _navigationId || !e.IsSuccess) return;
-        if (!_dom)
+        if (!_domReady)
         {
-            _dom = true;
+            _domReady = true;
             Refresh();
         }
     }
 
-    // 読み込まれたリソースのホストを記録し、新しいホストなら再実行を予約します。
+    // Records the host of a loaded resource and, for a new host, schedules another run.
     public void Record(Uri request, CoreWebView2WebResourceContext context)
     {
         // At 512 entries new hosts are dropped, so the set and each script argument stay bounded.
@@ -99,17 +99,17 @@ internal sealed class AdLayout : IDisposable
             Refresh();
     }
 
-    // 重ねて呼ばれてもタイマーで合流し、35ms 後に 1 度だけ実行します。
+    // Repeated calls merge in the timer, so the script runs once, 35 ms later.
     public void Refresh()
     {
-        if (_disposed || !_dom) return;
+        if (_disposed || !_domReady) return;
         _timer.Start();
     }
 
     private async void OnTick(object? _, EventArgs __)
     {
         _timer.Stop();
-        if (_disposed || !_dom) return;
+        if (_disposed || !_domReady) return;
         try
         {
             var source = _core.Source;
@@ -122,7 +122,7 @@ internal sealed class AdLayout : IDisposable
             var needed = enabled && (hosts.Length > 0 || AdBlocker.IsGolemPage(page));
             // Once the script has run with true, later ticks still run it with false so it learns
             // cleanup is no longer needed.
-            if (!needed && !_applied) return;        // 広告なしのページでは注入も実行もしない
+            if (!needed && !_applied) return;        // A page without ads gets no injection and no run.
             // Serializing yields a quoted JavaScript string literal; the fragment is cut so
             // in-page anchor jumps still match.
             var url = JsonSerializer.Serialize(source.Split('#', 2)[0]);
@@ -136,7 +136,7 @@ internal sealed class AdLayout : IDisposable
         }
         catch (Exception e) when (e is InvalidOperationException or COMException)
         {
-            // 例外は無視する。
+            // Exceptions are ignored.
         }
     }
 

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace Cylenor;
 
 /// <summary>
-/// Hides cookie banners and deletes tracking cookies for the top page and every observed frame.
+/// Rejects cookie banners and deletes tracking cookies for the top page and every observed frame.
 /// </summary>
 internal sealed class CookieProtection : IDisposable
 {
@@ -17,9 +17,9 @@ internal sealed class CookieProtection : IDisposable
     /// <summary>
     /// Maps each observed frame to the last navigation id it handled, or null before its first one.
     /// </summary>
-    private readonly Dictionary<CoreWebView2Frame, ulong?> devToolsNavigations = [];
+    private readonly Dictionary<CoreWebView2Frame, ulong?> frameNavigations = [];
     private ulong? handledNavigation;
-    private bool removeCookieBanners;
+    private bool rejectCookieBanners;
     private bool removeTracking;
     private bool waitingForResponse;
     private bool cleanupRequested;
@@ -31,7 +31,7 @@ internal sealed class CookieProtection : IDisposable
     {
         this.core = core;
         this.settings = settings;
-        removeCookieBanners = settings.RejectCookieBanners;
+        rejectCookieBanners = settings.RejectCookieBanners;
         removeTracking = settings.RemoveTrackingCookies;
         cleanupTimer = new(DispatcherPriority.Background, dispatcher);
         cleanupTimer.Tick += OnCleanupTimerTick;
@@ -72,7 +72,7 @@ internal sealed class CookieProtection : IDisposable
     private void ObserveFrame(CoreWebView2Frame frame)
     {
         // TryAdd fails for a frame already observed, so its handlers are never attached twice.
-        if (disposed || !devToolsNavigations.TryAdd(frame, null))
+        if (disposed || !frameNavigations.TryAdd(frame, null))
         {
             return;
         }
@@ -87,7 +87,7 @@ internal sealed class CookieProtection : IDisposable
             }
         };
         // Destroyed frames leave the map and no longer receive script refreshes.
-        frame.Destroyed += (_, _) => devToolsNavigations.Remove(frame);
+        frame.Destroyed += (_, _) => frameNavigations.Remove(frame);
     }
 
     private void ApplyProtection(CoreWebView2Frame? frame, ulong navigation)
@@ -119,16 +119,16 @@ internal sealed class CookieProtection : IDisposable
             cleanupTimer.Stop();
             RequestTrackingCookieCleanup();
         }
-        else if (devToolsNavigations.TryGetValue(frame, out ulong? previous) && previous != navigation)
+        else if (frameNavigations.TryGetValue(frame, out ulong? previous) && previous != navigation)
         {
-            devToolsNavigations[frame] = navigation;
+            frameNavigations[frame] = navigation;
         }
         else
         {
             return;
         }
 
-        if (removeCookieBanners || removeTracking)
+        if (rejectCookieBanners || removeTracking)
         {
             _ = ApplyProtectionAsync(frame);
         }
@@ -141,9 +141,9 @@ internal sealed class CookieProtection : IDisposable
             return;
         }
 
-        if (removeCookieBanners != settings.RejectCookieBanners || removeTracking != settings.RemoveTrackingCookies)
+        if (rejectCookieBanners != settings.RejectCookieBanners || removeTracking != settings.RemoveTrackingCookies)
         {
-            removeCookieBanners = settings.RejectCookieBanners;
+            rejectCookieBanners = settings.RejectCookieBanners;
             if (removeTracking != settings.RemoveTrackingCookies)
             {
                 removeTracking = settings.RemoveTrackingCookies;
@@ -159,7 +159,7 @@ internal sealed class CookieProtection : IDisposable
 
             _ = ApplyProtectionAsync(null);
             // Iterates a snapshot so frames added or destroyed meanwhile do not break enumeration.
-            foreach (CoreWebView2Frame frame in devToolsNavigations.Keys.ToArray())
+            foreach (CoreWebView2Frame frame in frameNavigations.Keys.ToArray())
             {
                 _ = ApplyProtectionAsync(frame);
             }
@@ -181,7 +181,7 @@ internal sealed class CookieProtection : IDisposable
         // try, so one failure does not skip the other.
         string script = $$"""
             if (/^https?:$/.test(location.protocol) || (self !== top && /^about:(srcdoc|blank)$/.test(location.href))) {
-                try { ({{CookieBannerScript.Value}})({{(removeCookieBanners ? "true" : "false")}}); } catch {}
+                try { ({{CookieBannerScript.Value}})({{(rejectCookieBanners ? "true" : "false")}}); } catch {}
                 try { ({{TrackingCookieScript.Value}})({{(removeTracking ? "true" : "false")}}, {{TrackingCookieNames}}); } catch {}
             }
             """;
@@ -305,7 +305,7 @@ internal sealed class CookieProtection : IDisposable
         disposed = true;
         cleanupTimer.Stop();
         cleanupTimer.Tick -= OnCleanupTimerTick;
-        devToolsNavigations.Clear();
+        frameNavigations.Clear();
     }
 
     private static readonly string[] TrackingCookies =

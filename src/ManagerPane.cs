@@ -335,7 +335,7 @@ public sealed class ManagerPane : UserControl
         // The negative horizontal margin cancels the 3-pixel margin on each button, so the outer
         // edges line up with the cards below.
         UniformGrid destinations = new() { Rows = 1, Columns = 3, Margin = new Thickness(-3, 0, -3, 0) };
-        SizeChangedEventHandler update = (_, e) =>
+        destinations.SizeChanged += (_, e) =>
         {
             // Below 620 pixels wide the three destination buttons stack into one column of three
             // rows. At 620 or more they sit in a single row.
@@ -343,7 +343,6 @@ public sealed class ManagerPane : UserControl
             destinations.Columns = narrow ? 1 : 3;
             destinations.Rows = narrow ? 3 : 1;
         };
-        destinations.SizeChanged += update;
         void Destination(string title, string detail, string icon, string slug)
         {
             Button button = SettingsLayout.Button(title, () => NavigateRequested?.Invoke($"cylenor://{slug}"));

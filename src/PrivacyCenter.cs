@@ -179,9 +179,9 @@ internal sealed class PrivacyCenter : ScrollViewer
                 // The port is stored only when the text parses as an int from 1 to 65535;
                 // otherwise the hint is shown and the setting stays as it was. MaxLength 5 still
                 // lets through values up to 99999, so the range check is needed.
-                bool valid = !int.TryParse(port.Text, out int value)
+                bool invalid = !int.TryParse(port.Text, out int value)
                     || value is < 1 or > 65535;
-                if (valid)
+                if (invalid)
                 {
                     hint.Text = "Gib einen Port von 1 bis 65535 ein.";
                     return;
@@ -511,18 +511,18 @@ internal static class SettingsLayout
     internal static CheckBox Switch(string name, string detail, bool current,
         Action<bool> update)
     {
-        CheckBox value = new() {
+        CheckBox toggle = new() {
             Content = Description(name, detail),
             IsChecked = current, MinHeight = 36,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
-        AutomationProperties.SetName(value, name);
-        AutomationProperties.SetHelpText(value, detail);
+        AutomationProperties.SetName(toggle, name);
+        AutomationProperties.SetHelpText(toggle, detail);
         // The handlers are attached after IsChecked is set in the initializer, so building the
         // switch never calls update.
-        value.Checked += (_, _) => update(true);
-        value.Unchecked += (_, _) => update(false);
-        return value;
+        toggle.Checked += (_, _) => update(true);
+        toggle.Unchecked += (_, _) => update(false);
+        return toggle;
     }
 }
