@@ -4,13 +4,12 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Wpf = System.Windows;
 
 namespace Cylenor;
 
 partial class BrowserDialog : Window
 {
-    private BrowserDialog(Wpf.Window owner, string title, string message, string icon,
+    private BrowserDialog(Window owner, string title, string message, string icon,
         string dismiss, string? accept)
     {
         InitializeComponent();
@@ -55,10 +54,10 @@ partial class BrowserDialog : Window
         ContentRendered += (_, _) => Keyboard.Focus(DismissButton);
     }
 
-    internal static void Inform(Wpf.Window owner, string title, string message, string icon = "logo") =>
+    internal static void Inform(Window owner, string title, string message, string icon = "logo") =>
         new BrowserDialog(owner, title, message, icon, "Schließen", null).ShowDialog();
 
-    internal static bool Confirm(Wpf.Window owner, string title, string message,
+    internal static bool Confirm(Window owner, string title, string message,
         string accept, string dismiss, string icon) =>
         new BrowserDialog(owner, title, message, icon, dismiss, accept).ShowDialog() == true;
 

@@ -30,7 +30,7 @@ public partial class DesignCenter : UserControl
 	CancellationTokenSource imageCancellation;
 	long imageOperation;
 	string editedHost = "";
-	bool loaded;
+	bool initialized;
 	static readonly int[] sizes = [90, 100, 110, 125];
 
 	internal DesignCenter(DesignOptions options, string currentHost, bool isPrivate, Action apply, Action back,
@@ -66,7 +66,7 @@ public partial class DesignCenter : UserControl
 		ScopeChooser.SelectedIndex = !string.IsNullOrWhiteSpace(currentHost) ? 1 : 0;
 		editedHost = scopes[ScopeChooser.SelectedIndex];
 		// The editor and the choosers are filled before the handlers are attached and before
-		// loaded is set, so filling them never writes back to options.
+		// initialized is set, so filling them never writes back to options.
 		LoadEditor();
 		PaletteChooser.SelectionChanged += (_, _) => ChangedPreview();
 		SidebarChooser.SelectionChanged += (_, _) => ChangedPreview();
@@ -77,14 +77,14 @@ public partial class DesignCenter : UserControl
 		}
 		ScopeChooser.SelectionChanged += (_, _) =>
 		{
-			if (!loaded || ScopeChooser.SelectedIndex < 0)
+			if (!initialized || ScopeChooser.SelectedIndex < 0)
 				return;
 			// The edits are stored under the old host before editedHost moves to the new scope.
 			drafts[editedHost] = CurrentStyle();
 			editedHost = scopes[ScopeChooser.SelectedIndex];
 			LoadEditor();
 		};
-		loaded = true;
+		initialized = true;
 		Loaded += async (_, _) => await RefreshBackgroundPreviewAsync();
 		Unloaded += (_, _) => imageCancellation?.Cancel();
 	}
@@ -187,7 +187,7 @@ public partial class DesignCenter : UserControl
 
 	void ChangedPreview()
 	{
-		if (!loaded)
+		if (!initialized)
 			return;
 		// The casts rely on the chooser items being in the same order as the enum values.
 		options.Palette = (ShellPalette)PaletteChooser.SelectedIndex;

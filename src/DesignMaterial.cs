@@ -26,7 +26,7 @@ internal static class DesignMaterial
         var glass = requested && !SystemParameters.HighContrast;
         var value = glass ? 3 : 1;
         // A negative HRESULT means DWM rejected the value, and the glass frame then stays off.
-        var mica_ok = DwmSetWindowAttribute(handle, 38, ref value, sizeof(int)) >= 0;
+        var backdropAccepted = DwmSetWindowAttribute(handle, 38, ref value, sizeof(int)) >= 0;
         var chrome = WindowChrome.GetWindowChrome(window);
         if (chrome is not null)
         {
@@ -39,11 +39,11 @@ internal static class DesignMaterial
             }
             // The glass frame reaches down only over the header, and only when the backdrop was
             // accepted.
-            var thickness = glass && mica_ok ? new Thickness(0, headerHeight, 0, 0) : new Thickness();
+            var thickness = glass && backdropAccepted ? new Thickness(0, headerHeight, 0, 0) : new Thickness();
             // Assigned only when it differs, so repeated calls leave the chrome untouched.
             if (chrome.GlassFrameThickness != thickness) chrome.GlassFrameThickness = thickness;
         }
-        return glass && mica_ok;
+        return glass && backdropAccepted;
     }
 
     internal static Color Accent(DesignOptions design, string? siteColor)
@@ -59,7 +59,7 @@ internal static class DesignMaterial
                 >= 17 and < 21 => Color.FromRgb(223, 125, 179),
                 _ => Color.FromRgb(175, 154, 239),
             },
-            _ => Color.FromRgb(255, 100, 107),
+            _ => SkyColor.OriginalAccent,
         };
         // Only an exact "#RRGGBB" site color overrides the palette; short forms, names or null
         // keep it. "#1A2B3C" gives (26, 43, 60).
@@ -113,12 +113,12 @@ internal static class DesignMaterial
             context.DrawRectangle(Solid(Mix(Color.FromRgb(90, 82, 98), accent, 0.45)), null, tile);
             context.Pop();
             // A faint diagonal sheen.
-            var core = new LinearGradientBrush { StartPoint = new(0, 0.8), EndPoint = new(1, 0.2) };
-            core.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
-            core.GradientStops.Add(new GradientStop(Color.FromArgb(34, 238, 230, 245), 0.31));
-            core.GradientStops.Add(new GradientStop(Colors.Transparent, 0.58));
-            core.GradientStops.Add(new GradientStop(Color.FromArgb(17, 222, 209, 234), 1));
-            context.DrawRectangle(core, null, tile);
+            var sheen = new LinearGradientBrush { StartPoint = new(0, 0.8), EndPoint = new(1, 0.2) };
+            sheen.GradientStops.Add(new GradientStop(Colors.Transparent, 0));
+            sheen.GradientStops.Add(new GradientStop(Color.FromArgb(34, 238, 230, 245), 0.31));
+            sheen.GradientStops.Add(new GradientStop(Colors.Transparent, 0.58));
+            sheen.GradientStops.Add(new GradientStop(Color.FromArgb(17, 222, 209, 234), 1));
+            context.DrawRectangle(sheen, null, tile);
         }
         var brush = new DrawingBrush(drawing) { Stretch = Stretch.Fill };
         brush.Freeze();

@@ -7,7 +7,7 @@ using HtmlAgilityPack;
 namespace Cylenor;
 
 /// <summary>
-/// Probes a page for its anchor-scoped shortcut image.
+/// Probes a page for its link-declared shortcut image.
 /// </summary>
 internal static class FaviconDiscovery
 {
@@ -60,7 +60,7 @@ internal static class FaviconDiscovery
                 // HtmlAgilityPack throws a plain Exception for nesting deeper than the limit.
             }
 
-            // A matching anchor is preferred; these are unlabeled fallbacks.
+            // A matching icon link is preferred; these are unlabeled fallbacks.
             candidates.Add(new Uri(page, "/favicon.ico"));
             // Distinct drops /favicon.ico when the page already declared it.
             foreach (var icon in candidates.Distinct())
@@ -75,9 +75,9 @@ internal static class FaviconDiscovery
                     using var source = new MemoryStream(bytes, 0, bytes.Length, false, true);
                     // Raster decoding is tried first, and SVG only when that yields nothing.
                     var image = ShortcutIcon.NormalizeImage(source) ?? SvgFavicon.Normalize(bytes);
-                    // The normalized image must be 1 to 16,384 bytes. Anything else moves on to
+                    // The normalized image must be 1 to 16,384 characters. Anything else moves on to
                     // the next candidate.
-                    if (image != null && image.Length is > 0 and <= 16 * 1024)
+                    if (image != null && image.Length is > 0 and <= ShortcutIcon.MaxSavedChars)
                         return image;
                 }
                 catch (Exception ex) when (Recoverable(ex) || ShortcutIcon.IsImageError(ex))
@@ -94,10 +94,10 @@ internal static class FaviconDiscovery
         }
     }
 
-    /// <summary>Ranks only icon anchors, scoping relative URLs to their declared base and
+    /// <summary>Ranks only icon links, scoping relative URLs to their declared base and
     /// never accepting a body-only link that renderers ignore.</summary>
     /// <returns>Candidate URLs in rendering preference order.</returns>
-    private static IEnumerable<Uri> Declared(Uri o, byte[] bytes)
+    private static IEnumerable<Uri> Declared(Uri page, byte[] bytes)
     {
         using var stream = new MemoryStream(bytes, false);
         // Parsing stops at the end of head. Nesting deeper than 128 throws, which FindAsync treats
@@ -107,37 +107,37 @@ internal static class FaviconDiscovery
         var head = document.DocumentNode.SelectSingleNode("//head") ?? document.DocumentNode;
         // A base href is never accepted as a data: URI. Without a usable one, links resolve
         // against the page.
-        var address = Resolve(o, head.SelectSingleNode(".//base[@href]")?.GetAttributeValue("href", null), false) ?? o;
+        var address = Resolve(page, head.SelectSingleNode(".//base[@href]")?.GetAttributeValue("href", null), false) ?? page;
 
-        var discovered = new List<(Uri Url, int DeclarationIndex)>();
+        var discovered = new List<(Uri Url, int Rank)>();
 
-        foreach (var anchor in head.Descendants("link"))
+        foreach (var link in head.Descendants("link"))
         {
             // rel is a whitespace-separated token list matched case-insensitively, so "shortcut
             // icon" counts as icon.
-            var relation = anchor.GetAttributeValue("rel", "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-            var dataImage = relation.Contains("icon", StringComparer.OrdinalIgnoreCase);
+            var relation = link.GetAttributeValue("rel", "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            var isIcon = relation.Contains("icon", StringComparer.OrdinalIgnoreCase);
             var touchIcon = relation.Contains("apple-touch-icon", StringComparer.OrdinalIgnoreCase)
                 || relation.Contains("apple-touch-icon-precomposed", StringComparer.OrdinalIgnoreCase);
-            if (!dataImage && !touchIcon) continue;
-            var icon = Resolve(address, anchor.GetAttributeValue("href", null), true);
+            if (!isIcon && !touchIcon) continue;
+            var icon = Resolve(address, link.GetAttributeValue("href", null), true);
             // Rank 0 is for icon and 1 for touch icons. OrderBy is stable, so document order holds
             // within each rank.
-            if (icon != null) discovered.Add((icon, dataImage ? 0 : 1));
+            if (icon != null) discovered.Add((icon, isIcon ? 0 : 1));
         }
 
         // At most five distinct candidates are returned, before the caller's fallback.
-        return discovered.OrderBy(x => x.DeclarationIndex).Select(x => x.Url).Distinct().Take(5);
+        return discovered.OrderBy(x => x.Rank).Select(x => x.Url).Distinct().Take(5);
     }
 
-    private static Uri? Resolve(Uri origin, string? href, bool dataImage = false)
+    private static Uri? Resolve(Uri origin, string? href, bool allowDataUri = false)
     {
         // The href is HTML-decoded and trimmed before resolving. Blank or unparsable values yield
         // null.
         if (string.IsNullOrWhiteSpace(href)
             || !Uri.TryCreate(origin, WebUtility.HtmlDecode(href).Trim(), out var resolved)) return null;
         // data: URIs skip the scheme check, but only for link hrefs.
-        if (dataImage && resolved.Scheme == "data") return resolved;
+        if (allowDataUri && resolved.Scheme == "data") return resolved;
         return Allowed(origin, resolved) ? resolved : null;
     }
 

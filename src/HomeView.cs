@@ -35,7 +35,7 @@ public partial class HomeView : UserControl
     /// Set to the id whose photo failed to load, so the sky shows in its place. It is null once a
     /// photo is on screen.
     /// </summary>
-    private string? loadedImage;
+    private string? failedImageId;
     private int loadVersion;
 
     public HomeView(bool isPrivate, bool allowIconDownloads = true, System.Net.Http.HttpClient? iconTransport = null)
@@ -74,7 +74,7 @@ public partial class HomeView : UserControl
         var id = options.BackgroundImageId;
         // Example: photo "a" is showing and the accent changes. The state stays ("a", 0) and
         // nothing reloads. If "a" had failed, its hue counts, so the sky is redrawn.
-        var state = (id, id is null || id == loadedImage ? appliedHue : 0);
+        var state = (id, id is null || id == failedImageId ? appliedHue : 0);
         if (appliedState == state)
         {
             return;
@@ -89,7 +89,7 @@ public partial class HomeView : UserControl
             return;
         }
         var custom = photo is not null;
-        loadedImage = custom ? null : id;
+        failedImageId = custom ? null : id;
         if (!custom)
         {
             var hue = appliedHue;

@@ -5,7 +5,7 @@ namespace Cylenor;
 
 internal static class SkyColor
 {
-   private static readonly double OriginalRotation = Fraction(0xFF, 0x64, 0x6B, 155);
+   private static readonly double OriginalHue = Hue(0xFF, 0x64, 0x6B, 155);
    internal static readonly Color OriginalAccent = Color.FromRgb(0xFF, 0x64, 0x6B);
    private static readonly Lazy<BitmapSource> Original = new(() =>
    {
@@ -27,7 +27,7 @@ internal static class SkyColor
       var max = (int)Math.Max(accent.R, Math.Max(accent.G, accent.B));
       var chroma = max - (int)Math.Min(accent.R, Math.Min(accent.G, accent.B));
       // A grey accent keeps the original image. Adding 360 keeps the result in 0 to 359.
-      return chroma == 0 ? 0 : ((int)Math.Round((Fraction(accent.R, accent.G, accent.B, chroma) - OriginalRotation) * 60) + 360) % 360;
+      return chroma == 0 ? 0 : ((int)Math.Round((Hue(accent.R, accent.G, accent.B, chroma) - OriginalHue) * 60) + 360) % 360;
    }
 
    internal static Task<BitmapSource> ImageAsync(int degrees)
@@ -45,7 +45,7 @@ internal static class SkyColor
       }
    }
 
-   private static double Fraction(byte r, byte g, byte b, int chroma)
+   private static double Hue(byte r, byte g, byte b, int chroma)
    {
       // Hue in sixths of a turn, from -1 up to 5; chroma must be above zero. For the original
       // accent, (100 - 107) / 155 is about -0.045.
@@ -72,7 +72,7 @@ internal static class SkyColor
       // Hue is in sixths of a turn, wrapped to [0, 6) for rotations of 0 to 359 degrees. Only the
       // middle channel is recomputed, so min and max stay: red (255,0,0) turned 60 degrees gives
       // sector 1, middle 255, yellow.
-      var hue = Fraction(r, g, b, chroma) + turns;
+      var hue = Hue(r, g, b, chroma) + turns;
       if (hue < 0) hue += 6;
       if (hue >= 6) hue -= 6;
       var sector = (int)hue;

@@ -26,8 +26,8 @@ public sealed class Starfield : FrameworkElement
    private double nextMeteorAt;
    private double meteorStartedAt = -1;
    private double meteorDuration;
-   private Point head;
-   private Point tail;
+   private Point pathStart;
+   private Point pathEnd;
    private int hue;
 
    public Starfield()
@@ -230,10 +230,9 @@ public sealed class Starfield : FrameworkElement
       var travelX = 0.24 + 0.18 * random.NextDouble();
       var toX = fromX + travelX;
       var direction = random.Next(2) == 0 ? -1.0 : 1.0;
-      // A negative direction mirrors the path horizontally; head is the start point and tail the
-      // end.
-      head = new Point(direction < 0 ? 1 - fromX : fromX, launchY);
-      tail = new Point(direction < 0 ? 1 - toX : toX, launchY + 0.11 + 0.085 * random.NextDouble());
+      // A negative direction mirrors the path horizontally.
+      pathStart = new Point(direction < 0 ? 1 - fromX : fromX, launchY);
+      pathEnd = new Point(direction < 0 ? 1 - toX : toX, launchY + 0.11 + 0.085 * random.NextDouble());
       meteorStartedAt = now;
       meteorDuration = 1.05 + 0.3 * random.NextDouble();
       UpdateMeteorEndpoints();
@@ -244,7 +243,7 @@ public sealed class Starfield : FrameworkElement
    {
       // The angle is taken in pixels, since the fractional endpoints scale differently in width
       // and height.
-      var angle = Math.Atan2((tail.Y - head.Y) * ActualHeight, (tail.X - head.X) * ActualWidth);
+      var angle = Math.Atan2((pathEnd.Y - pathStart.Y) * ActualHeight, (pathEnd.X - pathStart.X) * ActualWidth);
       meteorVisual.Transform = new RotateTransform(angle * 180 / Math.PI);
    }
 
@@ -258,8 +257,8 @@ public sealed class Starfield : FrameworkElement
       }
 
       var (travel, length, opacity) = MeteorMotion(progress);
-      var delta = new Vector((tail.X - head.X) * ActualWidth, (tail.Y - head.Y) * ActualHeight);
-      meteorVisual.Offset = new Vector(head.X * ActualWidth, head.Y * ActualHeight) + delta * travel;
+      var delta = new Vector((pathEnd.X - pathStart.X) * ActualWidth, (pathEnd.Y - pathStart.Y) * ActualHeight);
+      meteorVisual.Offset = new Vector(pathStart.X * ActualWidth, pathStart.Y * ActualHeight) + delta * travel;
       // The trail is never longer than the distance flown, nor than 16% of the path clamped to
       // 36..82 pixels.
       trailScale.ScaleX = Math.Min(travel * delta.Length, Math.Clamp(0.16 * delta.Length, 36, 82) * length);
