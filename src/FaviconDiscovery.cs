@@ -75,8 +75,8 @@ internal static class FaviconDiscovery
                     using var source = new MemoryStream(bytes, 0, bytes.Length, false, true);
                     // Raster decoding is tried first, and SVG only when that yields nothing.
                     var image = ShortcutIcon.NormalizeImage(source) ?? SvgFavicon.Normalize(bytes);
-                    // The normalized image must be 1 to 16,384 characters. Anything else moves on to
-                    // the next candidate.
+                    // The normalized image must be 1 to 16,384 characters. Anything else moves on
+                    // to the next candidate.
                     if (image != null && image.Length is > 0 and <= ShortcutIcon.MaxSavedChars)
                         return image;
                 }
