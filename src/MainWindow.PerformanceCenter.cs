@@ -143,8 +143,7 @@ public partial class MainWindow
             var sleeping = 0;
             // The active tab and home tabs are skipped. ToArray takes a snapshot because the tab
             // list can change during each await.
-            foreach (var tab in _tabs.Where(item => item != _tab
-                && !item.AtHome).ToArray())
+            foreach (var tab in _tabs.Where(item => item != _tab && !item.AtHome).ToArray())
             {
                 // Only tabs whose view reports that it went to sleep are counted. Tabs without a
                 // view are skipped.
